@@ -1,0 +1,18 @@
+using System;
+
+
+namespace BravoTo.Module.Core.Models
+{
+    [Serializable]
+    public enum CallEndedReason
+    {
+        /// <summary>
+        /// Why a call ended; marked serializable so it can cross process boundaries.
+        /// </summary>
+        Normal,
+        NoPbxClientAvailable,
+        PbxClientRemoved,
+        Unknown,
+        Error
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+
+namespace BravoTo.Module.Core.Models
+{
+    [Serializable]
+    public enum MsTeamsConnectState
+    {
+        /// <summary>
+        /// Lifecycle of the Teams service configuration.
+        /// </summary>
+        NOT_CONFIGURED,
+        CONFIG_ERROR,
+        INITIALIZING,
+        INITIALIZED
+    }
+}

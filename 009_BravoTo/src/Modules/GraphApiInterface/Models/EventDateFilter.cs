@@ -1,0 +1,10 @@
+namespace BravoTo.Modules.GraphApiInterface.Models
+{
+    /// <summary>
+    /// ALL uses a wide range without occurrences; the others start today.
+    /// </summary>
+    public enum EventDateFilter
+    {
+        ALL, TODAY, WEEK, MONTH
+    }
+}

@@ -1,0 +1,49 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Cors.Infrastructure;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.FeatureManagement;
+
+namespace BravoTo.WebHost.Installers
+{
+    public class RazorPagesMvcInstaller : IInstaller
+    {
+        public void InstallServices(IServiceCollection services, IConfiguration configuration)
+        {
+            services.AddSignalR();
+            services.AddCors(options =>
+            {
+                options.AddDefaultPolicy(
+                    policy => policy
+                        .AllowAnyHeader()
+                        .AllowAnyMethod()
+                        .SetIsOriginAllowed(host => true)
+                        .AllowCredentials());
+            });
+            services.AddFeatureManagement();
+            services.AddHttpContextAccessor();
+            services.AddLocalization(options => options.ResourcesPath = "Resources");
+            services.AddMvc().AddViewLocalization(Microsoft.AspNetCore.Mvc.Razor.LanguageViewLocationExpanderFormat.Suffix)
+                .SetCompatibilityVersion(CompatibilityVersion.Version_2_1).AddRazorPagesOptions(options =>
+                {
+                    options.Conventions.AuthorizeFolder("/");
+                    options.Conventions.AddPageRoute("/Configuration/Pbx", "/Configuration");
+                    options.Conventions.AddPageRoute("/Configuration/HybridDevices/ConfiguredDevices", "/Configuration/Devices");
+                    options.Conventions.AddPageRoute("/Administration/ImportExport", "/Administration");
+                    options.Conventions.AddPageRoute("/LoginManagement/Users", "/LoginManagement");
+                    options.Conventions.AddPageRoute("/Account/Profile", "/Account");
+                });
+
+            // Culture
+            services.Configure<RequestLocalizationOptions>(options =>
+            {
+                var supportedCultures = new[] { "en-US", "de-DE" };
+                options.SetDefaultCulture(supportedCultures[0])
+                       .AddSupportedCultures(supportedCultures)
+                       .AddSupportedUICultures(supportedCultures);
+            });
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Serilog.Core;
+using Serilog.Events;
+
+namespace BravoTo.WebHost.Logging
+{
+    public class LoggingLevelSwitches
+    {
+        // Set the default log level to Information.
+        public static readonly LoggingLevelSwitch LogLevelSwitch = new LoggingLevelSwitch(defaultMinimumLevel: LogEventLevel.Information);
+    }
+}
