@@ -7,6 +7,10 @@ namespace WebRtcNativeSharp.Models {
         G711,
         G722,
         OPUS,
-        RED
+        RED,
+        G711PCMA,
+
+        // Name callers use for the same codec
+        G711PCMU = G711
     }
 }

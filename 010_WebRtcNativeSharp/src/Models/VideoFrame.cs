@@ -23,6 +23,12 @@ namespace WebRtcNativeSharp.Models
         NV12,
         I420,
         I422,
-        UYVY
+        UYVY,
+
+        // Names callers use for the same formats
+        I420v = I420,
+        i420 = I420,
+        nv12 = NV12,
+        Invalid = -1
     }
 }
