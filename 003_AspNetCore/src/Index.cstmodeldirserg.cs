@@ -51,7 +51,7 @@ using Microsoft.AspNetCore.Localization;
                 return __backed__tagHelperScopeManager;
             }
         }
-        private global::Microsoft.AspNetCore.Mvc.TagHelpers.UrlResolutionTagHelper __Microsoft_AspNetCore_Mvc_TagHelpers_UrlResolutionTagHelper;
+        private global::Microsoft.AspNetCore.Mvc.Razor.TagHelpers.UrlResolutionTagHelper __Microsoft_AspNetCore_Mvc_TagHelpers_UrlResolutionTagHelper;
         #pragma warning disable 1998
         public override async global::System.Threading.Tasks.Task ExecuteAsync()
         {

@@ -16,7 +16,6 @@ using Microsoft.Extensions.Options;
 using BravoTo.WebHost.Services.Configuator;
 using BravoTo.WebHost.Services.InvitationToolLicense;
 using BravoTo.WebHost.Services.InvitationTool;
-using BravoTo.WebHost.Services.SignalRClients;
 using BravoTo.WebHost.Hubs;
 using Microsoft.AspNetCore.Localization;
 using BravoTo.WebHost.Services;
@@ -137,7 +136,9 @@ namespace BravoTo.WebHost
                     template: "{controller=Home}/{action=Index}/{id?}");
             });
 
-            app.UseSignalR(routes =>
+            app.UseRouting();
+            app.UseAuthorization();
+            app.UseEndpoints(routes =>
             {
                 routes.MapHub<NotificationHub>("/notificationHub");
                 routes.MapHub<HybridVideoWebRtcSignalingHub>("/hybridVideoWebRtcSignalingHub");

@@ -13,6 +13,9 @@ namespace BravoTo.Module.Core.Models
         NoPbxClientAvailable,
         PbxClientRemoved,
         Unknown,
-        Error
+        Error,
+
+        // Name the web host uses for the same value
+        NoPbxAccount = NoPbxClientAvailable
     }
 }

@@ -11,6 +11,12 @@ namespace BravoTo.Module.Core.Models
         /// </summary>
         TEAMS,
         WEBRTC,
-        WHATSAPP
+        WHATSAPP,
+
+        // Names the web host uses for the same values
+        Teams = TEAMS,
+        WebRtc = WEBRTC,
+        WhatsApp = WHATSAPP,
+        WebRtcBrowserConnection = WEBRTC
     }
 }

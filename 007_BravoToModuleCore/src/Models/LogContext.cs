@@ -14,5 +14,15 @@ namespace BravoTo.Module.Core.Models
         WEBRTC,
         WHATSAPP,
         NDI,
+        Api,
+        CollaborationServerConfiguration,
+
+        // Names the web host uses for the same values
+        Global = GLOBAL,
+        Pbx = PBX,
+        Teams = TEAMS,
+        WebRtc = WEBRTC,
+        WhatsApp = WHATSAPP,
+        Ndi = NDI
     }
 }

@@ -12,6 +12,11 @@ namespace BravoTo.Module.Core.Models
         NOT_CONFIGURED,
         CONFIG_ERROR,
         INITIALIZING,
-        INITIALIZED
+        INITIALIZED,
+
+        // Names the web host uses for the same values
+        Ok = INITIALIZED,
+        NotConfigured = NOT_CONFIGURED,
+        InvalidConfiguration = CONFIG_ERROR
     }
 }

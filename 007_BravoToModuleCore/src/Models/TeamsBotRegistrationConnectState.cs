@@ -17,6 +17,10 @@ namespace BravoTo.Module.Core.Models
         APP_ID_NOT_FOUND = -6,
         APP_SECRET_WRONG = -7,
         AZURE_CREDENTIALS_WRONG = -8,
-        MEDIA_PLATFORM_ERROR = -10
+        MEDIA_PLATFORM_ERROR = -10,
+
+        // Names the web host uses for the same value
+        Connected = CONNECTED,
+        Ok = CONNECTED
     }
 }

@@ -11,6 +11,9 @@ namespace BravoTo.Module.Core.Models
         I420, // YUV 8 bit planar format with 4:2:0 chroma sub-sampling
         NV12, // YUV 8 bit semi-planar (Y plane followed by an interleaved UV plane) format with 4:2:0 chroma sub-sampling
         UYVY, // YUV 8 bit packed format with 4:2:2 chroma sub-sampling
-        YUY2  // YUV 8 bit packed format with 4:2:2 chroma sub-sampling
+        YUY2, // YUV 8 bit packed format with 4:2:2 chroma sub-sampling
+
+        // Name the web host uses for the same value
+        IYUV = I420
     }
 }

@@ -170,9 +170,8 @@ namespace BravoTo.Module.Core.Ndi
 
         private void OnKeyFrameRequired()
         {
-            // BeginInvoke raises the event asynchronously, so a slow handler does not block the
-            // caller.
-            KeyFrameRequired?.BeginInvoke((res) => { }, null);
+            // Raised asynchronously, so a slow handler does not block the caller.
+            Task.Run(() => KeyFrameRequired?.Invoke());
         }
 
         private void OnSenderTimerElapsed(object sender, ElapsedEventArgs e)

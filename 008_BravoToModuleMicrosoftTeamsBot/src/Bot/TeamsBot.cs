@@ -258,7 +258,7 @@ namespace BravoTo.Module.MicrosoftTeamsBot.Bot
             try
             {
                 var statefulCall = 
-                    await _commClient.Calls().AddAsync(call, mediaSession, false, true, scenarioId)
+                    await _commClient.Calls().AddAsync(call, mediaSession, false, scenarioId)
                         .ConfigureAwait(false);
 
                 return statefulCall.Id;

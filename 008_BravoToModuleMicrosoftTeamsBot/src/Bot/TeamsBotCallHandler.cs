@@ -10,7 +10,6 @@ using Microsoft.Graph.Models;
 using BravoTo.Module.MicrosoftTeamsBot.Models;
 using Microsoft.Skype.Bots.Media;
 using Serilog;
-using MediaType = Microsoft.Graph.Models.MediaType;
 
 namespace BravoTo.Module.MicrosoftTeamsBot.Bot
 {

@@ -25,7 +25,7 @@ namespace BravoTo.WebHost.Installers
             services.AddFeatureManagement();
             services.AddHttpContextAccessor();
             services.AddLocalization(options => options.ResourcesPath = "Resources");
-            services.AddMvc().AddViewLocalization(Microsoft.AspNetCore.Mvc.Razor.LanguageViewLocationExpanderFormat.Suffix)
+            services.AddMvc(options => options.EnableEndpointRouting = false).AddWebApiConventions().AddViewLocalization(Microsoft.AspNetCore.Mvc.Razor.LanguageViewLocationExpanderFormat.Suffix)
                 .SetCompatibilityVersion(CompatibilityVersion.Version_2_1).AddRazorPagesOptions(options =>
                 {
                     options.Conventions.AuthorizeFolder("/");

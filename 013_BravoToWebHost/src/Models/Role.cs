@@ -10,6 +10,9 @@ namespace BravoTo.WebHost.Models
     /// compared.
     /// </summary>
     [Display(Name = "WebRTC Invitation Manager")] WEBRTCMANAGER,
-    MEMBER
+    MEMBER,
+    Administrator = ADMINISTRATOR,
+    WebRtcToolUser = WEBRTCMANAGER,
+    StandardUser = MEMBER
   }
 }

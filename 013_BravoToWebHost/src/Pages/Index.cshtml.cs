@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BravoTo.Module.Core.Models;
-using BravoTo.WebHost.HelperClasses;
 using BravoTo.WebHost.Models;
 using BravoTo.WebHost.Models.ApiModels;
 using BravoTo.WebHost.Models.ViewModels;

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using BravoTo.WebHost.Logging.LoggingLevelSwitches;
+using static BravoTo.WebHost.Logging.LoggingLevelSwitches;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
 using System.Linq;

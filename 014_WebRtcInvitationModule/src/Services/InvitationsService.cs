@@ -583,7 +583,7 @@ public class InvitationsService
             StudioId         = deviceId + "_st" + studio,
             InvitationTemplateId = s.InvitationTemplateId,
             EmailTemplateId  = s.EmailTemplateId,
-            CallInLines      = (additional?.Accounts ?? []).Select(n => "l" + n).ToList(),
+            CallInLines      = (additional?.Accounts ?? []).Select(n => "L" + n).ToList(),
             VideoSupport     = s.VideoSupport ?? false,
             DualAudio        = s.DualChannelAudioSupport ?? false,
             DualAudioLabel1  = s.DualChannelAudioChannel1Label,

@@ -421,9 +421,10 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
         public int TalkbackChannel { get; private set; }
 
         /// <summary>
-        /// Intentionally empty. Talkback state changes only through UpdateOnAirState.
+        /// Empty here; handlers that own lines override it. Talkback state changes only through
+        /// UpdateOnAirState.
         /// </summary>
-        public void SetTalkbackActive(int talkbackIndex)
+        public virtual void SetTalkbackActive(int talkbackIndex)
         { }
 
         /// <summary>
@@ -434,7 +435,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
             return TalkbackIndex == 0 ? 0 : 1;
         }
 
-        public void SetTalkbackSlider(int talkbackSlider)
+        public virtual void SetTalkbackSlider(int talkbackSlider)
         { }
 
         public int GetTalkbackSlider()

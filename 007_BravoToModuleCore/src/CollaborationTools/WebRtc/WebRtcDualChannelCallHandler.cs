@@ -412,7 +412,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
             return (client != null);
         }
 
-        public void SetTalkbackActive(int talkbackIndex)
+        public override void SetTalkbackActive(int talkbackIndex)
         {
             // Without talkback settings, only deactivation (index 0) is accepted. Any other index
             // is ignored.
@@ -479,7 +479,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
             }
         }
 
-        public void SetTalkbackSlider(int talkbackSlider)
+        public override void SetTalkbackSlider(int talkbackSlider)
         {
             _logger.Verbose("Set talkback slider of WebRTC dual channel connection: {TalkbackSlider}", talkbackSlider);
             lock (_activePbxClientLock)
@@ -714,8 +714,8 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
                 Data = frame.DataPtr,
                 DataLength = frame.DataSize,
                 Timestamp = frame.TimeStamp,
-                Format = frame.Format == VideoFormatType.I420v ? VideoFormat.I420v :
-                          frame.Format == VideoFormatType.NV12 ? VideoFormat.NV12 : VideoFormat.I420v
+                Format = frame.Format == VideoFormatType.I420 ? VideoFormat.I420 :
+                          frame.Format == VideoFormatType.NV12 ? VideoFormat.NV12 : VideoFormat.I420
             };
             VideoReceived?.Invoke(videoArgs);
         }

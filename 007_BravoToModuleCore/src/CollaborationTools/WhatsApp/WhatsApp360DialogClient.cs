@@ -79,7 +79,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             }
             // The shared client is returned as is and is never wrapped in a using in this class;
             // disposing it would break every other user of the shared instance.
-            return CollaborationTools.WhatsApp.WhatsAppHttpClient.Shared;
+            return WhatsAppHttpClient.Shared;
         }
 
         /// <summary>

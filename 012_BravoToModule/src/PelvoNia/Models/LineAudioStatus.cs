@@ -7,6 +7,11 @@ namespace BravoTo.Module.PelvoNia.Models {
 		Disconnected,
 		Hold,
 		Pretalk,
-		OnAir
+		OnAir,
+		// Names used by the callers in Core and WebHost for the same states.
+		Idle = Disconnected,
+		OnTest = Pretalk,
+		Connected = OnAir,
+		Onair = OnAir
 	}
 }

@@ -7,6 +7,10 @@ namespace BravoTo.Module.PelvoNia.Models {
 		Teams,
 		WebRtc,
 		WebRtcDualChannel,
-		WhatsApp
+		WhatsApp,
+		// Names used by the callers in Core for the same modes.
+		Juvenator = Teams,
+		StudioEngineer = WebRtcDualChannel,
+		WebRtcClientMode = WhatsApp
 	}
 }

@@ -55,8 +55,8 @@ namespace BravoTo.WebHost.Controllers.Teams
         /// <summary>
         /// Records that an empty Teams calling request was received.
         /// </summary>
-        [System.Web.Http.HttpGet]
-        [System.Web.Http.Route(WebApiUrlRoutes.microsoftteams_Calling)]
+        [HttpGet]
+        [Route(WebApiUrlRoutes.microsoftteams_Calling)]
         [FeatureGate(nameof(Constants.FeatureFlags.MicrosoftTeams))]
         public System.Net.Http.HttpResponseMessage Get()
         {

@@ -39,7 +39,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
     [HttpGet]
     [Route("/api/teams/usersearch")]
     [Produces("application/json")]
-    [FeatureGate(nameof(CollaborationFeature.MicrosoftTeams))]
+    [FeatureGate(nameof(Constants.FeatureFlags.MicrosoftTeams))]
     public async Task<ActionResult<string>> SearchUser([FromQuery] string deviceName, [FromQuery] int accountIndex, [FromQuery] int studio,
       [FromQuery] int encVersion, [FromQuery] int searchMode, [FromQuery] string searchString, [FromQuery] string externOrg, [FromQuery] int maxRecords = 255)
     {
@@ -112,7 +112,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
     [HttpGet]
     [Route("/api/teams/meetings")]
     [Produces("application/json")]
-    [FeatureGate(nameof(CollaborationFeature.MicrosoftTeams))]
+    [FeatureGate(nameof(Constants.FeatureFlags.MicrosoftTeams))]
     public async Task<ActionResult<string>> GetMeetings([FromQuery] string deviceName, [FromQuery] int accountIndex, [FromQuery] int studio, [FromQuery] int encVersion,
       [FromQuery] int dateFilter, [FromQuery] string searchStr = "", [FromQuery] int maxRecords = 255)
     {
@@ -164,7 +164,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
     [HttpGet]
     [Route("/api/teams/meeting")]
     [Produces("application/json")]
-    [FeatureGate(nameof(CollaborationFeature.MicrosoftTeams))]
+    [FeatureGate(nameof(Constants.FeatureFlags.MicrosoftTeams))]
     public async Task<ActionResult<string>> GetMeeting([FromQuery] string deviceName, [FromQuery] int accountIndex, [FromQuery] int studio, [FromQuery] int encVersion,
       [FromQuery] string meetingId)
     {
@@ -217,7 +217,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
     [HttpPost]
     [Route("/api/teams/meetings/join")]
     [Produces("application/json")]
-    [FeatureGate(nameof(CollaborationFeature.MicrosoftTeams))]
+    [FeatureGate(nameof(Constants.FeatureFlags.MicrosoftTeams))]
     public async Task<ActionResult<string>> JoinMeeting([FromQuery] string deviceName, [FromQuery] int accountIndex, [FromQuery] int studio, [FromQuery] int encVersion, [FromQuery] string meetingId)
     {
       var loggerCtx = _logger.ForContext("DeviceName", deviceName)

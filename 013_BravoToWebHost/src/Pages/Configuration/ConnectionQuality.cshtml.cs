@@ -72,7 +72,7 @@ namespace BravoTo.WebHost.Pages.Configuration
 
             try
             {
-                await _collaborationServerConfig.SetConnectionQualitySettings(settings, useOnServer: true);
+                await _collaborationServerConfig.SetConnectionQualitySettings(settings, writeToConfig: true);
                 StatusMessage = "Connection quality settings successfully updated.";
             }
             catch (Exception ex)
@@ -91,7 +91,7 @@ namespace BravoTo.WebHost.Pages.Configuration
             // A freshly constructed model carries the defaults. It is written directly, with no
             // validation and no error handling.
             var settings = new ConnectionQualitySettingsModel();
-            await _collaborationServerConfig.SetConnectionQualitySettings(settings, useOnServer: true);
+            await _collaborationServerConfig.SetConnectionQualitySettings(settings, writeToConfig: true);
             StatusMessage = "Connection quality settings reset to the defaults.";
             return RedirectToPage();
         }

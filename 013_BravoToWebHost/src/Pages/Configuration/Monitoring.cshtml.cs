@@ -149,7 +149,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                 },
             };
 
-            await _collaborationServerConfig.SetMonitoringSettings(settings, useOnServer: true);
+            await _collaborationServerConfig.SetMonitoringSettings(settings, writeToConfig: true);
             StatusMessage = "Monitoring settings successfully updated.";
             return RedirectToPage();
         }

@@ -73,7 +73,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                 Ip = Input.Ip,
                 Port = Input.Port,
             };
-            await _collaborationServerConfig.SetPbxSettings(settings, useOnServer: true);
+            await _collaborationServerConfig.SetPbxSettings(settings, writeToConfig: true);
 
             StatusMessage = "PBX settings successfully updated.";
             return RedirectToPage();

@@ -75,7 +75,7 @@ namespace BravoTo.WebHost.Pages.Configuration
             };
             // With useOnServer set, the settings are applied to the running server as well as
             // being stored.
-            await _collaborationServerConfig.SetSecuritySettings(settings, useOnServer: true);
+            await _collaborationServerConfig.SetSecuritySettings(settings, writeToConfig: true);
 
             StatusMessage = "Security settings successfully updated.";
             return RedirectToPage();

@@ -55,7 +55,7 @@ namespace BravoTo.WebHost.Pages.Home
         /// </summary>
         public async Task OnGetAsync()
         {
-            if (await _featureManager.IsEnabledAsync(nameof(FeatureFlags.MicrosoftTeams)))
+            if (await _featureManager.IsEnabledAsync(nameof(Constants.FeatureFlags.MicrosoftTeams)))
             {
                 var teamsMonitor = await _collaborationServerConfiguration.GetTeamsMonitor();
                 var teamsConnectionSettings = _collaborationServerConfiguration.GetTeamsConnectionSettings();
@@ -101,7 +101,7 @@ namespace BravoTo.WebHost.Pages.Home
                 };
             }
 
-            if (await _featureManager.IsEnabledAsync(nameof(FeatureFlags.WebRtc)))
+            if (await _featureManager.IsEnabledAsync(nameof(Constants.FeatureFlags.WebRtc)))
             {
                 var webRtcSettings = _collaborationServerConfiguration.GetWebRtcSettings();
 

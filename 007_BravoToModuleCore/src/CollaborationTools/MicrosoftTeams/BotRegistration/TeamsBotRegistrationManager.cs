@@ -97,7 +97,7 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration
                 // validation.
                 var existingSettings = _registrationHandler.GetRegistrations().Select(r => r.GetSettings());
                 var errorCode = TeamsValidationHelper.ValidateBotRegistrationSettings(registrationSettings, existingSettings);
-                if (errorCode == UpdateMsTeamsBotErrorCode.None)
+                if (errorCode == UpdateMsTeamsBotErrorCode.NO_ERROR)
                 {
                     // Awaited while the semaphore is held; anything awaited here must not call
                     // back into AddOrUpdateRegistration, UpdateGlobalConfig or the
@@ -194,6 +194,14 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Ends the call on the account of the specified Teams bot registration.
+        /// </summary>
+        public bool EndCall(Guid registrationId, int accountIndex)
+        {
+            return _registrationHandler.TryGetRegistration(registrationId, out var registration) && registration.EndCall(accountIndex);
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnGetAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.MicrosoftTeams))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.MicrosoftTeams))
             {
                 return NotFound();
             }
@@ -128,7 +128,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnPostSaveAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.MicrosoftTeams))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.MicrosoftTeams))
             {
                 return NotFound();
             }
@@ -163,7 +163,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnPostResetAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.MicrosoftTeams))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.MicrosoftTeams))
             {
                 return NotFound();
             }

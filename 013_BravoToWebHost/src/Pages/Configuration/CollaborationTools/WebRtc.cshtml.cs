@@ -96,7 +96,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
 
         public async Task<IActionResult> OnGetAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.WebRtc))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.WebRtc))
             {
                 return NotFound();
             }
@@ -163,7 +163,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnPostAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.WebRtc))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.WebRtc))
             {
                 return NotFound();
             }

@@ -108,7 +108,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnGetAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.WhatsApp))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.WhatsApp))
             {
                 return NotFound();
             }
@@ -145,7 +145,7 @@ namespace BravoTo.WebHost.Pages.Configuration.CollaborationTools
         /// </summary>
         public async Task<IActionResult> OnPostAsync()
         {
-            if (!await _featureManager.IsEnabledAsync(Feature.WhatsApp))
+            if (!await _featureManager.IsEnabledAsync(Constants.FeatureFlags.WhatsApp))
             {
                 return NotFound();
             }

@@ -166,7 +166,7 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
             // Also removes the stored logo and data for studios inactive on the device, not only
             // this studio's settings.
             await _collaborationServerConfig.RemoveNdiSettings(deviceId, studio, removeLogo: true,
-                                                         removeInactiveStudios: true);
+                                                         resetNdiSender: true);
 
             StatusMessage = "NDI settings successfully deleted.";
 
