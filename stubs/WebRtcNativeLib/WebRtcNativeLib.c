@@ -141,8 +141,9 @@ static int codec_of(const char *name)
     return 0;
 }
 
-/* Reads one media section: kind, protocol, first payload type, mid and the rtpmap of that payload type. */
-static const char *read_section(const char *m, char *kind, char *proto, char *pt, char *mid, char *rtpmap)
+/* Reads one media section: kind, protocol, first payload type, mid, and the rtpmap and fmtp of that type. */
+static const char *read_section(const char *m, char *kind, char *proto, char *pt, char *mid, char *rtpmap,
+                                char *fmtp)
 {
     char key[32];
     const char *body = strchr(m, '\n') ? strchr(m, '\n') + 1 : "";
@@ -153,15 +154,18 @@ static const char *read_section(const char *m, char *kind, char *proto, char *pt
     snprintf(key, sizeof key, "a=rtpmap:%s ", pt);
     line = find_line(body, key, 1);
     copy_token(rtpmap, 64, line ? line + strlen(key) : NULL, "\r\n");
+    snprintf(key, sizeof key, "a=fmtp:%s ", pt);
+    line = find_line(body, key, 1);
+    copy_token(fmtp, 256, line ? line + strlen(key) : NULL, "\r\n");
     return find_line(body, "m=", 0);
 }
 
 /* Takes the codecs of the first payload type of each media section. */
 static void take_codecs(connection *c, const char *sdp)
 {
-    char kind[16], proto[64], pt[8], mid[32], rtpmap[64], name[32];
+    char kind[16], proto[64], pt[8], mid[32], rtpmap[64], fmtp[256], name[32];
     for (const char *m = find_line(sdp, "m=", 0); m;) {
-        const char *next = read_section(m, kind, proto, pt, mid, rtpmap);
+        const char *next = read_section(m, kind, proto, pt, mid, rtpmap, fmtp);
         copy_token(name, sizeof name, rtpmap, "/");
         if (strcmp(kind, "audio") == 0)
             c->audio_codec = codec_of(name);
@@ -196,9 +200,12 @@ static char *session_header(size_t *length, const char *group)
 static void media_section(char **sdp, size_t *length, const char *kind, const char *proto_and_pts,
                           const char *setup, const char *mid)
 {
-    char ufrag[5], pwd[25];
-    random_token(ufrag, 4);
-    random_token(pwd, 24);
+    /* The first section of a description draws the ICE credentials; the others (bundled) share them. */
+    static __thread char ufrag[5], pwd[25];
+    if (*length && !strstr(*sdp, "a=ice-ufrag:")) {
+        random_token(ufrag, 4);
+        random_token(pwd, 24);
+    }
     append(sdp, length, "m=%s 9 %s\r\nc=IN IP4 0.0.0.0\r\na=rtcp:9 IN IP4 0.0.0.0\r\n", kind, proto_and_pts);
     append(sdp, length, "a=ice-ufrag:%s\r\na=ice-pwd:%s\r\n", ufrag, pwd);
     append(sdp, length, "a=setup:%s\r\na=mid:%s\r\na=sendrecv\r\na=rtcp-mux\r\n", setup, mid);
@@ -275,7 +282,7 @@ void SetDescription(const char *id, const char *type, const char *sdp)
 {
     char *answer = NULL;
     if (strcmp(type, "offer") == 0) {
-        char kind[16], proto[64], pt[8], mid[32], rtpmap[64], group[128] = "";
+        char kind[16], proto[80], pt[8], mid[32], rtpmap[64], fmtp[256], group[128] = "";
         size_t length;
         const char *line = find_line(sdp, "a=group:", 0);
         if (line) {
@@ -284,11 +291,13 @@ void SetDescription(const char *id, const char *type, const char *sdp)
         }
         answer = session_header(&length, group);
         for (const char *m = find_line(sdp, "m=", 0); m;) {
-            const char *next = read_section(m, kind, proto, pt, mid, rtpmap);
+            const char *next = read_section(m, kind, proto, pt, mid, rtpmap, fmtp);
             strcat(strcat(proto, " "), pt);
             media_section(&answer, &length, kind, proto, "active", mid);
             if (*rtpmap)
                 append(&answer, &length, "a=rtpmap:%s %s\r\n", pt, rtpmap);
+            if (*fmtp)
+                append(&answer, &length, "a=fmtp:%s %s\r\n", pt, fmtp);
             m = next;
         }
     } else if (strcmp(type, "answer") != 0) {

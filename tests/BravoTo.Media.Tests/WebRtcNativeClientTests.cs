@@ -53,5 +53,27 @@ namespace BravoTo.Media.Tests
             client.Close();
             await disconnected.Task.WaitAsync(Timeout);
         }
+
+        [Fact]
+        public async Task RemoteOfferIsAnsweredWithItsFirstCodecAndConnects()
+        {
+            using var client = new WebRtcNativeClient();
+            var answer = new TaskCompletionSource<(string Type, string Sdp)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.Description += (type, sdp) => answer.TrySetResult((type, sdp));
+            client.Connected += () => connected.TrySetResult();
+
+            client.SetDescription("offer", "v=0\r\no=- 1 2 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\na=group:BUNDLE audio\r\n"
+                + "m=audio 9 UDP/TLS/RTP/SAVPF 111 0\r\nc=IN IP4 0.0.0.0\r\na=mid:audio\r\na=rtpmap:111 opus/48000/2\r\na=rtpmap:0 PCMU/8000\r\n");
+
+            var (type, sdp) = await answer.Task.WaitAsync(Timeout);
+            await connected.Task.WaitAsync(Timeout);
+            Assert.Equal("answer", type);
+            Assert.Contains("a=group:BUNDLE audio\r\n", sdp);
+            Assert.Contains("m=audio 9 UDP/TLS/RTP/SAVPF 111\r\n", sdp);
+            Assert.Contains("a=mid:audio\r\n", sdp);
+            Assert.Contains("a=rtpmap:111 opus/48000/2\r\n", sdp);
+            Assert.DoesNotContain("m=video", sdp);
+        }
     }
 }

@@ -197,6 +197,7 @@ namespace BravoTo.Module.GarvidexTHPbx
                         if (_internalClients.TryAdd(id, newSIPClient))
                         {
                             newSIPClient.RegistrationTimeout += OnClientRegistrationTimeout;
+                            newSIPClient.RestartRegistrationTimer(sipRequest.Header.Contact[0].Expires > 0 ? sipRequest.Header.Contact[0].Expires : sipRequest.Header.Expires);
                             ClientRegistered?.Invoke(newSIPClient);
                         }
                     }

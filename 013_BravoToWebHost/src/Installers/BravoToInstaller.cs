@@ -24,6 +24,7 @@ namespace BravoTo.WebHost.Installers
             CollaborationServer garvidexApp = new CollaborationServer(accountDefaultSettings, Serilog.Log.Logger);
 
             services.AddSingleton(garvidexApp);
+            services.AddSingleton(teamsRoutes);
         }
     }
 }

@@ -344,7 +344,7 @@ namespace BravoTo.WebHost.Services
             "<div style=\"margin-top:28px;margin-bottom:20px\"><a href=\"" + icsLink + "\" target=\"_blank\" style=\"display:inline-block;padding:7px 12px;border-radius:6px;background:#F0F1F3;color:#3A3F47;border:1px solid #D8DBE0;text-decoration:none;font-weight:600;font-size:12px\">" + label + "</a></div>";
 
         /// <summary>The .ics calendar invitation (RFC 5545, CRLF lines): the invitation's validity when it has one, else one hour from now; the label (else the name) as SUMMARY and an empty LOCATION.</summary>
-        private static byte[] BuildIcsBytes(InvitationData data)
+        internal static byte[] BuildIcsBytes(InvitationData data)
         {
             // Without a start the event begins now; without an end it lasts one hour from its
             // start.

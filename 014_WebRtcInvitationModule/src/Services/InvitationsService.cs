@@ -1102,8 +1102,8 @@ public class InvitationsService
         static string IcsEscape(string s) =>
             s.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\n", "\\n");
 
-        var dtstart = DateTime.TryParse(dto.ValidStart, CultureInfo.InvariantCulture, DateTimeStyles.None, out var s) ? s : DateTime.UtcNow;
-        var dtend   = DateTime.TryParse(dto.ValidEnd,   CultureInfo.InvariantCulture, DateTimeStyles.None, out var e) ? e : dtstart.AddHours(1);
+        var dtstart = ParseToUtc(dto.ValidStart, dto.Timezone) ?? DateTime.UtcNow;
+        var dtend   = ParseToUtc(dto.ValidEnd,   dto.Timezone) ?? dtstart.AddHours(1);
         var summary = string.IsNullOrEmpty(dto.Label) ? (dto.Name ?? "WebRTC Invitation") : dto.Label;
         var uid     = (dto.Id ?? Guid.NewGuid().ToString()) + "@invitations.example";
 
