@@ -39,7 +39,7 @@ namespace BravoTo.Core.Tests
                 UserNamePattern = "{DeviceName}_Li{AccountIndex}_St{Studio}",
                 PasswordPattern = PasswordPrefix + "{AccountIndex}"
             };
-            _server = new CollaborationServer(settings, new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger());
+            _server = new CollaborationServer(settings, new LoggerConfiguration().CreateLogger());
             _pbxEndPoint = new IPEndPoint(IPAddress.Loopback, GetFreeUdpPort());
             _server.SetPbxSettings(new PbxSettings { Ip = _pbxEndPoint.Address.ToString(), Port = _pbxEndPoint.Port });
         }
@@ -180,6 +180,26 @@ namespace BravoTo.Core.Tests
             var call = await added.Task.WaitAsync(Timeout);
             Assert.Equal((Device, 2), (call.HybridDeviceName, call.PbxAccountIndex));
             Assert.False(webRtcLine.Invite.Task.IsCompleted);
+        }
+
+        [Fact]
+        public async Task ConnectionQualityRating_ReachesTheLineOfTheCall()
+        {
+            await AddDeviceWithLine(1, NoVideo);
+            await ConnectCall(await CreateWebRtc(), 1);
+            Assert.True(_server.CollaborationTools.Pbx.TryGetClientByAccountIndex(Device, 1, out var line));
+            line.SetRemoteQuality(0x3F);
+
+            // New settings start every call afresh; a call whose browser has sent no packet yet
+            // is rated NoInfo (0), which the next pass of the monitor sets on the line.
+            _server.CollaborationTools.SetConnectionQualitySettings(new ConnectionQualitySettings { Enabled = true });
+
+            var deadline = DateTime.UtcNow + Timeout;
+            while (line.GetRemoteQuality() != 0 && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal(0, line.GetRemoteQuality());
         }
 
         private const string BrowserAnswer =

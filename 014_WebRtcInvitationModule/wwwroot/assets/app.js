@@ -411,7 +411,7 @@
     var o = JSON.parse(JSON.stringify(original || {}));
     Array.prototype.forEach.call(f.elements, function (el) {
       if (!el.name || el.name === 'rtl' || el.closest('.toolbar')) return;
-      o[el.name] = el.type === 'checkbox' ? el.checked : el.type === 'number' ? (el.value === '' ? null : +el.value) : el.value;
+      o[el.name] = el.type === 'checkbox' ? el.checked : el.value === '' ? null : el.type === 'number' ? +el.value : el.value;
     });
     if (kind === 'emailTemplates') { var c = readEmailContent(f); Object.keys(c).forEach(function (k) { o[k] = c[k]; }); }
     if (kind === 'signatures') {
