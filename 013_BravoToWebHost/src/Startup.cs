@@ -19,7 +19,6 @@ using BravoTo.WebHost.Services.InvitationTool;
 using BravoTo.WebHost.Hubs;
 using Microsoft.AspNetCore.Localization;
 using BravoTo.WebHost.Services;
-using BravoTo.Module.Core.Api.Hybrid;
 using BravoTo.WebHost.Services.Monitoring;
 using BravoTo.Module.Common.Models;
 using BravoTo.Module.Core.Models;

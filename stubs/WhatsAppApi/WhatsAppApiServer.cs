@@ -65,12 +65,13 @@ namespace WhatsAppApi
             {
                 health_status = new { can_send_message = "AVAILABLE", entities = new[] { new { entity_type = "PHONE_NUMBER", can_send_message = "AVAILABLE" } } }
             })));
-            app.MapPost("/v1/configs/webhook", async (HttpContext ctx) => await ApiWithBody(ctx, RegisterWebhook));
-            app.MapPost("/calling/settings", async (HttpContext ctx) => await ApiWithBody(ctx, SetCallingSettings));
+            MapPost(app, "/v1/configs/webhook", ctx => ApiWithBody(ctx, RegisterWebhook));
+            MapPost(app, "/calling/settings", ctx => ApiWithBody(ctx, SetCallingSettings));
             app.MapGet("/calling/permissions/{number}", (HttpContext ctx, string number) => Api(ctx, null, key => GetPermission(key, number)));
-            app.MapPost("/calling/calls", async (HttpContext ctx) => await ApiWithBody(ctx, (key, body) => CallAction(key, body)));
-            app.MapPost("/calling/calls/{callId}", async (HttpContext ctx, string callId) => await ApiWithBody(ctx, (key, body) =>
+            MapPost(app, "/calling/calls", ctx => ApiWithBody(ctx, CallAction));
+            MapPost(app, "/calling/calls/{callId}", ctx => ApiWithBody(ctx, (key, body) =>
             {
+                var callId = (string)ctx.Request.RouteValues["callId"];
                 // The flat form {action, sdp, sdp_type} addresses the call in the path.
                 body["call_id"] = callId;
                 if (body["sdp"] != null)
@@ -79,7 +80,7 @@ namespace WhatsAppApi
                 }
                 return CallAction(key, body);
             }));
-            app.MapPost("/messages", async (HttpContext ctx) => await ApiWithBody(ctx, SendMessage));
+            MapPost(app, "/messages", ctx => ApiWithBody(ctx, SendMessage));
             app.MapGet("/whatsapp_business/attachments/", (HttpContext ctx) => Api(ctx, null, key => DownloadMedia(ctx.Request.Query["mid"])));
             app.MapGet("/{mediaId}", (HttpContext ctx, string mediaId) => Api(ctx, null, key => GetMediaUrl(mediaId)));
 
@@ -103,7 +104,7 @@ namespace WhatsAppApi
                     });
                 }
             });
-            app.MapPost("/_stub/media", async (HttpContext ctx) =>
+            MapPost(app, "/_stub/media", async ctx =>
             {
                 var stream = new MemoryStream();
                 await ctx.Request.Body.CopyToAsync(stream);
@@ -114,8 +115,12 @@ namespace WhatsAppApi
                 }
                 return Results.Json(new { id });
             });
-            app.MapPost("/_stub/webhook", async (HttpContext ctx) => await PostWebhook(ctx));
+            MapPost(app, "/_stub/webhook", PostWebhook);
         }
+
+        // A lambda taking only HttpContext would bind to RequestDelegate and drop the result.
+        private static void MapPost(WebApplication app, string pattern, Func<HttpContext, Task<IResult>> handler)
+            => app.MapPost(pattern, (Delegate)handler);
 
         private IResult Api(HttpContext ctx, JsonObject body, Func<string, IResult> handle)
         {
@@ -332,8 +337,15 @@ namespace WhatsAppApi
             {
                 request.Headers.TryAddWithoutValidation(header.Key, (string)header.Value);
             }
-            using var response = await WebhookClient.SendAsync(request);
-            return Results.Json(new { status = (int)response.StatusCode });
+            try
+            {
+                using var response = await WebhookClient.SendAsync(request);
+                return Results.Json(new { status = (int)response.StatusCode });
+            }
+            catch (HttpRequestException e)
+            {
+                return Results.Json(new { error = e.Message }, statusCode: 502);
+            }
         }
 
         private void NoteWebhook(string key, JsonNode payload)

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using BravoTo.Module.Core.App;
 using BravoTo.Module.Core.Models;
 using BravoTo.Module.Core.Models.EventArgs;
+using BravoTo.Module.Core.Models.Teams;
 using Serilog;
 using SIPSorcery.Net;
 
@@ -21,10 +22,11 @@ namespace BravoTo.Core.Tests
         private const string Device = "Desk1";
         private const string PasswordPrefix = "test-line-";
         // Licence flags a device reports in its digest user name: lines without and with a video
-        // licence, and lines whose tool flags name WebRTC only or WhatsApp only.
+        // licence, and lines whose tool flags name WebRTC, Teams or WhatsApp only.
         private const string NoVideo = "O75.L00.N02.V00.W00";
         private const string OneVideo = "O75.L00.N02.V01.W00";
         private const string WebRtcOnly = "O75.L00.N02.V00.W00.X00.T01";
+        private const string TeamsOnly = "O75.L00.N02.V00.W00.X00.T02";
         private const string WhatsAppOnly = "O75.L00.N02.V00.W00.X00.T04";
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
@@ -134,6 +136,26 @@ namespace BravoTo.Core.Tests
         }
 
         [Fact]
+        public async Task WebRtcGuestCall_OnBusyLine_MovesToTheNextFreeLine()
+        {
+            var busyLine = await AddDeviceWithLine(1, NoVideo);
+            busyLine.Busy = true;
+            var freeLine = await RegisterLine(2, NoVideo);
+            var webRtc = await CreateWebRtc();
+            var added = new TaskCompletionSource<CollaborationServerCallUpdatedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _server.CollaborationTools.CallAdded += (tool, e) => added.TrySetResult(e);
+            var session = Session(1);
+            session.AccountIndices = new[] { 1, 2 };
+
+            await webRtc.StartCall(session, new WebRtcClientSettingsInfo());
+
+            await busyLine.Invite.Task.WaitAsync(Timeout);
+            await freeLine.Invite.Task.WaitAsync(Timeout);
+            Assert.Equal(2, (await added.Task.WaitAsync(Timeout)).PbxAccountIndex);
+            Assert.Equal(2, Assert.Single(_server.CollaborationTools.GetCalls(Device)).AccountIndex);
+        }
+
+        [Fact]
         public async Task NdiOutputOfCall_TurnsOnOnlyWithVideoLicence()
         {
             await AddDeviceWithLine(1, NoVideo);
@@ -200,6 +222,30 @@ namespace BravoTo.Core.Tests
                 await Task.Delay(50);
             }
             Assert.Equal(0, line.GetRemoteQuality());
+        }
+
+        [Fact]
+        public async Task TeamsBotRegistration_TakesTheTeamsLinesOfItsStudio()
+        {
+            await _server.CollaborationTools.CreateMicrosoftTeams(new TeamsRoutes { CallRequestRoute = "/teams/calling/{id}" });
+            Assert.True(_server.CollaborationTools.TryGetMicrosoftTeams(out var teams));
+            var settings = new TeamsBotRegistrationSettings
+            {
+                RegistrationId = Guid.NewGuid(),
+                Name = "Studio bot",
+                TeamsUserMail = "studio@example.com",
+                BotSettings = new TeamsBotSettings { AppId = "app-1", TenantId = "tenant-1", AppSecret = "secret-1" },
+                DeviceSpec = new HybridStudioInfo { Name = Device, Type = HybridDeviceType.MAGIC_TH2_PLUS, Studio = 1 }
+            };
+            Assert.True((await teams.AddOrUpdateBotRegistration(settings)).Success);
+
+            await AddDeviceWithLine(1, WebRtcOnly);
+            await RegisterLine(2, TeamsOnly);
+
+            var info = teams.GetBotRegistrationInfo(settings.RegistrationId);
+            Assert.Equal(new[] { false, true }, info.RegisteredAccounts);
+            Assert.Equal(TeamsBotRegistrationConnectState.DISCONNECTED, info.ConnectState);
+            Assert.Equal(2, Assert.Single(teams.GetAccounts(Device, 1)).AccountIndex);
         }
 
         private const string BrowserAnswer =

@@ -15,7 +15,8 @@ namespace BravoTo.Core.Tests
     /// <summary>
     /// One line of a hybrid device, played by the SIP stand-in's transport and user agent on
     /// loopback: it registers with digest authentication (licence flags in the digest user name,
-    /// as the device sends them) and rings and answers the calls the server places on it.
+    /// as the device sends them) and rings and answers the calls the server places on it, or
+    /// answers them busy.
     /// </summary>
     internal sealed class DeviceLine : IDisposable
     {
@@ -29,7 +30,7 @@ namespace BravoTo.Core.Tests
 
         public TaskCompletionSource<SIPRequest> Invite { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<bool> HungUp { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public bool AutoAnswer { get; set; } = true;
+        public bool Busy { get; set; }
 
         public DeviceLine(IPEndPoint pbx, string deviceName, int accountIndex, int studio, string password, string licenceFlags)
         {
@@ -99,15 +100,18 @@ namespace BravoTo.Core.Tests
         {
             if (request.Method == SIPMethodsEnum.INVITE)
             {
+                if (Busy)
+                {
+                    Invite.TrySetResult(request);
+                    await _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.BusyHere, null));
+                    return;
+                }
                 var uas = _userAgent.AcceptCall(request);
                 Invite.TrySetResult(request);
-                if (AutoAnswer)
-                {
-                    var rtpSession = new RTPSession(false, false, false);
-                    var formats = new List<SDPAudioVideoMediaFormat> { new SDPAudioVideoMediaFormat(PelvoNiaConstants.Pcm48kHzFormat) };
-                    rtpSession.addTrack(new MediaStreamTrack(SDPMediaTypesEnum.audio, false, formats, MediaStreamStatusEnum.SendRecv));
-                    await _userAgent.Answer(uas, rtpSession);
-                }
+                var rtpSession = new RTPSession(false, false, false);
+                var formats = new List<SDPAudioVideoMediaFormat> { new SDPAudioVideoMediaFormat(PelvoNiaConstants.Pcm48kHzFormat) };
+                rtpSession.addTrack(new MediaStreamTrack(SDPMediaTypesEnum.audio, false, formats, MediaStreamStatusEnum.SendRecv));
+                await _userAgent.Answer(uas, rtpSession);
             }
         }
 

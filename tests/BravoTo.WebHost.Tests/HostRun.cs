@@ -84,11 +84,14 @@ namespace BravoTo.WebHost.Tests
         public CollaborationServer CollaborationServer => Services.GetRequiredService<CollaborationServer>();
 
         /// <summary>The Web API answers VERSION_1 bodies encrypted with the helper's placeholder key.</summary>
-        public async Task<string> GetApi(string pathAndQuery)
+        public static async Task<string> GetApi(HttpClient client, string pathAndQuery)
         {
-            var response = await Client.GetAsync(pathAndQuery);
+            var response = await client.GetAsync(pathAndQuery);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return new AesCryptoBox("<AES_KEY_PLACEHOLDER>").DecryptString(await response.Content.ReadAsStringAsync());
+            string body = await response.Content.ReadAsStringAsync();
+            string json = new AesCryptoBox("<AES_KEY_PLACEHOLDER>").DecryptString(Newtonsoft.Json.JsonConvert.DeserializeObject<string>(body));
+            Assert.False(string.IsNullOrEmpty(json), $"{pathAndQuery} answered '{body}'");
+            return json;
         }
 
         public static int FreeUdpPort()

@@ -20,11 +20,12 @@ namespace BravoTo.WebHost.Tests
     {
         // Licence flags of a line without extra licences, as the device reports them in its digest user name.
         private const string NoExtraLicences = "O75.L00.N02.V00.W00";
+        private const string CallAudioInfo = "/api/callaudioinfo?encVersion=1&deviceName=Desk1&accountIndex=1";
 
         [Fact]
-        public async Task FirstStart_SendsEveryPageToInitialSetup_UntilTheAdminPasswordIsSet_ThenTheAdminLogsIn()
+        public async Task FirstStart_SendsEveryPageToInitialSetup_UntilTheAdminPasswordIsSet_ThenTheApiAnswersAndTheAdminLogsIn()
         {
-            await using var run = await HostRun.Start(completeFirstRun: false);
+            using var run = await AppProcess.Start();
 
             foreach (var path in new[] { "/", "/Configuration/Pbx", "/api/info?encVersion=1" })
             {
@@ -33,22 +34,39 @@ namespace BravoTo.WebHost.Tests
                 Assert.Equal("/Identity/Account/InitialSetup", response.Headers.Location.OriginalString);
             }
 
-            var setup = await PostForm(run, "/Identity/Account/InitialSetup", new()
+            var setup = await PostForm(run.Client, "/Identity/Account/InitialSetup", new()
             {
                 ["Input.NewPassword"] = HostRun.AdminPassword,
                 ["Input.ConfirmPassword"] = HostRun.AdminPassword
             });
             Assert.Equal(HttpStatusCode.Redirect, setup.StatusCode);
-            Assert.Equal(HttpStatusCode.Redirect, (await run.Client.GetAsync("/")).StatusCode); // now to the login page
-            Assert.StartsWith("/Identity/Account/Login", (await run.Client.GetAsync("/")).Headers.Location.AbsolutePath);
 
-            var login = await PostForm(run, "/Identity/Account/Login", new()
+            // The Web API answers from now on, with the versions and the feature switches.
+            var info = JObject.Parse(await HostRun.GetApi(run.Client, "/api/info?encVersion=1"));
+            Assert.Equal("1.000.000.000", (string)info["Version"]);
+            Assert.Equal("1.0.0", (string)info["PbxVersion"]);
+            Assert.True((bool)info["TeamsEnabled"] && (bool)info["WebRtcEnabled"] && (bool)info["WhatsAppEnabled"]);
+
+            // A page behind login now leads to the login page instead.
+            var protectedPage = await run.Client.GetAsync("/Identity/Account/Manage");
+            Assert.Equal(HttpStatusCode.Redirect, protectedPage.StatusCode);
+            Assert.Equal("/Identity/Account/Login", protectedPage.Headers.Location.AbsolutePath);
+
+            var login = await PostForm(run.Client, "/Identity/Account/Login", new()
             {
-                ["Input.Email"] = "admin",
+                ["Input.UserName"] = "admin",
                 ["Input.Password"] = HostRun.AdminPassword
             });
             Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
-            Assert.Contains(".AspNetCore.Identity.Application", string.Join(";", login.Headers.GetValues("Set-Cookie")));
+            Assert.Contains(".AspNetCore.Identity.Application=", string.Join(";", login.Headers.GetValues("Set-Cookie")));
+
+            var wrongPassword = await PostForm(run.Client, "/Identity/Account/Login", new()
+            {
+                ["Input.UserName"] = "admin",
+                ["Input.Password"] = "Wrong-Passw0rd!"
+            });
+            Assert.Equal(HttpStatusCode.OK, wrongPassword.StatusCode);
+            Assert.Contains("Invalid login attempt.", await wrongPassword.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -90,18 +108,6 @@ namespace BravoTo.WebHost.Tests
         }
 
         [Fact]
-        public async Task ApiInfo_AnswersVersionsAndFeatureFlags()
-        {
-            await using var run = await HostRun.Start();
-            var info = JObject.Parse(await run.GetApi("/api/info?encVersion=1"));
-            Assert.Equal("1.0.000.000", (string)info["Version"]);
-            Assert.Equal("1.0.0", (string)info["PbxVersion"]);
-            Assert.True((bool)info["TeamsEnabled"]);
-            Assert.True((bool)info["WebRtcEnabled"]);
-            Assert.True((bool)info["WhatsAppEnabled"]);
-        }
-
-        [Fact]
         public async Task WebApi_RefusesACallOverThePublicUrl_OnlyWhileTheSecuritySettingBlocksIt()
         {
             await using var run = await HostRun.Start();
@@ -109,7 +115,7 @@ namespace BravoTo.WebHost.Tests
 
             async Task<HttpStatusCode> CallOverPublicUrl()
             {
-                var request = new HttpRequestMessage(HttpMethod.Get, "/api/info?encVersion=1");
+                var request = new HttpRequestMessage(HttpMethod.Get, CallAudioInfo);
                 request.Headers.Host = "studio.example.org";
                 return (await run.Client.SendAsync(request)).StatusCode;
             }
@@ -117,7 +123,7 @@ namespace BravoTo.WebHost.Tests
             Assert.Equal(HttpStatusCode.OK, await CallOverPublicUrl());
             await run.Configuration.SetSecuritySettings(new SecuritySettingsModel { BlockApiAccessFromPublicUrl = true }, writeToConfig: true);
             Assert.Equal(HttpStatusCode.Unauthorized, await CallOverPublicUrl());
-            Assert.Equal(HttpStatusCode.OK, (await run.Client.GetAsync("/api/info?encVersion=1")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await run.Client.GetAsync(CallAudioInfo)).StatusCode);
         }
 
         [Fact]
@@ -128,16 +134,37 @@ namespace BravoTo.WebHost.Tests
             string deviceId = await run.Configuration.GetHybridDeviceIdFromDeviceName("Desk1");
             await run.Configuration.SetEmailSenderConfig(deviceId, 1, new EmailSenderConfigModel { EmailAddress = "studio1@example.org", EmailPassword = "secret" });
 
-            var studio = JObject.Parse(await run.GetApi("/api/studioinfo?encVersion=1&deviceName=Desk1&studio=1"));
+            var studio = JObject.Parse(await HostRun.GetApi(run.Client, "/api/studioinfo?encVersion=1&deviceName=Desk1&studio=1"));
             Assert.True((bool)studio["EmailSenderInfo"]["IsConfigured"]);
             Assert.Equal("studio1@example.org", (string)studio["EmailSenderInfo"]["EmailAddress"]);
             Assert.False((bool)studio["MsTeamsInfo"]["IsConfigured"]);
             Assert.Equal("secret", (await run.Configuration.GetEmailSenderConfig(deviceId, 1)).EmailPassword);
             Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(run.ContentRoot, "config.json")));
 
-            var call = JObject.Parse(await run.GetApi("/api/callaudioinfo?encVersion=1&deviceName=Desk1&accountIndex=1"));
+            var call = JObject.Parse(await HostRun.GetApi(run.Client, CallAudioInfo));
             Assert.False((bool)call["IsCallActive"]);
             Assert.Equal(-1, (int)call["Tool"]);
+        }
+
+        [Fact]
+        public async Task WebRtcGuestPage_RendersTheCompiledView_AndTellsAnUnknownLink()
+        {
+            await using var run = await HostRun.Start();
+            await run.Configuration.SetHybridDeviceSettings(new HybridDeviceSettingsModel { DeviceName = "Desk1", DeviceType = HybridDeviceType.MAGIC_TH2_PLUS });
+            string deviceId = await run.Configuration.GetHybridDeviceIdFromDeviceName("Desk1");
+
+            // An id that is no link, and a well-formed link of a studio without hybrid database: both get the
+            // view's notice box (no landing page to join from).
+            string link = run.Configuration.BuildWebRtcSessionLink("", "link1", deviceId, 1);
+            foreach (var path in new[] { "/webrtc?id=not-a-link", link })
+            {
+                var page = await run.Client.GetAsync(path);
+                Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+                string html = await page.Content.ReadAsStringAsync();
+                Assert.Contains("bg-body-secondary", html);
+                Assert.DoesNotContain("landing-page", html);
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await run.Client.GetAsync(link.Replace("/webrtc?", "/webrtc/ics?"))).StatusCode);
         }
 
         [Fact]
@@ -193,13 +220,13 @@ namespace BravoTo.WebHost.Tests
             Assert.Contains("Email Sender Secret", mail.Subject);
         }
 
-        private static async Task<HttpResponseMessage> PostForm(HostRun run, string path, System.Collections.Generic.Dictionary<string, string> fields)
+        private static async Task<HttpResponseMessage> PostForm(HttpClient client, string path, System.Collections.Generic.Dictionary<string, string> fields)
         {
-            string page = await (await run.Client.GetAsync(path)).Content.ReadAsStringAsync();
+            string page = await (await client.GetAsync(path)).Content.ReadAsStringAsync();
             var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
             Assert.True(token.Success, $"{path} has no antiforgery token");
             fields["__RequestVerificationToken"] = token.Groups[1].Value;
-            return await run.Client.PostAsync(path, new FormUrlEncodedContent(fields));
+            return await client.PostAsync(path, new FormUrlEncodedContent(fields));
         }
     }
 }

@@ -130,7 +130,7 @@ public class MsTeamsCertificateValidator : IDisposable
         return cert;
     }
 
-    public (DateTime date, int days) GetExpiryDate(X509Certificate2 cert)
+    public (DateTime ExpiryDate, int DaysLeft) GetExpiryDate(X509Certificate2 cert)
     {
         var expiryDate = new DateTime();
         var dateNow = DateTime.Now;

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using BravoTo.Module.PelvoNia.Models;
 using BravoTo.Module.Core.App;
 using BravoTo.Module.Core.Models;
-using BravoTo.Module.Core.Models.CallModels;
 using BravoTo.Module.Core.Models.EventArgs;
 using BravoTo.WebHost.Hubs;
 using BravoTo.WebHost.Models;

@@ -13,7 +13,6 @@ using BravoTo.WebHost.Services.Configuator;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.WebUtilities;
 using BravoTo.Module.Core.Constants;
-using BravoTo.Module.Core.Extensions;
 
 
 namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources

@@ -153,7 +153,7 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
                 {
                     // A duplicate App Id renders the page again with the entered values, so the
                     // user can correct them; other errors fall through to the redirect.
-                    case MicrosoftTeamsBotUpdateError.AlreadyExists:
+                    case UpdateMsTeamsBotErrorCode.APP_ID_ALREADY_USED:
                         StatusMessage = $"Error: App Id {Input.AppId} already used!";
                         await SetBreadCrumbInfo(deviceId, studio); 
                         return Page();
