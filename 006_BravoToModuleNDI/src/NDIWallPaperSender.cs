@@ -56,6 +56,8 @@ namespace BravoTo.Module.NDI
             // Cancelling wakes the 750 ms wait, so the send loop ends without waiting out the
             // interval.
             _cts.Cancel();
+            // The send loop copies the wallpaper when it starts: let it end before the bitmap goes.
+            _sendTask.Wait();
             _wallPaperBmp.Dispose();
         }
 

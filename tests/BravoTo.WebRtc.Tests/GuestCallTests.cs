@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -88,7 +89,7 @@ namespace BravoTo.WebRtc.Tests
             await guest.Connection.InvokeAsync("SetDescription", "answer", BrowserAnswer);
             await guest.Connected.Task.WaitAsync(Timeout);
 
-            await using var pc = new HubConnectionBuilder().WithUrl(new Uri(run.Client.BaseAddress, "/hybridVideoWebRtcSignalingHub")).Build();
+            await using var pc = new HubConnectionBuilder().WithUrl(new Uri(run.Client.BaseAddress, "/hybridVideoWebRtcSignalingHub")).ConfigureLogging(l => { Microsoft.Extensions.Logging.ConsoleLoggerExtensions.AddConsole(l); l.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace); }).Build();
             var started = NewTcs<short>();
             var description = NewTcs<JsonElement>();
             var reserved = NewTcs<short>();
@@ -103,6 +104,7 @@ namespace BravoTo.WebRtc.Tests
             Assert.True(run.CollaborationServer.CollaborationTools.IsCallActive(Device, 1), "DBG call active");
             var mgr = run.Services.GetRequiredService<WebHost.Services.VideoStreaming.HybridVideoWebRtcManager>();
             Assert.True(mgr.ClientHasConnectionOnLine(pc.ConnectionId, 0), "DBG conn " + string.Join(";", mgr.GetClients().Select(c => c.ClientName + c.DeviceName + string.Join(",", c.RegisteredLines))));
+            await run.Services.GetRequiredService<IHubContext<WebHost.Hubs.HybridVideoWebRtcSignalingHub>>().Clients.Client(pc.ConnectionId).SendAsync("Start", (short)5);
             Assert.Equal(0, await started.Task.WaitAsync(Timeout));
             Assert.Equal("offer", (await description.Task.WaitAsync(Timeout)).GetProperty("type").GetString());
             var manager = run.Services.GetRequiredService<WebHost.Services.VideoStreaming.HybridVideoWebRtcManager>();

@@ -111,6 +111,13 @@ namespace BravoTo.WhatsApp.Tests
                 line.Dispose();
             }
             await _api.DisposeAsync();
+            try
+            {
+                Directory.Delete(_contentRoot, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         [Fact]

@@ -34,6 +34,10 @@ namespace BravoTo.WebHost.Installers
                     options.Conventions.AddPageRoute("/Administration/ImportExport", "/Administration");
                     options.Conventions.AddPageRoute("/LoginManagement/Users", "/LoginManagement");
                     options.Conventions.AddPageRoute("/Account/Profile", "/Account");
+                    // Menu entries without a page of their own open the Identity UI's pages that do their job.
+                    options.Conventions.AddAreaPageRoute("Identity", "/Account/Manage/ChangePassword", "/Account/Password");
+                    options.Conventions.AddAreaPageRoute("Identity", "/Account/Manage/TwoFactorAuthentication", "/Account/TwoFactorAuthentication");
+                    options.Conventions.AddAreaPageRoute("Identity", "/Account/Manage/ExternalLogins", "/LoginManagement/ExternalAuth");
                 });
 
             // Culture
