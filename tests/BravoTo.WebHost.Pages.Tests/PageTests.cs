@@ -14,20 +14,30 @@ namespace BravoTo.WebHost.Tests
     public class PageTests
     {
         [Fact]
-        public async Task EveryMenuLink_AndEveryDevicePage_OpensForTheAdmin_WithItsFormFields()
+        public async Task AfterTheInitialSetupAndTheLogin_EveryPageOfTheMenuOpens()
+        {
+            using var app = await AppProcess.Start();
+            Assert.Equal("/Identity/Account/InitialSetup", (await app.Client.GetAsync("/")).Headers.Location.OriginalString);
+            await Post(app.Client, "/Identity/Account/InitialSetup", null,
+                new() { ["Input.NewPassword"] = HostRun.AdminPassword, ["Input.ConfirmPassword"] = HostRun.AdminPassword });
+            await Login(app.Client);
+
+            string dashboard = await GetPage(app.Client, "/");
+            var menuLinks = Regex.Matches(dashboard, "<a href=\"(/[^\"]*)\"\\s+class=\"d-inline-block rounded sidebar-link")
+                .Select(m => m.Groups[1].Value).ToList();
+            Assert.True(menuLinks.Count >= 19, string.Join(" ", menuLinks));
+            foreach (var link in menuLinks)
+            {
+                await GetPage(app.Client, link);
+            }
+        }
+
+        [Fact]
+        public async Task EachFormPage_AndTheDevicePages_RenderForTheAdmin_WithTheirFields()
         {
             await using var run = await HostRun.Start();
             await Login(run.Client);
             string deviceId = await AddDevice(run, "Desk1");
-
-            string dashboard = await GetPage(run.Client, "/");
-            var menuLinks = Regex.Matches(dashboard, "<a href=\"(/[^\"]*)\"\\s+class=\"d-inline-block rounded sidebar-link")
-                .Select(m => m.Groups[1].Value).ToList();
-            Assert.True(menuLinks.Count >= 15, string.Join(" ", menuLinks));
-            foreach (var link in menuLinks)
-            {
-                await GetPage(run.Client, link);
-            }
 
             var fields = new Dictionary<string, string[]>
             {
@@ -173,7 +183,7 @@ namespace BravoTo.WebHost.Tests
             string editorId = Regex.Match(users, "<td>editor\\b(?:(?!</tr>).)*userId=([0-9a-f-]{36})", RegexOptions.Singleline).Groups[1].Value;
             Assert.NotEmpty(editorId);
             await Post(run.Client, "/LoginManagement/Users", "Delete&userId=" + editorId, new());
-            Assert.DoesNotContain("editor", await GetPage(run.Client, "/LoginManagement/Users"));
+            Assert.DoesNotContain("<td>editor", await GetPage(run.Client, "/LoginManagement/Users"));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace BravoTo.WebHost.Tests
                 _process.WaitForExit(10000);
             }
             _process.Dispose();
+            try { Directory.Delete(ContentRoot, recursive: true); } catch (IOException) { }
         }
     }
 }

@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
-using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
 using BravoTo.Core.Tests;
 using BravoTo.Module.Configuration;
 using BravoTo.Module.Core.Models;
-using WebRtcHubReal = BravoTo.WebHost.Hubs.WebRtcHub;
+using BravoTo.WebHost.Hubs;
 using BravoTo.WebHost.Models.ApiModels;
 using BravoTo.WebHost.Services;
 using BravoTo.WebHost.Tests;
@@ -30,6 +29,9 @@ namespace BravoTo.WebRtc.Tests
 
         private const string BrowserAnswer =
             "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\nm=audio 9 UDP/TLS/RTP/SAVPF 111\r\nc=IN IP4 0.0.0.0\r\na=mid:0\r\na=rtpmap:111 opus/48000/2\r\na=sendrecv\r\n";
+
+        private const string PcOffer =
+            "v=0\r\no=- 2 1 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\nm=video 9 UDP/TLS/RTP/SAVPF 96\r\nc=IN IP4 0.0.0.0\r\na=mid:0\r\na=rtpmap:96 VP8/90000\r\na=sendrecv\r\n";
 
         [Fact]
         public async Task GuestCall_OverTheHub_RingsTheLine_ConnectsWithTheBrowsersAnswer_AndTheGuestsHangUpEndsIt()
@@ -61,6 +63,25 @@ namespace BravoTo.WebRtc.Tests
         }
 
         [Fact]
+        public async Task GuestHangsUpWhileTheLineRings_TheRingingCallIsCancelled()
+        {
+            await using var run = await HostRun.Start();
+            using var line = await ConfigureDeviceWithLine(run);
+            line.AutoAnswer = false;
+            var guest = new Guest(run);
+            await using var _ = guest.Connection;
+            await guest.Connection.StartAsync();
+
+            var starting = StartCallBehindSessionRead(run, guest.Connection.ConnectionId, Session("link1"));
+            await line.Invite.Task.WaitAsync(Timeout);
+            await guest.CallCreated.Task.WaitAsync(Timeout);
+            await guest.Connection.InvokeAsync("EndCall");
+
+            await starting.WaitAsync(Timeout);
+            Assert.False(run.CollaborationServer.CollaborationTools.IsCallActive(Device, 1));
+        }
+
+        [Fact]
         public async Task GuestCall_WithoutAFreeLine_HangsUpWithNoPbxClientAvailable()
         {
             await using var run = await HostRun.Start();
@@ -77,7 +98,7 @@ namespace BravoTo.WebRtc.Tests
         }
 
         [Fact]
-        public async Task HybridPcClient_AnnouncesTheLineOfACall_GetsItsVideoOffer_AndReservesTheReturnStream()
+        public async Task HybridPcClient_AnnouncesTheLineOfACall_AnswersItsVideoOffer_AndReservesTheReturnStream()
         {
             await using var run = await HostRun.Start();
             using var line = await ConfigureDeviceWithLine(run);
@@ -89,7 +110,7 @@ namespace BravoTo.WebRtc.Tests
             await guest.Connection.InvokeAsync("SetDescription", "answer", BrowserAnswer);
             await guest.Connected.Task.WaitAsync(Timeout);
 
-            await using var pc = new HubConnectionBuilder().WithUrl(new Uri(run.Client.BaseAddress, "/hybridVideoWebRtcSignalingHub")).ConfigureLogging(l => { Microsoft.Extensions.Logging.ConsoleLoggerExtensions.AddConsole(l); l.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace); }).Build();
+            await using var pc = new HubConnectionBuilder().WithUrl(new Uri(run.Client.BaseAddress, "/hybridVideoWebRtcSignalingHub")).Build();
             var started = NewTcs<short>();
             var description = NewTcs<JsonElement>();
             var reserved = NewTcs<short>();
@@ -101,12 +122,12 @@ namespace BravoTo.WebRtc.Tests
             await pc.InvokeAsync("SetClientName", "Studio PC");
             await pc.InvokeAsync("UpdateLines", new short[] { 0 }, 1, Device);
 
-            Assert.True(run.CollaborationServer.CollaborationTools.IsCallActive(Device, 1), "DBG call active");
-            var mgr = run.Services.GetRequiredService<WebHost.Services.VideoStreaming.HybridVideoWebRtcManager>();
-            Assert.True(mgr.ClientHasConnectionOnLine(pc.ConnectionId, 0), "DBG conn " + string.Join(";", mgr.GetClients().Select(c => c.ClientName + c.DeviceName + string.Join(",", c.RegisteredLines))));
-            await run.Services.GetRequiredService<IHubContext<WebHost.Hubs.HybridVideoWebRtcSignalingHub>>().Clients.Client(pc.ConnectionId).SendAsync("Start", (short)5);
             Assert.Equal(0, await started.Task.WaitAsync(Timeout));
-            Assert.Equal("offer", (await description.Task.WaitAsync(Timeout)).GetProperty("type").GetString());
+            await pc.InvokeAsync("SetDescription", (short)0, "offer", PcOffer);
+            await pc.InvokeAsync("SetIceCandidate", (short)0, new { candidate = "candidate:1 1 udp 2122260223 127.0.0.1 50002 typ host", sdpMid = "0", sdpMLineIndex = 0 });
+            var answer = await description.Task.WaitAsync(Timeout);
+            Assert.Equal("answer", answer.GetProperty("type").GetString());
+            Assert.Contains("m=video", answer.GetProperty("sdp").GetString());
             var manager = run.Services.GetRequiredService<WebHost.Services.VideoStreaming.HybridVideoWebRtcManager>();
             var client = Assert.Single(manager.GetClients());
             Assert.Equal(("Studio PC", Device), (client.ClientName, client.DeviceName));
@@ -122,7 +143,7 @@ namespace BravoTo.WebRtc.Tests
         private static async Task<string> StartCallBehindSessionRead(HostRun run, string connectionId, WebRtcSessionInfo session)
         {
             return await WebRtcHub.StartCall(run.CollaborationServer, run.Services.GetRequiredService<WebRtcConnectionManager>(), connectionId,
-                run.Services.GetRequiredService<IHubContext<WebRtcHubReal>>().Clients.Client(connectionId), session, new WebRtcClientSettingsInfo(), "test browser");
+                run.Services.GetRequiredService<IHubContext<WebRtcHub>>().Clients.Client(connectionId), session, new WebRtcClientSettingsInfo(), "test browser");
         }
 
         internal static WebRtcSessionInfo Session(string id)

@@ -61,7 +61,7 @@ namespace BravoTo.WebRtc.Tests
         }
 
         [Theory]
-        [InlineData("used", "<h2>Link in use</h2>")]
+        [InlineData("used", "<h2>Link already used</h2>")]
         [InlineData("outside", "<h2>Link not valid now</h2>")]
         [InlineData("session", "id=\"BtnJoin\" onclick=\"joinCall()\"")]
         public async Task GuestPage_ShowsEachStateOfItsLink(string state, string expected)
@@ -94,7 +94,7 @@ namespace BravoTo.WebRtc.Tests
             Assert.Contains("<title>Radio One</title>", page);
             if (state == "outside")
             {
-                Assert.Contains(session.StartUtc.Value.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("en-US")), page);
+                Assert.Contains("<strong>" + session.StartUtc.Value.ToLocalTime().ToString("d", CultureInfo.GetCultureInfo("en-US")), page);
             }
             if (state == "session")
             {

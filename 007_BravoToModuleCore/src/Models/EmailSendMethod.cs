@@ -1,11 +1,11 @@
 namespace BravoTo.Module.Core.Models
 {
     /// <summary>
-    /// Values of EmailSenderConfig.SendMethod.
+    /// Values of the monitoring e-mail sender's SendMethod, as the Monitoring page offers them.
     /// </summary>
     public static class EmailSendMethod
     {
-        public const int Smtp = 0;
-        public const int GraphApi = 1;
+        public const int GraphApi = 0;
+        public const int Smtp = 1;
     }
 }

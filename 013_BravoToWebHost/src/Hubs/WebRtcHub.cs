@@ -65,15 +65,56 @@ namespace BravoTo.WebHost.Hubs
             }
 
             var clientSettings = (await _configuration.GetWebRtcClientSettings(hybridDeviceId, studio))?.WebRtcClientSettings ?? new WebRtcClientSettingsInfo();
-            string callId = await webRtc.StartCall(session, clientSettings, clientInfo);
-            if (string.IsNullOrEmpty(callId))
+            string callId = await StartCall(_collaborationServer, _connectionManager, Context.ConnectionId, Clients.Caller, session, clientSettings, clientInfo);
+            if (callId != null)
+                _logger.Debug("WebRTC guest {ConnectionId} joined link {LinkId} with call {CallId}.", Context.ConnectionId, linkId, callId);
+        }
+
+        /// <summary>
+        /// Starts the call of the link's session for the guest's connection. The engine creates the call and then
+        /// waits for the line to answer, so the connection is joined to the call as soon as it is created: CallCreated,
+        /// Description and an early HangUp reach the guest. Returns null when the guest got "HangUp" instead.
+        /// </summary>
+        public static async Task<string> StartCall(CollaborationServer collaborationServer, WebRtcConnectionManager connectionManager, string connectionId,
+            IClientProxy caller, WebRtcSessionInfo session, WebRtcClientSettingsInfo clientSettings, string clientInfo)
+        {
+            if (!collaborationServer.CollaborationTools.TryGetWebRtc(out var webRtc))
             {
-                await HangUp(WebRtcHangUpReason.UnableToStartCall);
-                return;
+                await caller.SendAsync("HangUp", WebRtcHangUpReason.WebRtcNotAvailable);
+                return null;
             }
 
-            _connectionManager.AddClient(Context.ConnectionId, linkId, callId);
-            _logger.Debug("WebRTC guest {ConnectionId} joined link {LinkId} with call {CallId}.", Context.ConnectionId, linkId, callId);
+            void OnWebRtcInitialized(string newCallId)
+            {
+                if (ReferenceEquals(webRtc.GetSessionInfoOfActiveCall(newCallId), session))
+                    connectionManager.AddClient(connectionId, session.Id, newCallId);
+            }
+
+            collaborationServer.CollaborationTools.WebRtcInitialized += OnWebRtcInitialized;
+            string callId;
+            try
+            {
+                callId = await webRtc.StartCall(session, clientSettings, clientInfo);
+            }
+            finally
+            {
+                collaborationServer.CollaborationTools.WebRtcInitialized -= OnWebRtcInitialized;
+            }
+
+            if (string.IsNullOrEmpty(callId))
+            {
+                connectionManager.RemoveClient(connectionId);
+                await caller.SendAsync("HangUp", WebRtcHangUpReason.UnableToStartCall);
+                return null;
+            }
+            // A call that found no free line ends before it has an account, so the connection manager cannot match
+            // its CallRemoved to the guest.
+            if (webRtc.GetSessionInfoOfActiveCall(callId) == null && connectionManager.RemoveClient(connectionId))
+            {
+                await caller.SendAsync("HangUp", WebRtcHangUpReason.NoPbxClientAvailable);
+                return null;
+            }
+            return callId;
         }
 
         public async Task SetDescription(string type, string sdp)

@@ -12,7 +12,8 @@ namespace BravoTo.WebHost.Installers
     {
         public void InstallServices(IServiceCollection services, IConfiguration configuration)
         {
-            services.AddSignalR();
+            // A guest's JoinCall lasts until the studio line answers; its EndCall must not queue behind it.
+            services.AddSignalR().AddHubOptions<Hubs.WebRtcHub>(options => options.MaximumParallelInvocationsPerClient = 2);
             services.AddCors(options =>
             {
                 options.AddDefaultPolicy(
