@@ -119,9 +119,17 @@ namespace BravoTo.WebHost.Tests
                 deviceId = (await run.Configuration.GetHybridDeviceSettings()).Single().Id;
                 await Post(run.Client, "/Configuration/Devices?deviceId=" + deviceId, "Update", new() { ["Input.Id"] = deviceId, ["Input.DeviceName"] = "Desk2", ["Input.DeviceType"] = nameof(HybridDeviceType.MAGIC_TH6) });
                 await Post(run.Client, $"/Configuration/HybridStudioResources/Ndi/{deviceId}/2", "Save", new() { ["Input.SenderName"] = "Studio2Out" });
+                await Post(run.Client, $"/Configuration/HybridStudioResources/MicrosoftTeams/{deviceId}/1", "Save", new()
+                {
+                    ["Input.Name"] = "StudioBot",
+                    ["Input.AppId"] = "0d5c3f5e-1111-4222-8333-944455556666",
+                    ["Input.TenantId"] = "7a1b2c3d-aaaa-4bbb-8ccc-ddddeeeeffff",
+                    ["Input.AppSecret"] = "bot-secret",
+                    ["Input.UserMail"] = "bot@studio.test"
+                });
 
                 string config = File.ReadAllText(Path.Combine(contentRoot, "config.json"));
-                foreach (var saved in new[] { "127.0.0.1", "ops@studio.test", "smtp.studio.test", "1.5", "https://webrtc.studio.test", "https://wa.studio.test", "hookuser", "Desk2", "Studio2Out" })
+                foreach (var saved in new[] { "127.0.0.1", "ops@studio.test", "smtp.studio.test", "1.5", "https://webrtc.studio.test", "https://wa.studio.test", "hookuser", "Desk2", "Studio2Out", "StudioBot" })
                 {
                     Assert.True(config.Contains(saved), $"config.json lacks {saved}");
                 }
@@ -138,6 +146,7 @@ namespace BravoTo.WebHost.Tests
             Assert.Contains("value=\"hookuser\"", await GetPage(second.Client, "/Configuration/CollaborationTools/WhatsApp"));
             Assert.Contains("Desk2", await GetPage(second.Client, "/Configuration/Devices"));
             Assert.Contains("value=\"Studio2Out\"", await GetPage(second.Client, $"/Configuration/HybridStudioResources/Ndi/{deviceId}/2"));
+            Assert.Contains("value=\"StudioBot\"", await GetPage(second.Client, $"/Configuration/HybridStudioResources/MicrosoftTeams/{deviceId}/1"));
 
             // Delete the device.
             await Post(second.Client, "/Configuration/Devices", "Delete&deviceId=" + deviceId, new());
@@ -204,6 +213,19 @@ namespace BravoTo.WebHost.Tests
             var badLoss = await Post(run.Client, "/Configuration/ConnectionQuality", "Save",
                 new() { ["Input.Teams.AcceptableLossPercent"] = "many", ["Input.Teams.BadLossPercent"] = "5" }, HttpStatusCode.OK);
             Assert.Contains("Microsoft Teams: &quot;many&quot; is not a valid packet loss limit", await badLoss.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task WebRtcGuestPage_SpeaksTheBrowsersLanguage()
+        {
+            await using var run = await HostRun.Start();
+            foreach (var (language, heading) in new[] { ("de-DE", "Link nicht gefunden"), ("en-US", "Link not found") })
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "/webrtc?id=not-a-link");
+                request.Headers.AcceptLanguage.ParseAdd(language);
+                string html = await (await run.Client.SendAsync(request)).Content.ReadAsStringAsync();
+                Assert.Contains($"<h2>{heading}</h2>", html);
+            }
         }
 
         private static async Task<string> AddDevice(HostRun run, string name)

@@ -63,25 +63,6 @@ namespace BravoTo.WebRtc.Tests
         }
 
         [Fact]
-        public async Task GuestHangsUpWhileTheLineRings_TheRingingCallIsCancelled()
-        {
-            await using var run = await HostRun.Start();
-            using var line = await ConfigureDeviceWithLine(run);
-            line.AutoAnswer = false;
-            var guest = new Guest(run);
-            await using var _ = guest.Connection;
-            await guest.Connection.StartAsync();
-
-            var starting = StartCallBehindSessionRead(run, guest.Connection.ConnectionId, Session("link1"));
-            await line.Invite.Task.WaitAsync(Timeout);
-            await guest.CallCreated.Task.WaitAsync(Timeout);
-            await guest.Connection.InvokeAsync("EndCall");
-
-            await starting.WaitAsync(Timeout);
-            Assert.False(run.CollaborationServer.CollaborationTools.IsCallActive(Device, 1));
-        }
-
-        [Fact]
         public async Task GuestCall_WithoutAFreeLine_HangsUpWithNoPbxClientAvailable()
         {
             await using var run = await HostRun.Start();

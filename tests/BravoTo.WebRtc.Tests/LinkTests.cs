@@ -36,7 +36,7 @@ namespace BravoTo.WebRtc.Tests
     public class LinkTests
     {
         [Fact]
-        public async Task CreatedLink_OpensTheGuestPage_WhichShowsLinkNotFound_WithoutTheHybridDatabase()
+        public async Task CreatedLink_OpensTheGuestPage_WhichShowsLinkNotFound_AndInvitesNobody_WithoutTheHybridDatabase()
         {
             await using var run = await HostRun.Start();
             await ConfigureWebRtc(run);
@@ -58,6 +58,8 @@ namespace BravoTo.WebRtc.Tests
             german.Headers.AcceptLanguage.ParseAdd("de-DE");
             Assert.Contains("<h2>Link nicht gefunden</h2>", await (await run.Client.SendAsync(german)).Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await run.Client.GetAsync(link.Replace("/webrtc?", "/webrtc/ics?"))).StatusCode);
+            // Without the session row there is nobody to invite.
+            Assert.Equal(HttpStatusCode.BadRequest, (await run.Client.PostAsync($"/api/webrtc/sendinvitation?encVersion=1&id=link1&deviceName={Device}&studio=1", null)).StatusCode);
         }
 
         [Theory]
@@ -139,7 +141,7 @@ namespace BravoTo.WebRtc.Tests
                 SmtpServerAddress = "127.0.0.1",
                 SmtpServerPort = smtp.Configuration.Port,
                 SenderMail = "studio1@example.org",
-                SendMethod = EmailSendMethod.Smtp,
+                SendMethod = 0, // the invitation sender takes 1 for the Graph API, any other value for SMTP
                 CheckCertificateRevocation = false
             };
             var result = await webRtc.InvitationSender.SendPreparedInvitation(sender, email.Subject, email.BodyHtml, email.QrContentId,

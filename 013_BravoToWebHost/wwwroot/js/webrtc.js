@@ -342,7 +342,8 @@ async function joinCall() {
     clearAlert();
 
     const options = readAudioOptions("UseHeadset", "ReduceBackgroundNoise", "UseAGC");
-    const withVideo = state.videoEnabled && isChecked("JoinWithVideoSwitch");
+    const cameras = el("LandingPageVideoInputDevices");
+    const withVideo = state.videoEnabled && isChecked("JoinWithVideoSwitch") && cameras !== null && cameras.options.length > 0;
     try {
         state.localStream = await getLocalStream(selectedValue("LandingPageAudioInputDevices"), withVideo ? selectedValue("LandingPageVideoInputDevices") : null, options);
     } catch (error) {
@@ -463,7 +464,8 @@ async function onDescription(description) {
             await pc.addIceCandidate(candidate);
         }
         if (description.type === "offer") {
-            state.localStream.getTracks().forEach(track => pc.addTrack(track, state.localStream));
+            const sentTracks = pc.getSenders().map(sender => sender.track);
+            state.localStream.getTracks().filter(track => !sentTracks.includes(track)).forEach(track => pc.addTrack(track, state.localStream));
             const answer = await pc.createAnswer();
             await pc.setLocalDescription(answer);
             await invokeHub("SetDescription", answer.type, answer.sdp);
