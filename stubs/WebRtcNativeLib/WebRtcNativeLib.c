@@ -1,20 +1,27 @@
 /*
  * Stand-in for the native WebRTC library that 010 (WebRtcNativeSharp, Pinvoke/WebRtcLib.cs) calls, which is
- * not to be had here. It exports the 16 functions 010 declares and keeps connections by id. It has no media
- * transport: CreateOffer answers through the description callback with an SDP offer built from the media
- * asked for, a remote offer is answered with the first codec of each of its media, and a remote answer (or
- * our own answer) makes the connection report Connected through the state callback. Audio and video sent
- * while connected are counted (one packet per call) in the outbound statistics GetStats returns, with the
- * codecs agreed in the SDP; nothing is ever received. CloseConnection and DisposeConnection report Closed.
+ * not to be had here. It exports the 16 functions 010 declares and keeps connections by id. It has no ICE,
+ * DTLS or SRTP and sends no media: CreateOffer answers through the description callback with an SDP offer
+ * built from the media asked for, a remote offer is answered with the first codec of each of its media, and
+ * a remote answer (or our own answer) makes the connection report Connected through the state callback.
+ * Audio and video sent while connected are counted (one packet per call) in the outbound statistics GetStats
+ * returns, with the codecs agreed in the SDP. With its description each connection opens a UDP socket on
+ * 127.0.0.1 and gives it as a host ICE candidate; plain RTP arriving there is counted in the inbound audio
+ * statistics (packets, bytes, loss from the sequence numbers and interarrival jitter as RFC 3550 A.3 and
+ * A.8 reckon them, from the kernel's receive times) and not decoded. CloseConnection and DisposeConnection
+ * report Closed.
  * Built with gcc by stubs/WebRtcNativeLib/WebRtcNativeLib.targets (imported by 010's csproj).
  */
+#include <netinet/in.h>
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/socket.h>
 #include <time.h>
+#include <unistd.h>
 
 enum { STATE_CONNECTED = 2, STATE_CLOSED = 5 };
 enum { AUDIO_UNKNOWN = 0, AUDIO_G711 = 1, AUDIO_G722 = 2, AUDIO_OPUS = 3, AUDIO_RED = 4, AUDIO_G711PCMA = 5 };
@@ -65,12 +72,33 @@ typedef struct {
     uint64_t packets, bytes, frames;
 } counters;
 
+/* The leading fields of 010's InboundAudioStats, the ones filled here. */
+typedef struct {
+    double jitter;
+    int32_t packets_lost;
+    uint32_t packets_received;
+    double packets_received_per_second;
+    uint64_t bytes_received;
+    double bytes_received_in_bits_per_second;
+} inbound_audio_stats;
+
+/* RTP received on the connection's socket; max_seq counts sequence cycles above 16 bits. */
+typedef struct {
+    int have_seq;
+    uint32_t base_seq, max_seq;
+    uint64_t packets, bytes, packets_seen, bytes_seen;
+    uint32_t last_timestamp;
+    double last_arrival, jitter;
+} rtp_receive;
+
 typedef struct connection {
     struct connection *next;
     char *id;
     state_cb on_state;
     description_cb on_description;
-    int state;
+    ice_candidate_cb on_ice_candidate;
+    int state, socket, audio_clock_rate;
+    rtp_receive rtp;
     int min_port, max_port, max_video_receive_bitrate_kbits;
     int remote_candidates;
     int scale_down_send, scale_down_receive, receive_format;
@@ -167,8 +195,10 @@ static void take_codecs(connection *c, const char *sdp)
     for (const char *m = find_line(sdp, "m=", 0); m;) {
         const char *next = read_section(m, kind, proto, pt, mid, rtpmap, fmtp);
         copy_token(name, sizeof name, rtpmap, "/");
-        if (strcmp(kind, "audio") == 0)
+        if (strcmp(kind, "audio") == 0) {
             c->audio_codec = codec_of(name);
+            c->audio_clock_rate = strchr(rtpmap, '/') ? atoi(strchr(rtpmap, '/') + 1) : 0;
+        }
         else if (strcmp(kind, "video") == 0)
             c->video_codec = codec_of(name);
         m = next;
@@ -219,6 +249,82 @@ static void report(state_cb on_state, description_cb on_description, const char 
         on_state(state);
 }
 
+/* Opens the connection's UDP socket (once, in its port range where one is set) and returns the candidate. */
+static ice_candidate_cb open_socket(connection *c, char *candidate, size_t size)
+{
+    struct sockaddr_in address = { .sin_family = AF_INET, .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
+    socklen_t length = sizeof address;
+    int one = 1;
+    if (c->socket < 0) {
+        c->socket = socket(AF_INET, SOCK_DGRAM, 0);
+        setsockopt(c->socket, SOL_SOCKET, SO_TIMESTAMPNS, &one, sizeof one);
+        int port = c->min_port > 0 && c->max_port >= c->min_port ? c->min_port : 0;
+        do {
+            address.sin_port = htons(port <= c->max_port ? port : 0);
+        } while (bind(c->socket, (struct sockaddr *)&address, sizeof address) != 0 && port++ && port <= c->max_port + 1);
+    }
+    getsockname(c->socket, (struct sockaddr *)&address, &length);
+    snprintf(candidate, size, "candidate:1 1 udp 2130706431 127.0.0.1 %d typ host", ntohs(address.sin_port));
+    return c->on_ice_candidate;
+}
+
+static void report_candidate(const char *id)
+{
+    char candidate[96];
+    ice_candidate_cb on_ice_candidate = NULL;
+    pthread_mutex_lock(&lock);
+    connection *c = find(id);
+    if (c && c->state != STATE_CLOSED)
+        on_ice_candidate = open_socket(c, candidate, sizeof candidate);
+    pthread_mutex_unlock(&lock);
+    if (on_ice_candidate)
+        on_ice_candidate("0", 0, candidate);
+}
+
+static double clock_rate(connection *c)
+{
+    return c->audio_clock_rate > 0 ? c->audio_clock_rate : 48000;
+}
+
+/* Takes the RTP datagrams waiting on the socket into the receive counters (RTCP is left aside). */
+static void receive_rtp(connection *c)
+{
+    unsigned char packet[2048], control[256];
+    struct iovec part = { packet, sizeof packet };
+    struct msghdr message = { .msg_iov = &part, .msg_iovlen = 1, .msg_control = control };
+    rtp_receive *r = &c->rtp;
+    ssize_t n;
+    while (c->socket >= 0 && (message.msg_controllen = sizeof control,
+                              (n = recvmsg(c->socket, &message, MSG_DONTWAIT)) >= 0)) {
+        int type = packet[1] & 0x7F;
+        if (n < 12 || (packet[0] >> 6) != 2 || (type >= 64 && type < 96))
+            continue;
+        struct timespec ts;
+        clock_gettime(CLOCK_REALTIME, &ts);
+        for (struct cmsghdr *m = CMSG_FIRSTHDR(&message); m; m = CMSG_NXTHDR(&message, m))
+            if (m->cmsg_level == SOL_SOCKET && m->cmsg_type == SCM_TIMESTAMPNS)
+                memcpy(&ts, CMSG_DATA(m), sizeof ts);
+        double arrival = ts.tv_sec + ts.tv_nsec / 1e9;
+        uint32_t seq = packet[2] << 8 | packet[3];
+        uint32_t timestamp = (uint32_t)packet[4] << 24 | packet[5] << 16 | packet[6] << 8 | packet[7];
+        if (!r->have_seq) {
+            r->have_seq = 1;
+            r->base_seq = r->max_seq = seq;
+        } else {
+            uint16_t delta = (uint16_t)(seq - (r->max_seq & 0xFFFF));
+            if (delta < 0x8000)
+                r->max_seq += delta;
+            /* Difference of the transit times of this packet and the one before, in seconds. */
+            double d = arrival - r->last_arrival - (int32_t)(timestamp - r->last_timestamp) / clock_rate(c);
+            r->jitter += ((d < 0 ? -d : d) - r->jitter) / 16;
+        }
+        r->last_arrival = arrival;
+        r->last_timestamp = timestamp;
+        r->packets++;
+        r->bytes += n - 12;
+    }
+}
+
 __attribute__((constructor)) static void seed(void)
 {
     srandom((unsigned)time(NULL) ^ (unsigned)(uintptr_t)&lock);
@@ -235,6 +341,8 @@ void CreateConnection(const char *id, state_cb on_state, description_cb on_descr
     c->id = strdup(id);
     c->on_state = on_state;
     c->on_description = on_description;
+    c->on_ice_candidate = on_ice_candidate;
+    c->socket = -1;
     c->stats_time = now_seconds();
     pthread_mutex_lock(&lock);
     c->next = connections;
@@ -275,6 +383,7 @@ void CreateOffer(const char *id, int add_audio, int add_video)
     pthread_mutex_unlock(&lock);
     report(NULL, on_description, "offer", sdp, -1);
     free(sdp);
+    report_candidate(id);
 }
 
 /* A remote answer completes our offer; a remote offer is answered. Either way the connection is up. */
@@ -316,6 +425,8 @@ void SetDescription(const char *id, const char *type, const char *sdp)
     pthread_mutex_unlock(&lock);
     if (on_state)
         report(on_state, on_description, "answer", answer, STATE_CONNECTED);
+    if (on_state && answer)
+        report_candidate(id);
     free(answer);
 }
 
@@ -355,14 +466,28 @@ void SendVideo(const char *id, const void *data, int size, int width, int height
     pthread_mutex_unlock(&lock);
 }
 
-/* Inbound statistics stay as given (zero): nothing is received. Rates are taken since the last call. */
-void GetStats(const char *id, void *inbound_audio, void *inbound_video, outbound_audio_stats *audio,
+/* Inbound video stays as given (zero). Rates are taken since the last call. */
+void GetStats(const char *id, inbound_audio_stats *inbound_audio, void *inbound_video, outbound_audio_stats *audio,
               outbound_video_stats *video)
 {
     pthread_mutex_lock(&lock);
     connection *c = find(id);
     if (c) {
         double now = now_seconds(), elapsed = now - c->stats_time;
+        rtp_receive *r = &c->rtp;
+        receive_rtp(c);
+        if (r->have_seq) {
+            inbound_audio->packets_received = (uint32_t)r->packets;
+            inbound_audio->packets_lost = (int32_t)((int64_t)(r->max_seq - r->base_seq + 1) - (int64_t)r->packets);
+            inbound_audio->bytes_received = r->bytes;
+            inbound_audio->jitter = r->jitter;
+        }
+        if (elapsed > 0) {
+            inbound_audio->packets_received_per_second = (r->packets - r->packets_seen) / elapsed;
+            inbound_audio->bytes_received_in_bits_per_second = (r->bytes - r->bytes_seen) * 8 / elapsed;
+        }
+        r->packets_seen = r->packets;
+        r->bytes_seen = r->bytes;
         audio->packets_sent = (uint32_t)c->audio.packets;
         audio->bytes_sent = c->audio.bytes;
         audio->codec = c->audio_codec;
@@ -425,6 +550,9 @@ void CloseConnection(const char *id)
     if (c && c->state != STATE_CLOSED) {
         c->state = STATE_CLOSED;
         on_state = c->on_state;
+        if (c->socket >= 0)
+            close(c->socket);
+        c->socket = -1;
     }
     pthread_mutex_unlock(&lock);
     report(on_state, NULL, NULL, NULL, STATE_CLOSED);
@@ -452,6 +580,8 @@ void Dispose(void)
     while (connections) {
         connection *c = connections;
         connections = c->next;
+        if (c->socket >= 0)
+            close(c->socket);
         free(c->id);
         free(c);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using BravoTo.Module.Core.App;
 using BravoTo.Module.Core.Models;
 using BravoTo.Module.Core.Models.EventArgs;
 using BravoTo.Module.Core.Models.Teams;
+using BravoTo.Module.Core.Services.RemoteQuality;
 using Serilog;
 using SIPSorcery.Net;
 
@@ -205,23 +207,39 @@ namespace BravoTo.Core.Tests
         }
 
         [Fact]
-        public async Task ConnectionQualityRating_ReachesTheLineOfTheCall()
+        public async Task ConnectionQuality_MeasuredLossAndJitter_GiveTheRatingOfTheThresholdsOnTheLine()
         {
             await AddDeviceWithLine(1, NoVideo);
+            var candidate = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _server.CollaborationTools.WebRtcIceCandidate += (id, c) => candidate.TrySetResult(c.candidate);
             await ConnectCall(await CreateWebRtc(), 1);
             Assert.True(_server.CollaborationTools.Pbx.TryGetClientByAccountIndex(Device, 1, out var line));
-            line.SetRemoteQuality(0x3F);
 
-            // New settings start every call afresh; a call whose browser has sent no packet yet
-            // is rated NoInfo (0), which the next pass of the monitor sets on the line.
-            _server.CollaborationTools.SetConnectionQualitySettings(new ConnectionQualitySettings { Enabled = true });
+            // 10% loss is bad by the default thresholds (5%) and acceptable by these.
+            var thresholds = new ConnectionQualityThresholds { AcceptableLossPercent = 2, BadLossPercent = 25, JitterLimitMs = 50, MeasurementIntervalSec = 1 };
+            _server.CollaborationTools.SetConnectionQualitySettings(new ConnectionQualitySettings { Enabled = true, WebRtc = thresholds });
+            var expected = (byte)((byte)RemoteQualityRating.Acceptable | (byte)(RemoteQualityFlags.PacketLossLowRate | RemoteQualityFlags.HighJitter));
 
+            // The browser's opus RTP to the call's host candidate, every 20 ms: every tenth packet
+            // is missing and every other one is stamped 100 ms later than it is sent.
+            var address = (await candidate.Task.WaitAsync(Timeout)).Split(' ');
+            using var browser = new UdpClient();
+            browser.Connect(address[4], int.Parse(address[5]));
+            var packet = new byte[172];
+            packet[0] = 0x80;
+            packet[1] = 111;
             var deadline = DateTime.UtcNow + Timeout;
-            while (line.GetRemoteQuality() != 0 && DateTime.UtcNow < deadline)
+            for (int seq = 0; line.GetRemoteQuality() != expected && DateTime.UtcNow < deadline; seq++)
             {
-                await Task.Delay(50);
+                if (seq % 10 != 9)
+                {
+                    BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)seq);
+                    BinaryPrimitives.WriteUInt32BigEndian(packet.AsSpan(4), (uint)(seq * 960 + seq % 2 * 4800));
+                    browser.Send(packet, packet.Length);
+                }
+                await Task.Delay(20);
             }
-            Assert.Equal(0, line.GetRemoteQuality());
+            Assert.Equal(expected, line.GetRemoteQuality());
         }
 
         [Fact]

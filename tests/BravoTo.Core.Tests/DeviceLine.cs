@@ -15,8 +15,8 @@ namespace BravoTo.Core.Tests
     /// <summary>
     /// One line of a hybrid device, played by the SIP stand-in's transport and user agent on
     /// loopback: it registers with digest authentication (licence flags in the digest user name,
-    /// as the device sends them) and rings and answers the calls the server places on it, or
-    /// answers them busy.
+    /// as the device sends them), rings and answers the calls the server places on it, or answers
+    /// them busy, and dials out as a studio does.
     /// </summary>
     internal sealed class DeviceLine : IDisposable
     {
@@ -63,9 +63,26 @@ namespace BravoTo.Core.Tests
             return response?.StatusCode ?? 0;
         }
 
+        /// <summary>Dials a number on the given callout path; true once the server answers the call.</summary>
+        public Task<bool> Call(string number, int studio, string calloutPath)
+        {
+            var descriptor = new SIPCallDescriptor(null, null, $"sip:{number}@{_pbx}", $"<sip:{_user}@{_pbx.Address}>",
+                null, null, new List<string> { "CalloutPath: " + calloutPath, "Studio: " + studio }, null, SIPCallDirection.Out,
+                SDP.SDP_MIME_CONTENTTYPE, null, null);
+            return _userAgent.InitiateCallAsync(descriptor, NewRtpSession());
+        }
+
         public void HangUp()
         {
             _userAgent.Hangup();
+        }
+
+        private static RTPSession NewRtpSession()
+        {
+            var rtpSession = new RTPSession(false, false, false);
+            var formats = new List<SDPAudioVideoMediaFormat> { new SDPAudioVideoMediaFormat(PelvoNiaConstants.Pcm48kHzFormat) };
+            rtpSession.addTrack(new MediaStreamTrack(SDPMediaTypesEnum.audio, false, formats, MediaStreamStatusEnum.SendRecv));
+            return rtpSession;
         }
 
         private SIPRequest BuildRegister(SIPAuthorisationDigest challenge, int cseq)
@@ -108,10 +125,7 @@ namespace BravoTo.Core.Tests
                 }
                 var uas = _userAgent.AcceptCall(request);
                 Invite.TrySetResult(request);
-                var rtpSession = new RTPSession(false, false, false);
-                var formats = new List<SDPAudioVideoMediaFormat> { new SDPAudioVideoMediaFormat(PelvoNiaConstants.Pcm48kHzFormat) };
-                rtpSession.addTrack(new MediaStreamTrack(SDPMediaTypesEnum.audio, false, formats, MediaStreamStatusEnum.SendRecv));
-                await _userAgent.Answer(uas, rtpSession);
+                await _userAgent.Answer(uas, NewRtpSession());
             }
         }
 

@@ -1,32 +1,12 @@
 using BravoTo.Module.HybridDatabaseAccess;
 using BravoTo.Module.HybridDatabaseAccess.Models;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace BravoTo.Lower.Tests
 {
-    /// <summary>
-    /// The hybrid database is SQL Server; these run the same code on an in-memory SQLite database.
-    /// </summary>
-    public class HybridDbInterfaceTests : IDisposable
+    public class HybridDbInterfaceTests : SqliteHybridDbTests
     {
         private const string Business = "4930123";
-        private readonly SqliteConnection _connection = new("DataSource=:memory:");
-        private readonly HybridDbInterface _db;
-
-        public HybridDbInterfaceTests()
-        {
-            _connection.Open();
-            var options = new DbContextOptionsBuilder<HybridDbContext>().UseSqlite(_connection).Options;
-            using (var context = new HybridDbContext(options))
-            {
-                context.Database.EnsureCreated();
-            }
-            _db = new HybridDbInterface(options);
-        }
-
-        public void Dispose() => _connection.Dispose();
 
         [Fact]
         public async Task CheckConnection_TrueOnDatabase_FalseOnUnreachableServer()

@@ -45,7 +45,8 @@ namespace BravoTo.WebHost.Tests
             return dir;
         }
 
-        public static async Task<HostRun> Start(string contentRoot = null, bool completeFirstRun = true)
+        /// <summary>Settings are further command-line arguments ("--Section:Key", value).</summary>
+        public static async Task<HostRun> Start(string contentRoot = null, bool completeFirstRun = true, string[] settings = null)
         {
             contentRoot ??= NewContentRoot();
             IWebHost host = Program.CreateWebHostBuilder(new[]
@@ -53,7 +54,7 @@ namespace BravoTo.WebHost.Tests
                 "--urls", "http://127.0.0.1:0",
                 "--contentRoot", contentRoot,
                 "--ConnectionStrings:SqliteConnection", $"Data Source={Path.Combine(contentRoot, "GarvidexBravoToDb.db")}"
-            });
+            }.Concat(settings ?? Array.Empty<string>()).ToArray());
 
             // The same steps as Program.Main before host.Run().
             using (var scope = host.Services.CreateScope())

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using BravoTo.Core.Tests;
 using BravoTo.Module.Configuration;
 using BravoTo.Module.Configuration.Models;
 using BravoTo.Module.Core.Models;

@@ -1,7 +1,6 @@
+using BravoTo.Lower.Tests;
 using BravoTo.Module.HybridDatabaseAccess;
 using BravoTo.Module.HybridDatabaseAccess.Models;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 
 namespace BravoTo.WhatsApp.Tests
 {
@@ -9,25 +8,10 @@ namespace BravoTo.WhatsApp.Tests
     /// The message-store queries the 24-hour window, the call-permission limits and the permission
     /// status of the WhatsApp controller rest on, run on SQLite through HybridDbInterface's options constructor.
     /// </summary>
-    public sealed class HybridDbWindowTests : IDisposable
+    public sealed class HybridDbWindowTests : SqliteHybridDbTests
     {
         private const string Business = "4930123456";
         private const string Client = "4915100000004";
-        private readonly SqliteConnection _connection = new("DataSource=:memory:");
-        private readonly HybridDbInterface _db;
-
-        public HybridDbWindowTests()
-        {
-            _connection.Open();
-            var options = new DbContextOptionsBuilder<HybridDbContext>().UseSqlite(_connection).Options;
-            using (var context = new HybridDbContext(options))
-            {
-                context.Database.EnsureCreated();
-            }
-            _db = new HybridDbInterface(options);
-        }
-
-        public void Dispose() => _connection.Dispose();
 
         [Fact]
         public async Task WindowLimitAndPermissionQueries_TellCustomerMessagesFromStudioEntries()

@@ -3,10 +3,11 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BravoTo.Core.Tests;
+using BravoTo.WebHost.Tests;
 using BravoTo.Module.Core.App;
 using BravoTo.Module.Core.Models;
 using BravoTo.WebHost;
@@ -45,9 +46,9 @@ namespace BravoTo.WhatsApp.Tests
         private readonly List<DeviceLine> _lines = new List<DeviceLine>();
         private WebApplication _api;
         private HttpClient _apiClient;
+        private HostRun _run;
         private IWebHost _host;
         private HttpClient _client;
-        private string _contentRoot;
         private IPEndPoint _pbx;
 
         public async Task InitializeAsync()
@@ -56,30 +57,13 @@ namespace BravoTo.WhatsApp.Tests
             await _api.StartAsync();
             _apiClient = new HttpClient { BaseAddress = new Uri(_api.Urls.First()) };
 
-            _contentRoot = Path.Combine(Path.GetTempPath(), "bravoto-whatsapp-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_contentRoot);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), Path.Combine(_contentRoot, "appsettings.json"));
-            _host = BravoTo.WebHost.Program.CreateWebHostBuilder(new[]
-            {
-                "--urls", "http://127.0.0.1:0",
-                "--contentRoot", _contentRoot,
-                "--ConnectionStrings:SqliteConnection", $"Data Source={Path.Combine(_contentRoot, "GarvidexBravoToDb.db")}",
-                "--WhatsAppApi:BaseUrl", _api.Urls.First()
-            });
-            // The steps of Program.Main before Run, then the first-run administrator, so no request is sent to the setup page.
-            using (var scope = _host.Services.CreateScope())
-            {
-                var initialiser = scope.ServiceProvider.GetRequiredService<ApplicationDbContextInitialiser>();
-                await initialiser.Initialise();
-                await initialiser.SeedAsync();
-                Assert.True((await initialiser.CreateAdminUserAsync("Adm1n-Passw0rd!")).Succeeded);
-            }
-            await _host.StartAsync();
+            _run = await HostRun.Start(settings: new[] { "--WhatsAppApi:BaseUrl", _api.Urls.First() });
+            _host = _run.Host;
+            _client = _run.Client;
             string address = _host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First();
-            _client = new HttpClient { BaseAddress = new Uri(address) };
 
             var config = _host.Services.GetRequiredService<ICollaborationServerConfiguration>();
-            _pbx = new IPEndPoint(IPAddress.Loopback, FreeUdpPort());
+            _pbx = new IPEndPoint(IPAddress.Loopback, HostRun.FreeUdpPort());
             await config.SetPbxSettings(new PbxSettingsModel { Ip = "127.0.0.1", Port = _pbx.Port }, writeToConfig: true);
             await config.SetHybridDeviceSettings(new HybridDeviceSettingsModel { DeviceName = Device, DeviceType = HybridDeviceType.MAGIC_TH2_PLUS });
             await config.SetWhatsAppConnectionSettings(new WhatsAppConnectionSettingsModel
@@ -101,11 +85,7 @@ namespace BravoTo.WhatsApp.Tests
 
         public async Task DisposeAsync()
         {
-            var server = _host.Services.GetRequiredService<CollaborationServer>();
-            await _host.StopAsync();
-            await server.CollaborationTools.RemoveAllCollaborationTools();
-            server.ResetPbx();
-            _host.Dispose();
+            await _run.DisposeAsync();
             foreach (var line in _lines)
             {
                 line.Dispose();
@@ -113,7 +93,7 @@ namespace BravoTo.WhatsApp.Tests
             await _api.DisposeAsync();
             try
             {
-                Directory.Delete(_contentRoot, true);
+                Directory.Delete(_run.ContentRoot, true);
             }
             catch (IOException)
             {
@@ -266,11 +246,5 @@ namespace BravoTo.WhatsApp.Tests
         }
 
         private static StringContent Json(JsonNode node) => new StringContent(node.ToJsonString(), Encoding.UTF8, "application/json");
-
-        private static int FreeUdpPort()
-        {
-            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-        }
     }
 }

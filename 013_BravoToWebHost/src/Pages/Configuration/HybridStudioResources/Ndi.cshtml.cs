@@ -96,8 +96,8 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
         /// </summary>
         public JsonResult OnGetNdiSources()
         {
-            List<(string Name, string Url)> sources = _collaborationServerConfig.GetAvailableNdiSources()
-                .Select((NdiSourceInfo s) => (s.Name, s.Url))
+            var sources = _collaborationServerConfig.GetAvailableNdiSources()
+                .Select((NdiSourceInfo s) => new { s.Name, s.Url })
                 .ToList();
 
             return new JsonResult(sources);
