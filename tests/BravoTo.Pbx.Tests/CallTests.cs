@@ -97,6 +97,13 @@ namespace BravoTo.Pbx.Tests
             Assert.Equal((line.Id, "491701234", 2, SIPCallOutPathEnum.WhatsApp), received);
             Assert.Equal(2, line.CurrentStudio);
 
+            // A second call while the first rings is refused busy; the ringing call stays.
+            var second = new SIPUserAgent(bed.DeviceTransport, null);
+            var busy = new TaskCompletionSource<SIPResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+            second.ClientCallFailed += (uac, error, response) => busy.TrySetResult(response);
+            _ = second.InitiateCallAsync(descriptor, DeviceRtpSession(PelvoNiaConstants.Pcm48kHzFormat));
+            Assert.Equal(SIPResponseStatusCodesEnum.BusyHere, (await busy.Task.WaitAsync(PbxTestBed.Timeout)).Status);
+
             await line.AnswerCall(new[] { PelvoNiaConstants.Pcm48kHzFormat });
             Assert.True(await call.WaitAsync(PbxTestBed.Timeout));
             Assert.Equal(118, line.GetUsedAudioFormat().ToAudioFormat().FormatID);

@@ -745,15 +745,15 @@ namespace BravoTo.Module.GarvidexTHPbx.Client
 
         private void HandleInviteRequest(SIPEndPoint remoteEndPoint, SIPRequest sipRequest)
         {
-            // While any call is busy, the new INVITE is rejected with 486. RejectCall acts on the
-            // stored server agent, not on the new request.
+            // While any call is busy, the new INVITE is rejected with 486; the call in progress
+            // stays as it is.
             if (!IsAvailable)
             {
                 _logger.Debug("Reject incoming call from {RemoteEp} because another call is in progress.", remoteEndPoint);
 
                 try
                 {
-                    RejectCall(486); // 486 - Busy
+                    _ = _sipTransport.SendResponseAsync(SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.BusyHere, null));
                 }
                 catch (Exception ex)
                 {
