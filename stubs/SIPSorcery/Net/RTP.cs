@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using SIPSorcery.SIP;
 using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Net
@@ -247,7 +248,7 @@ namespace SIPSorcery.Net
             }
             _socket = new Socket(localAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
             _socket.Bind(new IPEndPoint(localAddress, 0));
-            _ = Task.Run(ReceiveLoop);
+            _ = Task.Run(() => UdpReceiveLoop.Run(_socket, 2048, _cts.Token, OnDatagram));
         }
 
         internal string CreateOffer(IPAddress localAddress)
@@ -334,53 +335,34 @@ namespace SIPSorcery.Net
             }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
-        private async Task ReceiveLoop()
+        private void OnDatagram(IPEndPoint remote, byte[] data)
         {
-            var buffer = new byte[2048];
-            EndPoint any = new IPEndPoint(_socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-            while (!_cts.IsCancellationRequested)
+            var destination = AudioStream?.DestinationEndPoint;
+            if (!AcceptRtpFromAny && (destination == null || !destination.Equals(remote)))
             {
-                SocketReceiveFromResult result;
-                try
-                {
-                    result = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, any, _cts.Token);
-                }
-                catch (SocketException)
-                {
-                    continue;
-                }
-                catch (Exception)
-                {
-                    break;
-                }
-                var remote = (IPEndPoint)result.RemoteEndPoint;
-                var destination = AudioStream?.DestinationEndPoint;
-                if (!AcceptRtpFromAny && (destination == null || !destination.Equals(remote)))
-                {
-                    continue;
-                }
-                RTPPacket packet;
-                try
-                {
-                    packet = new RTPPacket(buffer.AsSpan(0, result.ReceivedBytes).ToArray());
-                }
-                catch (FormatException)
-                {
-                    continue;
-                }
-                if (packet.Header.PayloadType >= 72 && packet.Header.PayloadType <= 76)
-                {
-                    continue; // RTCP
-                }
-                _lastRtpReceived = DateTime.Now;
-                try
-                {
-                    OnRtpPacketReceived?.Invoke(remote, SDPMediaTypesEnum.audio, packet);
-                }
-                catch (Exception)
-                {
-                    // A listener's failure must not end the receive loop.
-                }
+                return;
+            }
+            RTPPacket packet;
+            try
+            {
+                packet = new RTPPacket(data);
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            if (packet.Header.PayloadType >= 72 && packet.Header.PayloadType <= 76)
+            {
+                return; // RTCP
+            }
+            _lastRtpReceived = DateTime.Now;
+            try
+            {
+                OnRtpPacketReceived?.Invoke(remote, SDPMediaTypesEnum.audio, packet);
+            }
+            catch (Exception)
+            {
+                // A listener's failure must not end the receive loop.
             }
         }
 

@@ -22,6 +22,36 @@ namespace SIPSorcery.SIP
         public abstract void Dispose();
     }
 
+    /// <summary>
+    /// Receives datagrams on a bound UDP socket until cancelled; each goes to onReceive as a copy.
+    /// Shared by the SIP channel and the RTP session.
+    /// </summary>
+    internal static class UdpReceiveLoop
+    {
+        internal static async Task Run(Socket socket, int bufferSize, CancellationToken cancel, Action<IPEndPoint, byte[]> onReceive)
+        {
+            var buffer = new byte[bufferSize];
+            EndPoint any = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+            while (!cancel.IsCancellationRequested)
+            {
+                SocketReceiveFromResult result;
+                try
+                {
+                    result = await socket.ReceiveFromAsync(buffer, SocketFlags.None, any, cancel);
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+                onReceive((IPEndPoint)result.RemoteEndPoint, buffer.AsSpan(0, result.ReceivedBytes).ToArray());
+            }
+        }
+    }
+
     public class SIPUDPChannel : SIPChannel
     {
         private readonly Socket _socket;
@@ -48,28 +78,7 @@ namespace SIPSorcery.SIP
 
         internal override void Start(Action<SIPChannel, IPEndPoint, byte[]> onReceive)
         {
-            _ = Task.Run(async () =>
-            {
-                var buffer = new byte[65535];
-                EndPoint any = new IPEndPoint(ListeningEndPoint.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-                while (!_cts.IsCancellationRequested)
-                {
-                    SocketReceiveFromResult result;
-                    try
-                    {
-                        result = await _socket.ReceiveFromAsync(buffer, SocketFlags.None, any, _cts.Token);
-                    }
-                    catch (SocketException)
-                    {
-                        continue;
-                    }
-                    catch (Exception)
-                    {
-                        break;
-                    }
-                    onReceive(this, (IPEndPoint)result.RemoteEndPoint, buffer.AsSpan(0, result.ReceivedBytes).ToArray());
-                }
-            });
+            _ = Task.Run(() => UdpReceiveLoop.Run(_socket, 65535, _cts.Token, (remote, data) => onReceive(this, remote, data)));
         }
 
         public override void Dispose()
