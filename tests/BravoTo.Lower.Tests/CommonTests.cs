@@ -1,6 +1,10 @@
+using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using BravoTo.Module.Common.Crypt;
 using BravoTo.Module.Common.Helpers;
+using BravoTo.Module.Common.Validation;
 using Xunit;
 
 namespace BravoTo.Lower.Tests
@@ -35,6 +39,29 @@ namespace BravoTo.Lower.Tests
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+    
+        [Fact]
+        public void CertificateValidation_FindsCurrentUserCertificateByThumbprint()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=media.studio.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(cert);
+            try
+            {
+                var info = CertificateValidation.Validate(cert.Thumbprint.ToLower());
+                Assert.True(info.Exists && info.HasPrivateKey && info.HasPrivateKeyAccess);
+                Assert.Equal("media.studio.test", info.Address);
+                Assert.Single(CertificateValidation.ValidateEx(cert.Thumbprint));
+                Assert.False(CertificateValidation.Validate("00112233445566778899AABBCCDDEEFF00112233").Exists);
+            }
+            finally
+            {
+                store.Remove(cert);
             }
         }
     }

@@ -7,11 +7,13 @@ using System.Text.RegularExpressions;
 namespace BravoTo.Module.Common.Validation
 {
     /// <summary>
-    /// Looks up machine certificates in the LocalMachine personal store by thumbprint and reports
-    /// presence, key and expiry details.
+    /// Looks up machine certificates in the LocalMachine personal store by thumbprint (the CurrentUser
+    /// one where the system has no machine-wide personal store) and reports presence, key and expiry details.
     /// </summary>
     public static class CertificateValidation
     {
+        public static StoreLocation PersonalStoreLocation => OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
+
         public static CertificateInfo Validate(string thumbprint)
         {
             var info = new CertificateInfo
@@ -30,7 +32,7 @@ namespace BravoTo.Module.Common.Validation
             // characters still match, then uppercases them.
             thumbprint = Regex.Replace(thumbprint, @"[^\da-fA-F]", string.Empty).ToUpper();
 
-            using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            using var store = new X509Store(StoreName.My, PersonalStoreLocation);
             try
             {
                 store.Open(OpenFlags.ReadOnly);
@@ -90,7 +92,7 @@ namespace BravoTo.Module.Common.Validation
 
             thumbprint = Regex.Replace(thumbprint, @"[^\da-fA-F]", string.Empty).ToUpper();
 
-            using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            using (var store = new X509Store(StoreName.My, PersonalStoreLocation))
             {
                 try
                 {

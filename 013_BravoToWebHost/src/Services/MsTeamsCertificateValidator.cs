@@ -4,6 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
+using BravoTo.Module.Common.Validation;
 using BravoTo.Module.Core.App;
 using BravoTo.Module.Core.Models;
 using BravoTo.WebHost.Hubs;
@@ -106,7 +107,7 @@ public class MsTeamsCertificateValidator : IDisposable
         {
             // Regex allows only hex digits.
             thumbprint = Regex.Replace(thumbprint, @"[^\da-fA-F]", string.Empty).ToUpper();
-            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.My, CertificateValidation.PersonalStoreLocation);
             try
             {
                 store.Open(OpenFlags.ReadOnly);
