@@ -2,7 +2,8 @@
 // are not to be had here. It works inside this process only: send_create registers a source by name, a
 // finder lists the sources of this process (all of them local), a receiver connected to a source gets
 // copies of the video and audio frames that source's sender sends, and send_get_no_connections counts
-// those receivers. Frames travel as the sender gave them (no conversion, no compression). Discovery needs
+// those receivers. Video reaches a receiver that asked for recv_color_format_fastest as UYVY, or UYVA for
+// BGRA frames, converted (BT.601) as the runtime does; other frames travel as the sender gave them. Discovery needs
 // no network here, so find_wait_for_sources reports a change at once and otherwise returns false at once.
 // The compressed (H.264) path takes the sender's scatter list; a key frame is asked for from the moment
 // a receiver connects until the sender sends one. Compressed frames are not passed on to receivers.
@@ -36,6 +37,7 @@ namespace NewTek
         {
             public string SourceName;
             public string SourceUrl;
+            public recv_color_format_e ColorFormat;
             public readonly Queue<Frame> Frames = new Queue<Frame>();
             public bool Destroyed;
         }
@@ -129,7 +131,8 @@ namespace NewTek
                 var receiver = new Receiver
                 {
                     SourceName = Marshal.PtrToStringUTF8(p_create_settings.source_to_connect_to.p_ndi_name),
-                    SourceUrl = Marshal.PtrToStringUTF8(p_create_settings.source_to_connect_to.p_url_address)
+                    SourceUrl = Marshal.PtrToStringUTF8(p_create_settings.source_to_connect_to.p_url_address),
+                    ColorFormat = p_create_settings.color_format
                 };
                 _receivers[handle] = receiver;
                 foreach (var sender in _senders.Values)
@@ -278,10 +281,17 @@ namespace NewTek
             frame.line_stride_or_data_size_in_bytes = stride;
             frame.timecode = Now(frame.timecode);
             frame.timestamp = frame.timestamp == 0 ? Now(send_timecode_synthesize) : frame.timestamp;
-            Deliver(p_instance, frame.p_data, size, data =>
+            Deliver(p_instance, receiver =>
             {
                 var copy = frame;
-                copy.p_data = data;
+                if (receiver.ColorFormat == recv_color_format_e.recv_color_format_fastest && frame.FourCC != FourCC_type_e.FourCC_type_UYVY && frame.FourCC != FourCC_type_e.FourCC_type_UYVA)
+                {
+                    copy = ToUyvy(frame);
+                }
+                else
+                {
+                    copy.p_data = Copy(frame.p_data, size);
+                }
                 return new Frame { Type = frame_type_e.frame_type_video, Video = copy };
             });
         }
@@ -347,15 +357,16 @@ namespace NewTek
                 timecode = Now(p_audio_data.timecode),
                 timestamp = Now(send_timecode_synthesize)
             };
-            Deliver(p_instance, p_audio_data.p_data, audio.no_samples * audio.no_channels * sizeof(short), data =>
+            var data = p_audio_data.p_data;
+            Deliver(p_instance, receiver =>
             {
                 var copy = audio;
-                copy.p_data = data;
+                copy.p_data = Copy(data, audio.no_samples * audio.no_channels * sizeof(short));
                 return new Frame { Type = frame_type_e.frame_type_audio, Audio = copy };
             });
         }
 
-        private static void Deliver(IntPtr p_instance, IntPtr data, int size, Func<IntPtr, Frame> createFrame)
+        private static void Deliver(IntPtr p_instance, Func<Receiver, Frame> createFrame)
         {
             lock (_lock)
             {
@@ -369,12 +380,7 @@ namespace NewTek
                     {
                         continue;
                     }
-                    var copy = Marshal.AllocHGlobal(Math.Max(1, size));
-                    unsafe
-                    {
-                        Buffer.MemoryCopy((void*)data, (void*)copy, size, size);
-                    }
-                    receiver.Frames.Enqueue(createFrame(copy));
+                    receiver.Frames.Enqueue(createFrame(receiver));
                     // A receiver that does not keep up loses its oldest frames.
                     if (receiver.Frames.Count > MaxQueuedFrames)
                     {
@@ -383,6 +389,65 @@ namespace NewTek
                 }
                 Monitor.PulseAll(_lock);
             }
+        }
+
+        private static IntPtr Copy(IntPtr data, int size)
+        {
+            var copy = Marshal.AllocHGlobal(Math.Max(1, size));
+            unsafe
+            {
+                Buffer.MemoryCopy((void*)data, (void*)copy, size, size);
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// A copy of an I420, NV12 or BGRA frame as UYVY (BT.601, studio range); BGRA becomes UYVA, whose
+        /// alpha plane follows the UYVY lines.
+        /// </summary>
+        private static video_frame_v2_t ToUyvy(video_frame_v2_t frame)
+        {
+            int width = frame.xres, height = frame.yres, stride = frame.line_stride_or_data_size_in_bytes;
+            bool alpha = frame.FourCC == FourCC_type_e.FourCC_type_BGRA;
+            var result = frame;
+            result.FourCC = alpha ? FourCC_type_e.FourCC_type_UYVA : FourCC_type_e.FourCC_type_UYVY;
+            result.line_stride_or_data_size_in_bytes = width * 2;
+            result.p_data = Marshal.AllocHGlobal(Math.Max(1, width * height * (alpha ? 3 : 2)));
+            unsafe
+            {
+                byte* src = (byte*)frame.p_data, chroma = src + stride * height, dst = (byte*)result.p_data;
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        int luma, u, v;
+                        if (alpha)
+                        {
+                            byte* p = src + y * stride + x * 4;
+                            luma = 16 + ((66 * p[2] + 129 * p[1] + 25 * p[0] + 128) >> 8);
+                            u = 128 + ((-38 * p[2] - 74 * p[1] + 112 * p[0] + 128) >> 8);
+                            v = 128 + ((112 * p[2] - 94 * p[1] - 18 * p[0] + 128) >> 8);
+                            dst[width * height * 2 + y * width + x] = p[3];
+                        }
+                        else if (frame.FourCC == FourCC_type_e.NDIlib_FourCC_video_type_NV12)
+                        {
+                            luma = src[y * stride + x];
+                            u = chroma[y / 2 * stride + x / 2 * 2];
+                            v = chroma[y / 2 * stride + x / 2 * 2 + 1];
+                        }
+                        else
+                        {
+                            luma = src[y * stride + x];
+                            u = chroma[y / 2 * (stride / 2) + x / 2];
+                            v = chroma[stride / 2 * ((height + 1) / 2) + y / 2 * (stride / 2) + x / 2];
+                        }
+                        // UYVY: U Y0 V Y1 for each pair of pixels.
+                        dst[y * width * 2 + x * 2] = (byte)(x % 2 == 0 ? u : v);
+                        dst[y * width * 2 + x * 2 + 1] = (byte)luma;
+                    }
+                }
+            }
+            return result;
         }
 
         private static bool IsConnected(Receiver receiver, Sender sender)

@@ -175,6 +175,38 @@ namespace BravoTo.Core.Tests
         }
 
         [Fact]
+        public async Task StudioNdiFeed_ReachesTheVideoCallOfAnOnAirLineOfItsStudio()
+        {
+            using var feed = new BravoTo.Module.NDI.NDIAdvancedSender("Studio Feed", new LoggerConfiguration().CreateLogger());
+            _server.AddHybridDevice(new HybridDeviceConfig { DeviceName = Device });
+            var line = NewLine(1, OneVideo + ".X01");
+            line.NdiExtensionStudios = "1";
+            Assert.Equal(200, await line.Register());
+            var source = _server.CollaborationTools.GetAvailableNdiSources().Single(s => s.Name.EndsWith("(Studio Feed)"));
+            _server.CollaborationTools.SetNdiSenderConfig(new NdiConfig { DeviceName = Device, Studio = 1, NdiSourceName = source.Name, NdiSourceUrl = source.Url });
+            var webRtc = await CreateWebRtc();
+            await ConnectCall(webRtc, 1, videoSupport: true);
+
+            // The line is on air (line state 3 in SSRC bits 8-9); the feed sends 4x2 I420 frames.
+            var pixels = System.Runtime.InteropServices.Marshal.AllocHGlobal(12);
+            try
+            {
+                var deadline = DateTime.UtcNow + Timeout;
+                while (webRtc.GetMediaStatistics().VideoStatistics.PacketsSent == 0 && DateTime.UtcNow < deadline)
+                {
+                    line.SendAudio(3 << 8);
+                    feed.SendI420Frame(new BravoTo.Module.Ndi.Models.NdiRawVideoBuffer { Width = 4, Height = 2, Stride = 4, Data = pixels });
+                    await Task.Delay(40);
+                }
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pixels);
+            }
+            Assert.True(webRtc.GetMediaStatistics().VideoStatistics.PacketsSent > 0);
+        }
+
+        [Fact]
         public async Task VideoLicencePool_GivesNoMoreThanTheDeviceCount()
         {
             await AddDeviceWithLine(1, OneVideo);
@@ -272,7 +304,7 @@ namespace BravoTo.Core.Tests
         private const string BrowserOffer =
             "v=0\r\no=- 2 1 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\nm=audio 9 UDP/TLS/RTP/SAVPF 111\r\nc=IN IP4 0.0.0.0\r\na=mid:0\r\na=rtpmap:111 opus/48000/2\r\na=sendrecv\r\n";
 
-        private async Task ConnectCall(BravoTo.Module.Core.CollaborationTools.CollaborationToolWebRtc webRtc, int accountIndex)
+        private async Task ConnectCall(BravoTo.Module.Core.CollaborationTools.CollaborationToolWebRtc webRtc, int accountIndex, bool videoSupport = false)
         {
             var offer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             var established = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -284,6 +316,7 @@ namespace BravoTo.Core.Tests
             {
                 var session = Session(accountIndex);
                 session.Id = "link" + accountIndex;
+                session.VideoSupport = videoSupport;
                 string callId = await webRtc.StartCall(session, new WebRtcClientSettingsInfo());
                 Assert.Equal(callId, await offer.Task.WaitAsync(Timeout));
                 await webRtc.SetWebRtcDescription(callId, new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = BrowserAnswer });

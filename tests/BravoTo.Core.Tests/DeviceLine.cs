@@ -31,6 +31,9 @@ namespace BravoTo.Core.Tests
         public TaskCompletionSource<SIPRequest> Invite { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<bool> HungUp { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public bool Busy { get; set; }
+        /// <summary>The studios of the device's NDI extension licence, sent with the REGISTER when set.</summary>
+        public string NdiExtensionStudios { get; set; }
+        private RTPSession _call;
 
         public DeviceLine(IPEndPoint pbx, string deviceName, int accountIndex, int studio, string password, string licenceFlags)
         {
@@ -77,6 +80,13 @@ namespace BravoTo.Core.Tests
             _userAgent.Hangup();
         }
 
+        /// <summary>Sends a packet of the answered call's audio; the device tells its line state in the SSRC.</summary>
+        public void SendAudio(uint ssrc)
+        {
+            _call.AudioStream.LocalTrack.Ssrc = ssrc;
+            _call.SendAudio(960, new byte[1920]);
+        }
+
         private static RTPSession NewRtpSession()
         {
             var rtpSession = new RTPSession(false, false, false);
@@ -98,6 +108,10 @@ namespace BravoTo.Core.Tests
             sb.Append($"CSeq: {cseq} REGISTER\r\n");
             sb.Append($"Contact: <sip:{_user}@{local.Address}:{local.Port}>;expires=120\r\n");
             sb.Append("Expires: 120\r\n");
+            if (NdiExtensionStudios != null)
+            {
+                sb.Append($"NdiExtensionStudios: {NdiExtensionStudios}\r\n");
+            }
             if (challenge != null)
             {
                 string cnonce = Guid.NewGuid().ToString("N");
@@ -125,7 +139,8 @@ namespace BravoTo.Core.Tests
                 }
                 var uas = _userAgent.AcceptCall(request);
                 Invite.TrySetResult(request);
-                await _userAgent.Answer(uas, NewRtpSession());
+                _call = NewRtpSession();
+                await _userAgent.Answer(uas, _call);
             }
         }
 

@@ -70,8 +70,10 @@ namespace BravoTo.Media.Tests
                 sender.SendNV12Frame(video);
 
                 var received = await frames.WaitAsync(Timeout);
-                Assert.Equal(new[] { NDIlib.FourCC_type_e.NDIlib_FourCC_video_type_I420, NDIlib.FourCC_type_e.NDIlib_FourCC_video_type_NV12 }, received.Select(f => f.Format));
-                Assert.All(received, f => Assert.Equal((4, 2, 4, "1,2,3,4,5,6,7,8"), (f.Width, f.Height, f.Stride, string.Join(",", f.Data))));
+                // The receiver asks for the fastest colour format, so both arrive as UYVY (U Y0 V Y1).
+                Assert.All(received, f => Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_UYVY, 4, 2, 8), (f.Format, f.Width, f.Height, f.Stride)));
+                Assert.Equal("9,1,11,2,10,3,12,4,9,5,11,6,10,7,12,8", string.Join(",", received[0].Data));
+                Assert.Equal("9,1,10,2,11,3,12,4,9,5,10,6,11,7,12,8", string.Join(",", received[1].Data));
             }
             finally
             {
@@ -149,9 +151,10 @@ namespace BravoTo.Media.Tests
 
                 var file = (await fileFrames.WaitAsync(Timeout))[0];
                 var fallback = (await defaultFrames.WaitAsync(Timeout))[0];
-                Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_BGRA, 8, 4, 32), (file.Format, file.Width, file.Height, file.Stride));
-                Assert.Equal(new byte[] { 50, 100, 200, 255 }, file.Data.Take(4));
-                Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_BGRA, 1920, 1080), (fallback.Format, fallback.Width, fallback.Height));
+                // BGRA arrives as UYVA: the first pixel (B 50, G 100, R 200) as U 91 and Y 123 (BT.601).
+                Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_UYVA, 8, 4, 16), (file.Format, file.Width, file.Height, file.Stride));
+                Assert.Equal(new byte[] { 91, 123 }, file.Data.Take(2));
+                Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_UYVA, 1920, 1080), (fallback.Format, fallback.Width, fallback.Height));
             }
             finally
             {
