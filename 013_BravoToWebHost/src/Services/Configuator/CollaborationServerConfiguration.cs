@@ -816,7 +816,8 @@ namespace BravoTo.WebHost.Services.Configuator
             {
                 Name = settings.Name,
                 CustomerWebsiteLink = settings.WebsiteLink,
-                LogoFileName = settings.LogoPath,
+                // Readers take the logo from wwwroot: the guest page by a relative URL, the call handler by path.
+                LogoFileName = string.IsNullOrEmpty(settings.LogoPath) ? settings.LogoPath : SystemConstants.WebRtcClientLogosFolder + "/" + settings.LogoPath,
                 BackgroundColor = settings.BackgroundColor,
                 TextColor = settings.TextColor,
                 ShowNoiseSuppression = settings.ShowNoiseSuppression,
