@@ -155,6 +155,30 @@ namespace BravoTo.WebHost.Tests
         }
 
         [Fact]
+        public async Task StudioGuestPageSettings_WithLogoAndMailTemplate_AreSavedAndReadBack()
+        {
+            await using var run = await HostRun.Start();
+            await Login(run.Client);
+            string deviceId = await AddDevice(run, "Desk1");
+            string page = $"/Configuration/HybridStudioResources/WebRtcClient/{deviceId}/1";
+
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent(await Token(run.Client, page)), "__RequestVerificationToken" },
+                { new StringContent("Radio One"), "Input.Name" },
+                { new StringContent("Invitation: {LBL}"), "MailTemplate.SubjectTemplate" },
+                { new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47 }), "Logo", "logo.png" }
+            };
+            Assert.Equal(HttpStatusCode.Redirect, (await run.Client.PostAsync(page + "?handler=Save", form)).StatusCode);
+
+            string html = await GetPage(run.Client, page);
+            Assert.Contains("value=\"Radio One\"", html);
+            Assert.Contains("value=\"Invitation: {LBL}\"", html);
+            Assert.Contains($"value=\"webrtcclientlogos/{deviceId}_1.png\"", html);
+            Assert.True(File.Exists(Path.Combine(run.ContentRoot, "wwwroot", "webrtcclientlogos", deviceId + "_1.png")));
+        }
+
+        [Fact]
         public async Task ExportFactoryResetImport_AndUserCreateDelete_GoThroughTheirPages()
         {
             await using var run = await HostRun.Start();

@@ -13,6 +13,7 @@ using BravoTo.WebHost.Services.Configuator;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.WebUtilities;
 using BravoTo.Module.Core.Constants;
+using BravoTo.Module.HybridDatabaseAccess.Models;
 
 
 namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
@@ -38,6 +39,7 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
 
         public TeamsBotRegistrationModel MsTeamsSettings { get; set; }
         public WebRtcClientSettingsModel WebRtcSettings { get; set; }
+        public WebRtcEmailTemplate WebRtcMailTemplate { get; set; }
         public EmailSenderConfigModel EmailSenderSettings { get; set; }
         public NdiSettingsModel NdiSettings { get; set; }
         public WhatsAppSettingsModel WhatsAppSettings { get; set; }
@@ -114,6 +116,7 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
 
             MsTeamsSettings = await _collaborationServerConfig.GetTeamsBotConfig(DeviceId, Studio);
             WebRtcSettings = await _collaborationServerConfig.GetWebRtcClientSettings(DeviceId, Studio);
+            WebRtcMailTemplate = await _collaborationServerConfig.GetWebRtcMailTemplate(DeviceId, Studio);
             EmailSenderSettings = await _collaborationServerConfig.GetEmailSenderConfig(DeviceId, Studio);
             NdiSettings = await _collaborationServerConfig.GetNdiSettings(deviceId, Studio);
             // Unlike the other loaders, this one takes an extra false flag.
