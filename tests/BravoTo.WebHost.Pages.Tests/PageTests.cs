@@ -179,6 +179,25 @@ namespace BravoTo.WebHost.Tests
         }
 
         [Fact]
+        public async Task StudioEmailSender_IsSavedAndReadBackWithItsSendMethod_AndAnEmptyAddressIsRefused()
+        {
+            await using var run = await HostRun.Start();
+            await Login(run.Client);
+            string deviceId = await AddDevice(run, "Desk1");
+            string page = $"/Configuration/HybridStudioResources/EmailSender/{deviceId}/1";
+
+            var empty = await Post(run.Client, page, "Save", new() { ["Input.EmailAddress"] = "" }, HttpStatusCode.OK);
+            Assert.Contains("The sender e-mail address is required.", await empty.Content.ReadAsStringAsync());
+            Assert.Null(await run.Configuration.GetEmailSenderConfig(deviceId, 1));
+
+            await Post(run.Client, page, "Save", new() { ["Input.SendMethod"] = "0", ["Input.EmailAddress"] = "studio1@example.org", ["Input.SmtpServerAddress"] = "smtp.example.org" });
+            string html = await GetPage(run.Client, page);
+            Assert.Contains("value=\"studio1@example.org\"", html);
+            Assert.Contains("<option value=\"0\" selected=\"selected\">", html);
+            Assert.Contains("<tr><th>Send method</th><td>Others</td></tr>", await GetPage(run.Client, $"/Configuration/Devices/{deviceId}/1"));
+        }
+
+        [Fact]
         public async Task ExportFactoryResetImport_AndUserCreateDelete_GoThroughTheirPages()
         {
             await using var run = await HostRun.Start();
