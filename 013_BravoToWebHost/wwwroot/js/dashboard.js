@@ -92,10 +92,16 @@
             table.appendChild(row(["No statistics"]));
             return;
         }
+        addStats(table, stats, "");
+    }
+
+    // Nested figures (inboundStats, networkStats …) get rows of their own, named by their path.
+    function addStats(table, stats, prefix) {
         Object.keys(stats).forEach(function (key) {
             var value = stats[key];
+            if (value !== null && typeof value === "object") return addStats(table, value, prefix + key + ".");
             if (/BitRate/i.test(key)) value = formatRate(value);
-            table.appendChild(row([key, value]));
+            table.appendChild(row([prefix + key, value]));
         });
     }
 
@@ -120,8 +126,10 @@
             var c = clients[id];
             var stats = clientStats[id] || {};
             var streams = Object.keys(stats).map(function (line) {
-                var s = stats[line];
-                return "Line " + line + ": " + (s.isRxStreamBlocked ? "blocked" : s.isRxStreamReserved ? "reserved" : "open");
+                var s = stats[line], v = (s.stats || {}).outboundVideoStats || {};
+                return "Line " + line + ": " + (s.isRxStreamBlocked ? "blocked" : s.isRxStreamReserved ? "reserved" : "open")
+                    + " (" + formatRate(Math.round(v.bytesSentInBitsPerSecond || 0)) + ", " + (v.frameWidth || 0) + "x" + (v.frameHeight || 0)
+                    + ", " + Math.round(v.framesPerSecond || 0) + " fps)";
             }).join(", ");
             return row([c.clientName, c.deviceName, (c.registeredLines || []).join(", "), streams]);
         });
@@ -203,9 +211,13 @@
         renderClients();
     });
 
-    connection.on("HybridClientConnectionStats", function (stats) {
-        clientStats[stats.connectionId] = clientStats[stats.connectionId] || {};
-        clientStats[stats.connectionId][stats.lineIndex] = stats;
+    // Every tick brings the list of all lines with a connection.
+    connection.on("HybridClientConnectionStats", function (statsList) {
+        clientStats = {};
+        (statsList || []).forEach(function (stats) {
+            clientStats[stats.connectionId] = clientStats[stats.connectionId] || {};
+            clientStats[stats.connectionId][stats.lineIndex] = stats;
+        });
         renderClients();
     });
 
