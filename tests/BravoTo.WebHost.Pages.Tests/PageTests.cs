@@ -155,6 +155,49 @@ namespace BravoTo.WebHost.Tests
         }
 
         [Fact]
+        public async Task StudioGuestPageSettings_WithLogoAndMailTemplate_AreSavedAndReadBack()
+        {
+            await using var run = await HostRun.Start();
+            await Login(run.Client);
+            string deviceId = await AddDevice(run, "Desk1");
+            string page = $"/Configuration/HybridStudioResources/WebRtcClient/{deviceId}/1";
+
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent(await Token(run.Client, page)), "__RequestVerificationToken" },
+                { new StringContent("Radio One"), "Input.Name" },
+                { new StringContent("Invitation: {LBL}"), "MailTemplate.SubjectTemplate" },
+                { new ByteArrayContent(new byte[] { 0x89, 0x50, 0x4E, 0x47 }), "Logo", "logo.png" }
+            };
+            Assert.Equal(HttpStatusCode.Redirect, (await run.Client.PostAsync(page + "?handler=Save", form)).StatusCode);
+
+            string html = await GetPage(run.Client, page);
+            Assert.Contains("value=\"Radio One\"", html);
+            Assert.Contains("value=\"Invitation: {LBL}\"", html);
+            Assert.Contains($"value=\"webrtcclientlogos/{deviceId}_1.png\"", html);
+            Assert.True(File.Exists(Path.Combine(run.ContentRoot, "wwwroot", "webrtcclientlogos", deviceId + "_1.png")));
+        }
+
+        [Fact]
+        public async Task StudioEmailSender_IsSavedAndReadBackWithItsSendMethod_AndAnEmptyAddressIsRefused()
+        {
+            await using var run = await HostRun.Start();
+            await Login(run.Client);
+            string deviceId = await AddDevice(run, "Desk1");
+            string page = $"/Configuration/HybridStudioResources/EmailSender/{deviceId}/1";
+
+            var empty = await Post(run.Client, page, "Save", new() { ["Input.EmailAddress"] = "" }, HttpStatusCode.OK);
+            Assert.Contains("The sender e-mail address is required.", await empty.Content.ReadAsStringAsync());
+            Assert.Null(await run.Configuration.GetEmailSenderConfig(deviceId, 1));
+
+            await Post(run.Client, page, "Save", new() { ["Input.SendMethod"] = "0", ["Input.EmailAddress"] = "studio1@example.org", ["Input.SmtpServerAddress"] = "smtp.example.org" });
+            string html = await GetPage(run.Client, page);
+            Assert.Contains("value=\"studio1@example.org\"", html);
+            Assert.Contains("<option value=\"0\" selected=\"selected\">", html);
+            Assert.Contains("<tr><th>Send method</th><td>Others</td></tr>", await GetPage(run.Client, $"/Configuration/Devices/{deviceId}/1"));
+        }
+
+        [Fact]
         public async Task ExportFactoryResetImport_AndUserCreateDelete_GoThroughTheirPages()
         {
             await using var run = await HostRun.Start();
