@@ -207,6 +207,22 @@ namespace BravoTo.Core.Tests
         }
 
         [Fact]
+        public async Task WhatsAppIncomingCall_LineAnswersWithoutACommonFormat_MovesToTheNextLine()
+        {
+            var firstLine = await AddDeviceWithLine(1, WhatsAppOnly);
+            firstLine.AnswerSdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 6000 RTP/AVP 8\r\na=rtpmap:8 PCMA/8000\r\n";
+            var nextLine = await RegisterLine(2, WhatsAppOnly);
+            await _server.CollaborationTools.CreateWhatsApp(WebRtcSettings());
+            Assert.True(_server.CollaborationTools.TryGetWhatsApp(out var whatsApp));
+
+            Assert.True(await whatsApp.HandleIncomingCall("wa-call-2", "4915100000000", "Max Caller", Device, 1, BrowserOffer));
+
+            await firstLine.Invite.Task.WaitAsync(Timeout);
+            await nextLine.Invite.Task.WaitAsync(Timeout);
+            Assert.Equal(2, Assert.Single(_server.CollaborationTools.GetCalls(Device)).AccountIndex);
+        }
+
+        [Fact]
         public async Task ConnectionQuality_MeasuredLossAndJitter_GiveTheRatingOfTheThresholdsOnTheLine()
         {
             await AddDeviceWithLine(1, NoVideo);

@@ -31,6 +31,8 @@ namespace BravoTo.Core.Tests
         public TaskCompletionSource<SIPRequest> Invite { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource<bool> HungUp { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public bool Busy { get; set; }
+        /// <summary>When set, the line answers 200 OK with this SDP whatever the offer, as a device with fixed formats does.</summary>
+        public string AnswerSdp { get; set; }
 
         public DeviceLine(IPEndPoint pbx, string deviceName, int accountIndex, int studio, string password, string licenceFlags)
         {
@@ -121,6 +123,15 @@ namespace BravoTo.Core.Tests
                 {
                     Invite.TrySetResult(request);
                     await _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.BusyHere, null));
+                    return;
+                }
+                if (AnswerSdp != null)
+                {
+                    Invite.TrySetResult(request);
+                    var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
+                    ok.Header.ContentType = SDP.SDP_MIME_CONTENTTYPE;
+                    ok.Body = AnswerSdp;
+                    await _transport.SendResponseAsync(ok);
                     return;
                 }
                 var uas = _userAgent.AcceptCall(request);

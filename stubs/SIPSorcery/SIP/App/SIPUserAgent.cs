@@ -227,8 +227,8 @@ namespace SIPSorcery.SIP.App
                 IsCalling = false;
                 IsCallActive = true;
                 MediaSession = rtpSession;
-                Hangup();
                 ClientCallFailed?.Invoke(uac, "No common audio format in the SDP answer.", response);
+                Hangup();
                 return false;
             }
 
