@@ -97,16 +97,37 @@ namespace BravoTo.Pbx.Tests
             Assert.Equal((line.Id, "491701234", 2, SIPCallOutPathEnum.WhatsApp), received);
             Assert.Equal(2, line.CurrentStudio);
 
-            // A second call while the first rings is refused busy; the ringing call stays.
+            await line.AnswerCall(new[] { PelvoNiaConstants.Pcm48kHzFormat });
+            Assert.True(await call.WaitAsync(PbxTestBed.Timeout));
+            Assert.Equal(118, line.GetUsedAudioFormat().ToAudioFormat().FormatID);
+
+            // A second call while the first is up is refused busy; the call in progress stays.
             var second = new SIPUserAgent(bed.DeviceTransport, null);
             var busy = new TaskCompletionSource<SIPResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
             second.ClientCallFailed += (uac, error, response) => busy.TrySetResult(response);
             _ = second.InitiateCallAsync(descriptor, DeviceRtpSession(PelvoNiaConstants.Pcm48kHzFormat));
             Assert.Equal(SIPResponseStatusCodesEnum.BusyHere, (await busy.Task.WaitAsync(PbxTestBed.Timeout)).Status);
+            Assert.False(line.IsAvailable);
+        }
 
-            await line.AnswerCall(new[] { PelvoNiaConstants.Pcm48kHzFormat });
-            Assert.True(await call.WaitAsync(PbxTestBed.Timeout));
-            Assert.Equal(118, line.GetUsedAudioFormat().ToAudioFormat().FormatID);
+        [Fact]
+        public async Task LineInvite_DroppedWhileRinging_GetsAFinalResponse()
+        {
+            using var bed = new PbxTestBed();
+            var line = await bed.RegisterLine("Studio1_4_1", "secret4");
+            var incoming = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            line.IncomingCall += (id, number, studio, path) => incoming.TrySetResult(true);
+
+            var device = new SIPUserAgent(bed.DeviceTransport, null);
+            var descriptor = new SIPCallDescriptor(null, null, $"sip:491701234@{bed.PbxEndPoint}", $"<sip:Studio1_4_1@{bed.PbxEndPoint.Address}>",
+                null, null, new List<string> { "CalloutPath: whatsapp" }, null, SIPCallDirection.Out, SDP.SDP_MIME_CONTENTTYPE, null, null);
+            var call = device.InitiateCallAsync(descriptor, DeviceRtpSession(PelvoNiaConstants.Pcm48kHzFormat));
+            await incoming.Task.WaitAsync(PbxTestBed.Timeout);
+
+            // The call the line placed failed further on (e.g. at the WhatsApp API).
+            line.DropCall();
+            Assert.False(await call.WaitAsync(PbxTestBed.Timeout));
+            Assert.True(line.IsAvailable);
         }
     }
 }

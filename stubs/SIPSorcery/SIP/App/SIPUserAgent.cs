@@ -124,10 +124,12 @@ namespace SIPSorcery.SIP.App
         private SIPServerUserAgent _uas;
         private SIPRequest _pendingInvite;
         private IPEndPoint _pendingDestination;
+        private bool _incomingRinging;
 
         public bool IsCallActive { get; private set; }
         public bool IsCalling { get; private set; }
         public bool IsHangingUp { get; private set; }
+        /// <summary>The outgoing call got a ringing response (180 or 183).</summary>
         public bool IsRinging { get; private set; }
         public IMediaSession MediaSession { get; private set; }
         public SIPDialogue Dialogue { get; private set; }
@@ -153,7 +155,7 @@ namespace SIPSorcery.SIP.App
 
             lock (_stateLock)
             {
-                if (IsCallActive || IsCalling || IsRinging)
+                if (IsCallActive || IsCalling || _incomingRinging)
                 {
                     throw new ApplicationException("The user agent already has a call.");
                 }
@@ -185,11 +187,13 @@ namespace SIPSorcery.SIP.App
             {
                 if (provisional.StatusCode == 180 || provisional.StatusCode == 183)
                 {
+                    IsRinging = true;
                     ClientCallRinging?.Invoke(uac, provisional);
                 }
             });
 
             _pendingInvite = null;
+            IsRinging = false;
 
             if (response == null)
             {
@@ -296,7 +300,7 @@ namespace SIPSorcery.SIP.App
             {
                 Cancel();
             }
-            else if (IsRinging)
+            else if (_incomingRinging)
             {
                 _uas?.Reject(SIPResponseStatusCodesEnum.Decline, null);
             }
@@ -317,7 +321,7 @@ namespace SIPSorcery.SIP.App
             lock (_stateLock)
             {
                 _uas = uas;
-                IsRinging = true;
+                _incomingRinging = true;
             }
             _ = _transport.SendResponseAsync(uas.GetResponse(SIPResponseStatusCodesEnum.Ringing, null));
             return uas;
@@ -359,7 +363,7 @@ namespace SIPSorcery.SIP.App
             MediaSession = rtpSession;
             lock (_stateLock)
             {
-                IsRinging = false;
+                _incomingRinging = false;
                 IsCallActive = true;
             }
             await _transport.SendResponseAsync(ok);
@@ -371,11 +375,11 @@ namespace SIPSorcery.SIP.App
         {
             lock (_stateLock)
             {
-                if (_uas != uas || !IsRinging)
+                if (_uas != uas || !_incomingRinging)
                 {
                     return false;
                 }
-                IsRinging = false;
+                _incomingRinging = false;
                 _uas = null;
                 return true;
             }
@@ -402,7 +406,7 @@ namespace SIPSorcery.SIP.App
                 _ = _transport.SendResponseAsync(SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.Ok, null));
                 CallEnded(Dialogue);
             }
-            else if (sipRequest.Method == SIPMethodsEnum.CANCEL && IsRinging && _uas?.CallRequest.Header.CallId == sipRequest.Header.CallId)
+            else if (sipRequest.Method == SIPMethodsEnum.CANCEL && _incomingRinging && _uas?.CallRequest.Header.CallId == sipRequest.Header.CallId)
             {
                 new UASInviteTransaction(_transport, sipRequest, null).CancelCall();
             }
