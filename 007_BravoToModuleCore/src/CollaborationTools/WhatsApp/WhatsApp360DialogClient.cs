@@ -19,7 +19,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
     /// </summary>
     public class WhatsApp360DialogClient
     {
-        private readonly WhatsAppApiOptions _apiOptions;
+        private WhatsAppApiOptions _apiOptions;
         private readonly ILogger _logger;
 
         /// <summary>
@@ -67,6 +67,11 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             }
             _apiKey = apiKey;
             return true;
+        }
+
+        public void SetApiOptions(WhatsAppApiOptions apiOptions)
+        {
+            _apiOptions = apiOptions;
         }
 
         private HttpClient GetHttpClient()

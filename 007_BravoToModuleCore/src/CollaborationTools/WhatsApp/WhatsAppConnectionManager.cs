@@ -104,6 +104,11 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             return _api.SetApiKey(apiKey);
         }
 
+        public void SetApiOptions(WhatsAppApiOptions apiOptions)
+        {
+            _api.SetApiOptions(apiOptions);
+        }
+
 
         /// <summary>
         /// Updates the WebRTC settings used for new WhatsApp call sessions.

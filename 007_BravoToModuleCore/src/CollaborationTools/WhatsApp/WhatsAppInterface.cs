@@ -80,6 +80,8 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
         {
             if (options != null)
                 _apiOptions = options;
+            foreach (var mgr in _connectionManagers.Values)
+                mgr.SetApiOptions(_apiOptions);
         }
 
         /// <summary>
