@@ -8,8 +8,8 @@
  * returns, with the codecs agreed in the SDP. With its description each connection opens a UDP socket on
  * 127.0.0.1 and gives it as a host ICE candidate; plain RTP arriving there is counted in the inbound audio
  * statistics (packets, bytes, loss from the sequence numbers and interarrival jitter as RFC 3550 A.3 and
- * A.8 reckon them, from the kernel's receive times) and not decoded. CloseConnection and DisposeConnection
- * report Closed.
+ * A.8 reckon them, from the kernel's receive times) and not decoded; they name the agreed audio codec.
+ * CloseConnection and DisposeConnection report Closed.
  * Built with gcc by stubs/WebRtcNativeLib/WebRtcNativeLib.targets (imported by 010's csproj).
  */
 #include <netinet/in.h>
@@ -72,7 +72,7 @@ typedef struct {
     uint64_t packets, bytes, frames;
 } counters;
 
-/* The leading fields of 010's InboundAudioStats, the ones filled here. */
+/* The leading fields of 010's InboundAudioStats up to its codec; the jitter buffer ones stay as given. */
 typedef struct {
     double jitter;
     int32_t packets_lost;
@@ -80,6 +80,9 @@ typedef struct {
     double packets_received_per_second;
     uint64_t bytes_received;
     double bytes_received_in_bits_per_second;
+    double jitter_buffer[6];
+    uint64_t jitter_buffer_emitted_count;
+    int32_t codec;
 } inbound_audio_stats;
 
 /* RTP received on the connection's socket; max_seq counts sequence cycles above 16 bits. */
@@ -488,6 +491,7 @@ void GetStats(const char *id, inbound_audio_stats *inbound_audio, void *inbound_
         }
         r->packets_seen = r->packets;
         r->bytes_seen = r->bytes;
+        inbound_audio->codec = c->audio_codec;
         audio->packets_sent = (uint32_t)c->audio.packets;
         audio->bytes_sent = c->audio.bytes;
         audio->codec = c->audio_codec;
