@@ -161,6 +161,8 @@ namespace BravoTo.WebHost.Tests
             await Login(run.Client);
             string deviceId = await AddDevice(run, "Desk1");
             string page = $"/Configuration/HybridStudioResources/WebRtcClient/{deviceId}/1";
+            // A studio without a template keeps the invitation tool's templates when its page is saved.
+            Assert.Matches("checked=\"checked\"[^>]*name=\"MailTemplate.UseInvitationManagerDefault\"", await GetPage(run.Client, page));
 
             var form = new MultipartFormDataContent
             {

@@ -51,7 +51,7 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
                 return NotFound();
 
             Input = await _collaborationServerConfig.GetWebRtcClientSettings(deviceId, studio) ?? new WebRtcClientSettingsModel();
-            MailTemplate = await _collaborationServerConfig.GetWebRtcMailTemplate(deviceId, studio) ?? new WebRtcEmailTemplate();
+            MailTemplate = await _collaborationServerConfig.GetWebRtcMailTemplate(deviceId, studio) ?? new WebRtcEmailTemplate { UseInvitationManagerDefault = true };
             return Page();
         }
 
