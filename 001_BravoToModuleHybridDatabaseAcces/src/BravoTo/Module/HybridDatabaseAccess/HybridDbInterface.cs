@@ -737,11 +737,11 @@ public class HybridDbInterface
             using var dbContext = GetDbContext();
             if (await dbContext.Database.CanConnectAsync())
             {
-                // The newest non-empty name is returned. A stored reply row would yield the staff
-                // sender's name, since replies keep the sender in ClientName.
+                // The newest non-empty name is returned. Rows flagged as replied are skipped, since
+                // replies keep the staff sender in ClientName.
                 return await dbContext.ThMessage
                     .Where(m => m.ClientNumber == clientNumber && m.BusinessNumber == businessNumber &&
-                                !string.IsNullOrEmpty(m.ClientName))
+                                m.Replied != true && !string.IsNullOrEmpty(m.ClientName))
                     .OrderByDescending(m => m.DateCreated)
                     .Select(m => m.ClientName)
                     .FirstOrDefaultAsync();
