@@ -59,6 +59,7 @@ namespace BravoTo.Module.WebRtc {
         private readonly System.Timers.Timer _statsTimer;
         private WebRtcStats _stats;
         private int _disposed;
+        private readonly object _statsLock = new object();
         
         /// <summary>
         /// A bitrate of 0 is passed through to the native configuration unchanged. Null configs
@@ -102,7 +103,9 @@ namespace BravoTo.Module.WebRtc {
             this._peerConnection.VideoReceived -= this.OnVideoReceived;
 
             // This runs last, after every native event handler has been removed.
-            this._peerConnection.Dispose();
+            lock (this._statsLock) {
+                this._peerConnection.Dispose();
+            }
         }
 
         public void Terminate() {
@@ -294,10 +297,12 @@ namespace BravoTo.Module.WebRtc {
         }
 
         private void OnStatsTimerElapsed(object sender, ElapsedEventArgs e) {
-            var stats = this._peerConnection.GetStats();
-            // The native call runs first. Its result is dropped if Dispose began in the meantime.
-            if (Volatile.Read(ref this._disposed) == 0) {
-                this._stats = stats;
+            // The disposed check and the native call run under the same lock that guards the
+            // native Dispose, so no stats call overlaps or follows it.
+            lock (this._statsLock) {
+                if (Volatile.Read(ref this._disposed) == 0) {
+                    this._stats = this._peerConnection.GetStats();
+                }
             }
         }
     }
