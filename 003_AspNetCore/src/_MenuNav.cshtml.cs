@@ -523,7 +523,7 @@ WriteAttributeValue(" ", 8712, SideNavPages.LoginManagement_ExternalAuth_NavItem
                              // HasPasswordAsync is true only for accounts that hold a local
                              // password hash. Users who sign in solely through an external login
                              // therefore do not get the Password link.
-                             if (await UserManager.HasPasswordAsync(user))
+                             if (user != null && await UserManager.HasPasswordAsync(user))
                             {
 
 #line default
