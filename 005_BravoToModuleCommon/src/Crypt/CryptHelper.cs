@@ -143,9 +143,9 @@ namespace BravoTo.Module.Common.Crypt
 
 			sBuilder = new StringBuilder();
 			var ls = s.ToCharArray();
-			foreach (char sc in ls)
+			for (i = 0; i < ls.Length; i++)
 			{
-				sBuilder.Append(((int)(sc)).ToString("X2"));
+				sBuilder.Append(((int)(ls[i])).ToString(i < lPlain ? "X4" : "X2"));
 			}
 			sBuilder.Append('\n');
 			return (sBuilder.ToString());
