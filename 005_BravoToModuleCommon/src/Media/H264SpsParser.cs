@@ -111,14 +111,14 @@ namespace BravoTo.Module.Common.Media
 
                 if (IsSPS(nalUnit))
                 {
-                    ParseNalSps(nalUnit, out width, out height, out fps);
+                    ParseNalSps(RemoveEmulationPrevention(nalUnit), out width, out height, out fps);
                 }
             }
         }
 
         /// <summary>
-        /// Splits on 00 00 01 and 00 00 00 01 start codes. Emulation-prevention bytes are not
-        /// removed, so fields after a 00 00 03 sequence can be misread.
+        /// Splits on 00 00 01 and 00 00 00 01 start codes. Emulation-prevention bytes are left in
+        /// place; the caller removes them before parsing.
         /// </summary>
         private IList<NalUnit> GetNalUnits(Span<byte> accessUnit)
         { 
@@ -175,7 +175,22 @@ namespace BravoTo.Module.Common.Media
             return result;
         }
 
-        
+        private byte[] RemoveEmulationPrevention(Span<byte> nal)
+        {
+            var result = new List<byte>(nal.Length);
+            int zeros = 0;
+            for (int i = 0; i < nal.Length; i++)
+            {
+                if (zeros >= 2 && nal[i] == 0x03)
+                {
+                    zeros = 0;
+                    continue;
+                }
+                zeros = nal[i] == 0 ? zeros + 1 : 0;
+                result.Add(nal[i]);
+            }
+            return result.ToArray();
+        }
 
         /// <summary>
         /// Reads fields in bitstream order; every read must match the syntax, or all later fields
@@ -352,21 +367,19 @@ namespace BravoTo.Module.Common.Media
                     var num_units_in_tick = ReadBits(buf, 32);
                     var time_scale = ReadBits(buf, 32);
 
-                    // Integer division, then halved when fixed_frame_rate_flag is set, e.g.
-                    // 60000/1001 gives 59, halved to 29.5. A zero num_units_in_tick throws
-                    // DivideByZeroException.
-                    fps = time_scale / num_units_in_tick;
-                    if (ReadBit(buf) == 1)
-                        fps = fps / 2;
+                    // Two ticks per frame, so the rate is time_scale over twice num_units_in_tick,
+                    // e.g. 60000/1001/2 gives 29.97. A zero num_units_in_tick gives infinity.
+                    fps = (float)time_scale / num_units_in_tick / 2;
+                    ReadBit(buf); // fixed_frame_rate_flag
                 }
             }
 
             // Macroblocks are 16 pixels; cropping is counted in 2-pixel units, matching 4:2:0
             // chroma. E.g. 120 macroblocks minus crop 0 gives 1920.
             width = ((pic_width_in_mbs_minus1 + 1) * 16) - (frame_crop_left_offset * 2) - (frame_crop_right_offset * 2);
-            // Without frame_mbs_only, map units are field pairs, so height doubles. E.g. 68 units,
-            // crop bottom 4: 68*16-8 = 1080.
-            height = ((2 - frame_mbs_only_flag) * (pic_height_in_map_units_minus1 + 1) * 16) - (frame_crop_top_offset * 2) - (frame_crop_bottom_offset * 2);
+            // Without frame_mbs_only, map units are field pairs, so height and the vertical crop
+            // unit double. E.g. 68 units, crop bottom 4: 68*16-8 = 1080.
+            height = ((2 - frame_mbs_only_flag) * (pic_height_in_map_units_minus1 + 1) * 16) - (frame_crop_top_offset * 2 * (2 - frame_mbs_only_flag)) - (frame_crop_bottom_offset * 2 * (2 - frame_mbs_only_flag));
         }
 
         /// <summary>
