@@ -58,7 +58,15 @@ namespace BravoTo.Module.Common.Validation
                     }
                     catch
                     {
-                        info.HasPrivateKeyAccess = false;
+                        try
+                        {
+                            using var ecdsaKey = cert.GetECDsaPrivateKey();
+                            info.HasPrivateKeyAccess = ecdsaKey != null;
+                        }
+                        catch
+                        {
+                            info.HasPrivateKeyAccess = false;
+                        }
                     }
                 }
             }
