@@ -47,6 +47,10 @@ namespace BravoTo.Module.Common.Validation
             {
                 return false;
             }
+            finally
+            {
+                client.Close();
+            }
         }
     }
 }
