@@ -23,7 +23,7 @@ namespace BravoTo.Module.NDI.Helpers
         public static string Convert(IntPtr ptr)
         {
             // Reads up to the first NUL; a zero pointer gives null.
-            return Marshal.PtrToStringAnsi(ptr);
+            return Marshal.PtrToStringUTF8(ptr);
         }
     }
 }
