@@ -88,6 +88,7 @@ namespace BravoTo.Module.NDI
             // Frees the PCM buffer allocated in the constructor before the native send instance is
             // destroyed.
             Marshal.FreeHGlobal(_audioPcmBuffer.Data);
+            _audioPcmBuffer.Data = IntPtr.Zero;
 
             Dispose(true);
             GC.SuppressFinalize(this);
@@ -120,8 +121,8 @@ namespace BravoTo.Module.NDI
         /// </summary>
         public void SendH264Frame(byte[] frame, int width, int height, long timeStamp)
         {
-            // The key-frame flag is set when the frame holds any slice NAL unit, IDR or not.
-            var isIFrame = H264CodecHelper.ContainsVlcNalUnits(frame);
+            // The key-frame flag is set only when the frame holds an IDR slice NAL unit.
+            var isIFrame = ContainsIdrNalUnit(frame);
             var videoData = new H264VideoData
             {
                 Data = frame,
@@ -189,6 +190,19 @@ namespace BravoTo.Module.NDI
         public int GetConnectionsCount()
         {
             return NDIlib.send_get_no_connections(SendInstancePtr, 400);
+        }
+
+        private static bool ContainsIdrNalUnit(byte[] frame)
+        {
+            for (int i = 0; i + 3 < frame.Length; i++)
+            {
+                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private string CreateSourceName(string name)
