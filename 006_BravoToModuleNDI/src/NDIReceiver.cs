@@ -49,6 +49,8 @@ namespace BravoTo.Module.Ndi
             var source = _source.Source;
             _recvInstancePtr = CreateReceiveInstancePtr(receiverName, source);
 
+            _running = true;
+
             // The loop starts as soon as the instance exists, so handlers attached after the
             // constructor returns can miss the first frames.
             _receiveTask = Task.Factory.StartNew(Receive, _cts.Token);
@@ -56,10 +58,16 @@ namespace BravoTo.Module.Ndi
 
         public void Dispose()
         {
-            // Clearing the flag ends the capture loop within one 500 ms capture timeout; the sleep
-            // gives it that time before the native instance is destroyed.
+            // Clearing the flag ends the capture loop within one 500 ms capture timeout; the wait
+            // lets it finish before the native instance is destroyed.
             _running = false;
-            System.Threading.Thread.Sleep(500);
+            try
+            {
+                _receiveTask.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
             _cts.Cancel();
             NDIlib.recv_destroy(_recvInstancePtr);
         }
@@ -92,8 +100,6 @@ namespace BravoTo.Module.Ndi
 
         private void Receive()
         {
-
-            _running = true;
 
             NDIlib.video_frame_v2_t videoFrame = default;
             NDIlib.audio_frame_v3_t audioFrame = default;
