@@ -30,11 +30,11 @@ namespace BravoTo.Module.NDI.Utilities
                 }
             }
 
-            return false;
+            return !IsNALUnitVLCType(GetNALUnitType(frame.AsSpan(offset)));
         }
 
         /// <summary>
-        /// Returns true at the first slice unit found between two start codes.
+        /// Returns true at the first slice unit found in the frame, the last unit included.
         /// </summary>
         public static bool ContainsVlcNalUnits(byte[] frame)
         {
@@ -56,7 +56,7 @@ namespace BravoTo.Module.NDI.Utilities
                 }
             }
 
-            return false;
+            return IsNALUnitVLCType(GetNALUnitType(frame.AsSpan(offset)));
         }
 
         public static IEnumerable<byte[]> GetNALUnitsFromFrame(byte[] h264Frame)
