@@ -50,8 +50,6 @@ namespace BravoTo.Core.Tests
 
         public void Dispose()
         {
-            // The PBX is left running: stopping it disposes the lines' NDI senders, and 006's
-            // wallpaper sender can crash libgdiplus when it is disposed right after it was made.
             _server.CollaborationTools.DisposeAsync().AsTask().Wait(Timeout);
             _server.Dispose();
             foreach (var line in _lines)

@@ -82,6 +82,7 @@ namespace BravoTo.Module.Core.App
             _pbx.PbxClientRegistered -= OnPbxClientRegistered;
             _pbx.PbxClientRemoved -= OnPbxClientRemoved;
             _pbx.PbxClientStudiosUpdated -= OnPbxClientStudiosUpdated;
+            _pbx.ResetPbx();
         }
 
         #endregion
