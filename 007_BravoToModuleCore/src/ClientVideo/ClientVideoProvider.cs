@@ -16,8 +16,7 @@ namespace BravoTo.Module.Core.ClientVideo
         #region - - - - - - Fields - - - - - -
 
         /// <summary>
-        /// Guarded by lock (this) when entries are added or removed; lookups elsewhere read it
-        /// without that lock.
+        /// Guarded by lock (this), also for lookups from the video threads.
         /// </summary>
         private readonly List<CallInfo> _callInfos;
         private readonly IPbxClientsHandler _pbxClientsHandler;
@@ -132,10 +131,15 @@ namespace BravoTo.Module.Core.ClientVideo
         public void PushNdiVideo(string deviceName, int studio, VideoBuffer videoBuffer)
         {
             // Only calls whose line audio is connected or on test receive network video.
-            foreach (var callInfo in _callInfos.Where(c =>
+            List<CallInfo> targets;
+            lock (this)
+            {
+                targets = _callInfos.Where(c =>
                          c.DeviceName == deviceName && c.Studio == studio 
                                                     && c.UseHybridClientVideo == false 
-                                                    && c.NdiReceiveState == true))
+                                                    && c.NdiReceiveState == true).ToList();
+            }
+            foreach (var callInfo in targets)
             {
                 Video?.Invoke(new ClientVideoEventArgs()
                 {
@@ -148,7 +152,10 @@ namespace BravoTo.Module.Core.ClientVideo
         }
         private bool TryGetCallInfo(int accountIndex, string deviceName, out CallInfo callInfo)
         {
-            callInfo = _callInfos.FirstOrDefault(c => c.AccountIndex == accountIndex && c.DeviceName == deviceName);
+            lock (this)
+            {
+                callInfo = _callInfos.FirstOrDefault(c => c.AccountIndex == accountIndex && c.DeviceName == deviceName);
+            }
             return callInfo != null;
         }
 
