@@ -38,7 +38,8 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.GraphApi
                 request.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds;
                 request.Credentials = CredentialCache.DefaultNetworkCredentials;
                 // Any non-200 status, timeout or network error is treated as unreachable.
-                return ((HttpWebResponse)request.GetResponse()).StatusCode == HttpStatusCode.OK;
+                using (var response = (HttpWebResponse)request.GetResponse())
+                    return response.StatusCode == HttpStatusCode.OK;
             }
             catch { }
             return false;
