@@ -387,6 +387,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
                     });
                 }
             }
+            _clients.Clear();
         }
 
         private string GetChannelLabel(int channelIndex)
