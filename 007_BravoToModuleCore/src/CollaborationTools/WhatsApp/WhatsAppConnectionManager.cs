@@ -531,7 +531,10 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             {
                 _logger.Debug("Outgoing WhatsApp call to {Number} ended (call {CallId}).", number, callId);
                 CallRemoved?.Invoke(callId, accountIndex);
-                CleanupOutboundSession(number);
+                if (IsCurrentOutboundSession(number, session))
+                {
+                    CleanupOutboundSession(number);
+                }
             };
             session.AudioStateChanged += (string callId, BravoTo.Module.PelvoNia.Models.LineAudioStatus status) => { if (!string.IsNullOrEmpty(callId)) CallStateChanged?.Invoke(callId, accountIndex, _deviceName, _studio, status); };
 
@@ -562,8 +565,11 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                     if (await Task.WhenAny(offerTcs.Task, Task.Delay(10000)) != offerTcs.Task)
                     {
                         _logger.Warning("Unable to start outgoing WhatsApp call to {Number}. WebRTC audio setup timed out (10 s).", number);
-                        _pbxClients.DropCall(pbxClientId);
-                        CleanupOutboundSession(number);
+                        if (IsCurrentOutboundSession(number, session))
+                        {
+                            _pbxClients.DropCall(pbxClientId);
+                            CleanupOutboundSession(number);
+                        }
                         return;
                     }
 
@@ -581,8 +587,11 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                     // finds no "wacid" ID, so nothing is terminated remotely.
                     if (result.Success == false)
                     {
-                        _pbxClients.DropCall(pbxClientId);
-                        CleanupOutboundSession(number);
+                        if (IsCurrentOutboundSession(number, session))
+                        {
+                            _pbxClients.DropCall(pbxClientId);
+                            CleanupOutboundSession(number);
+                        }
                         return;
                     }
 
@@ -610,10 +619,18 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Failed to start outgoing WhatsApp call to {Number}.", number);
-                    _pbxClients.DropCall(pbxClientId);
-                    CleanupOutboundSession(number);
+                    if (IsCurrentOutboundSession(number, session))
+                    {
+                        _pbxClients.DropCall(pbxClientId);
+                        CleanupOutboundSession(number);
+                    }
                 }
             });
+        }
+
+        private bool IsCurrentOutboundSession(string number, WhatsAppOutboundSession session)
+        {
+            return _outboundSessions.TryGetValue(number, out WhatsAppOutboundSession current) && current == session;
         }
 
         public bool HasOutboundSession(string toNumber)
