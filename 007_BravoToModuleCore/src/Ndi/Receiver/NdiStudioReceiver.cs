@@ -72,6 +72,7 @@ namespace BravoTo.Module.Core.Ndi.Receiver
 				if (existing != null)
 				{
 					existing.Receiver?.Dispose();
+					existing.MetricsCollector?.Dispose();
 					_sources.Remove(existing);
 				}
 				newSource = new StudioSourceInfo
@@ -91,7 +92,15 @@ namespace BravoTo.Module.Core.Ndi.Receiver
 				// If CreateNdiReceiver fails, the entry stays in the list without a receiver.
 				if (newSource != null && ndiReceiver != null)
 				{
-					newSource.Receiver = ndiReceiver;
+					lock (_sourcesLock)
+					{
+						if (_sources.Contains(newSource) && newSource.Receiver == null && newSource.NdiSourceUrl == config.NdiSourceUrl)
+						{
+							newSource.Receiver = ndiReceiver;
+							ndiReceiver = null;
+						}
+					}
+					ndiReceiver?.Dispose();
 				}
 			});
 		}
@@ -104,6 +113,7 @@ namespace BravoTo.Module.Core.Ndi.Receiver
 				if (existing != null)
 				{
 					existing.Receiver?.Dispose();
+					existing.MetricsCollector?.Dispose();
 					_sources.Remove(existing);
 				}
 			}
@@ -139,6 +149,7 @@ namespace BravoTo.Module.Core.Ndi.Receiver
 				if (existing != null)
 				{
 					existing.Receiver?.Dispose();
+					existing.MetricsCollector?.Dispose();
 					_sources.Remove(existing);
 				}
 			}
@@ -154,6 +165,7 @@ namespace BravoTo.Module.Core.Ndi.Receiver
 				foreach (StudioSourceInfo source in _sources)
 				{
 					source.Receiver?.Dispose();
+					source.MetricsCollector?.Dispose();
 				}
 				_sources.Clear();
 			}
