@@ -240,9 +240,8 @@ namespace BravoTo.Module.Core.Ndi.Sender
 
         public void SetAllOutputsToFalse()
         {
-            // Keys are output indices 1..8 passed as account indices, so only accounts numbered
-            // 1..8 are reached.
-            foreach (var accountIndex in _senders.Keys)
+            // Keys are the accounts currently assigned to an output.
+            foreach (var accountIndex in _channelAssignment.Keys)
             {
                 SetOutputState(accountIndex, false);
             }
