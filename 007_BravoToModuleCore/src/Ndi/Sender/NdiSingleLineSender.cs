@@ -200,10 +200,11 @@ namespace BravoTo.Module.Core.Ndi.Sender
         private void RecreateNdiInterface()
         {
             _ndiInterface?.Dispose();
+            _ndiInterface = null;
             _textFileHandler.Delete();
 
             var name = GetSenderName();
-            // Failures are logged and leave _ndiInterface as the disposed instance, and no text
+            // Failures are logged and leave _ndiInterface null, and no text
             // file is created.
             try
             {
