@@ -79,12 +79,12 @@ namespace BravoTo.Module.Core.Services.Email
                 bodyBuilder.HtmlBody = options.BodyText;
                 email.Body = bodyBuilder.ToMessageBody();
 
-                // With encryption switched off the connection stays plain; Auto lets MailKit
-                // choose SSL or STARTTLS from the port.
+                // With encryption switched off the connection stays plain; with it on, port 465
+                // uses SSL on connect and any other port requires STARTTLS.
                 SecureSocketOptions secureSocketOptions = SecureSocketOptions.None;
                 if (_config.UseSslTlsEncryption)
                 {
-                    secureSocketOptions = SecureSocketOptions.Auto;
+                    secureSocketOptions = _config.SmtpServerPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
                 }
                                 
                 using (var smtp = new SmtpClient())
