@@ -15,18 +15,23 @@ namespace BravoTo.Module.Core.Services
         public event Action<string, int, bool> VideoReceiveStateChanged;
 
         /// <summary>
-        /// Plain list with no locking, while timer callbacks remove entries on thread-pool threads.
-        /// Callers and timers share it unsynchronised.
+        /// Plain list, while timer callbacks remove entries on thread-pool threads.
+        /// Callers and timers share it under _receiversLock.
         /// </summary>
         private readonly IList<VideoReceiver> _receivers = new List<VideoReceiver>();
 
+        private readonly object _receiversLock = new object();
+
         public void Dispose()
         {
-            foreach (var receiver in _receivers)
+            lock (_receiversLock)
             {
-                receiver.Timer?.Stop();
-                receiver.Timer?.Close();
-                receiver.Timer?.Dispose();
+                foreach (var receiver in _receivers)
+                {
+                    receiver.Timer?.Stop();
+                    receiver.Timer?.Close();
+                    receiver.Timer?.Dispose();
+                }
             }
         }
 
@@ -56,12 +61,15 @@ namespace BravoTo.Module.Core.Services
                         VideoReceiveStateChanged?.Invoke(deviceName, accountIndex, false);
                     }
                 };
-                _receivers.Add(new VideoReceiver
+                lock (_receiversLock)
                 {
-                    DeviceName = deviceName,
-                    AccountIndex = accountIndex,
-                    Timer = aliveTimer
-                });
+                    _receivers.Add(new VideoReceiver
+                    {
+                        DeviceName = deviceName,
+                        AccountIndex = accountIndex,
+                        Timer = aliveTimer
+                    });
+                }
                 aliveTimer.Start();
                 // Raised only when the receiver is created, never on later frames for the same
                 // device and account.
@@ -80,28 +88,37 @@ namespace BravoTo.Module.Core.Services
         public IEnumerable<int> GetReceivingAccounts(string deviceName)
         {
             // Copied to a list so callers can enumerate it while timers change the receiver list.
-            return _receivers.Where(r => r.DeviceName == deviceName).Select(r => r.AccountIndex).ToList();
+            lock (_receiversLock)
+            {
+                return _receivers.Where(r => r.DeviceName == deviceName).Select(r => r.AccountIndex).ToList();
+            }
 		}
 
         private bool TryGetReceiver(string deviceName, int accountIndex, out VideoReceiver receiver)
         {
-            receiver = _receivers.FirstOrDefault(r => r.DeviceName == deviceName && r.AccountIndex == accountIndex);
+            lock (_receiversLock)
+            {
+                receiver = _receivers.FirstOrDefault(r => r.DeviceName == deviceName && r.AccountIndex == accountIndex);
+            }
             return receiver != null;
         }
 
         private bool TryRemoveReceiver(string deviceName, int accountIndex)
         {
-            if (TryGetReceiver(deviceName, accountIndex, out var receiver))
+            lock (_receiversLock)
             {
-                receiver.Timer?.Stop();
-                receiver.Timer?.Close();
-                // The timer is closed here but not disposed. Dispose on the monitor only reaches
-                // receivers still in the list.
-                _receivers.Remove(receiver);
-                return true;
-            }
+                if (TryGetReceiver(deviceName, accountIndex, out var receiver))
+                {
+                    receiver.Timer?.Stop();
+                    receiver.Timer?.Close();
+                    // The timer is closed here but not disposed. Dispose on the monitor only reaches
+                    // receivers still in the list.
+                    _receivers.Remove(receiver);
+                    return true;
+                }
 
-            return false;
+                return false;
+            }
         }
 
         private class VideoReceiver
