@@ -7,6 +7,7 @@ using Microsoft.Graph.Users.Item;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -183,7 +184,7 @@ namespace BravoTo.Modules.GraphApiInterface
 			if (!useDateFilter)
 			{
 				// Without a date filter the window is one month back to three months ahead, and
-				// recurring occurrences are excluded so each series appears once as its master.
+				// recurring series appear as their individual occurrences within that window.
 				startDate = today.AddMonths(-1);
 				endDate = today.AddMonths(3);
 			}
@@ -209,7 +210,7 @@ namespace BravoTo.Modules.GraphApiInterface
 					requestConfig.QueryParameters.Filter = $"startswith(subject,'{escapedSearchStr}')";
 					if (!useDateFilter)
 					{
-						requestConfig.QueryParameters.Filter += " and type ne 'occurrence'";
+						requestConfig.QueryParameters.Filter += " and type ne 'seriesMaster'";
 					}
 					requestConfig.QueryParameters.Orderby = new[] { "start/dateTime desc" };
 					requestConfig.QueryParameters.Top = maxRecords;
@@ -462,8 +463,8 @@ namespace BravoTo.Modules.GraphApiInterface
 		}
 
 		/// <summary>
-		/// Start and end strings are parsed as DateTime, then stored as DateTimeOffset using the
-		/// local offset.
+		/// Start and end strings are parsed as UTC DateTime, then stored as DateTimeOffset with a
+		/// zero offset.
 		/// </summary>
 		private static MsOnlineMeeting ParseMeeting(Microsoft.Graph.Models.Event evt)
         {
@@ -472,8 +473,8 @@ namespace BravoTo.Modules.GraphApiInterface
 				Id = evt.Id,
 				Subject = evt.Subject,
 				JoinUrl = evt.OnlineMeeting.JoinUrl,
-				StartDateTime = DateTime.Parse(evt.Start.DateTime),
-				EndDateTime = DateTime.Parse(evt.End.DateTime),
+				StartDateTime = DateTime.Parse(evt.Start.DateTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
+				EndDateTime = DateTime.Parse(evt.End.DateTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
 				Organizer = evt.Organizer.EmailAddress.Address,
 				Attendees = evt.Attendees.Select(a => a.EmailAddress.Address).ToArray(),
 				IsCancelled = evt.IsCancelled.GetValueOrDefault(false),
