@@ -77,7 +77,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
         {
             _recordingTimer.Stop();
 
-            _recordedMessages.Clear();
+            lock (_recordedMessages) _recordedMessages.Clear();
             LastRecordingStart = DateTime.Now;
             _recordingTimer.Start();
         }
@@ -105,7 +105,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
         /// </summary>
         public List<string> GetLastRecordedMessages()
         {
-            return _recordedMessages.ToList();
+            lock (_recordedMessages) return _recordedMessages.ToList();
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
         private void OnRequestInTraceEvent(SIPEndPoint localSIPEndPoint,
             SIPEndPoint remoteEndPoint, SIPRequest sipRequest)
         {
-            // Trace events arrive on transport threads, so adding to the list can overlap with
+            // Trace events arrive on transport threads, so adding to the list is locked against
             // Clear or ToList on other threads.
             if (IsRecording())
             {
@@ -127,7 +127,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Rx <-<-<-<- {DateTime.Now}\n" +
                     $"{sipRequest}";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -140,7 +140,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Tx ->->->-> {DateTime.Now}\n" +
                     $"{sipRequest}";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -153,7 +153,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Rx <-<-<-<- {DateTime.Now}\n" +
                     $"{sipResponse}";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -166,7 +166,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Tx ->->->-> {DateTime.Now}\n" +
                     $"{sipResponse}";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -185,7 +185,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Message: {message}\n" +
                     $"Raw Message: {rawMessage}\n";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -202,7 +202,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Message: {message}\n" +
                     $"Raw Message: {rawMessage}\n";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -217,7 +217,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"{DateTime.Now} Request retransmit {retransmitNumber} for request {sipRequest.StatusLine}, " +
                     $"initial transmit {DateTime.Now.Subtract(sipTransaction.InitialTransmit).TotalSeconds.ToString("0.###")}s ago.\n";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -230,7 +230,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"{DateTime.Now} Response retransmit {retransmitNumber} for response {sipResponse.ShortDescription}, " +
                     $"initial transmit {DateTime.Now.Subtract(sipTransaction.InitialTransmit).TotalSeconds.ToString("0.###")}s ago.\n";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
 
@@ -244,7 +244,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"STUN request received.\n" +
                     $"Local endpoint: {localEndPoint}, Remote endpoint: {remoteEndPoint}\n";
 
-                _recordedMessages.Add(msg);
+                lock (_recordedMessages) _recordedMessages.Add(msg);
             }
         }
     }
