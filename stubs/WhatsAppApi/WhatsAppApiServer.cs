@@ -69,17 +69,6 @@ namespace WhatsAppApi
             MapPost(app, "/calling/settings", ctx => ApiWithBody(ctx, SetCallingSettings));
             app.MapGet("/calling/permissions/{number}", (HttpContext ctx, string number) => Api(ctx, null, key => GetPermission(key, number)));
             MapPost(app, "/calling/calls", ctx => ApiWithBody(ctx, CallAction));
-            MapPost(app, "/calling/calls/{callId}", ctx => ApiWithBody(ctx, (key, body) =>
-            {
-                var callId = (string)ctx.Request.RouteValues["callId"];
-                // The flat form {action, sdp, sdp_type} addresses the call in the path.
-                body["call_id"] = callId;
-                if (body["sdp"] != null)
-                {
-                    body["session"] = new JsonObject { ["sdp_type"] = body["sdp_type"]?.DeepClone(), ["sdp"] = body["sdp"].DeepClone() };
-                }
-                return CallAction(key, body);
-            }));
             MapPost(app, "/messages", ctx => ApiWithBody(ctx, SendMessage));
             app.MapGet("/whatsapp_business/attachments/", (HttpContext ctx) => Api(ctx, null, key => DownloadMedia(ctx.Request.Query["mid"])));
             app.MapGet("/{mediaId}", (HttpContext ctx, string mediaId) => Api(ctx, null, key => GetMediaUrl(mediaId)));

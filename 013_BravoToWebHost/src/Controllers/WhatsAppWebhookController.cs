@@ -73,6 +73,8 @@ namespace BravoTo.WebHost.Controllers
         // Atomically claimed on receipt, released when the call could not be started or once
         // the end of the call has been logged.
         private static readonly ConcurrentDictionary<string, bool> _handledCallIds = new ConcurrentDictionary<string, bool>();
+        // Detaches the WhatsApp tool event handlers of an incoming call, keyed by call id.
+        private static readonly ConcurrentDictionary<string, Action> _callCleanups = new ConcurrentDictionary<string, Action>();
         // Call ids that already got a "call ended" chat entry, with the time the entry was written.
         // Bounded to the retention period so long-running services do not leak memory.
         private static readonly ConcurrentDictionary<string, DateTime> _loggedCallIds = new ConcurrentDictionary<string, DateTime>();
@@ -787,6 +789,7 @@ namespace BravoTo.WebHost.Controllers
                                             waTools.TerminateCall(callId);
                                         }
 
+                                        if (_callCleanups.TryRemove(callId, out var cleanupHandlers)) cleanupHandlers();
                                         await LogCallEndedMessageAsync(settings, callId, fromNumber, fromName, groupName, false, call);
 
                                         await _hubContext.Clients.Group(groupName)
@@ -1590,17 +1593,14 @@ namespace BravoTo.WebHost.Controllers
                     return BadRequest(new { Success = false, Message = "WhatsApp not configured." });
                 }
 
-                var payload = new
-                {
-                    action = request.Action,
-                    sdp = request.Sdp,
-                    sdp_type = request.SdpType
-                };
+                object payload = string.IsNullOrEmpty(request.Sdp)
+                    ? (object)new { messaging_product = "whatsapp", call_id = request.CallId, action = request.Action }
+                    : (object)new { messaging_product = "whatsapp", call_id = request.CallId, action = request.Action, session = new { sdp_type = request.SdpType, sdp = request.Sdp } };
 
                 var response = await Send360DialogRequestAsync(
                     config.ApiKey,
                     HttpMethod.Post,
-                    _waApi.Url($"calling/calls/{request.CallId}"),
+                    _waApi.Url("calling/calls"),
                     new StringContent(
                         JsonSerializer.Serialize(payload),
                         Encoding.UTF8,
@@ -1674,6 +1674,7 @@ namespace BravoTo.WebHost.Controllers
                 if (onSdpAnswerReady != null) whatsApp.SdpAnswerReady -= onSdpAnswerReady;
                 if (onCallEstablished != null) whatsApp.CallEstablished -= onCallEstablished;
                 if (onCallTerminatedByAgent != null) whatsApp.CallTerminatedByAgent -= onCallTerminatedByAgent;
+                _callCleanups.TryRemove(callId, out _);
             }
 
             onSdpAnswerReady = async (id, sdp) =>
@@ -1704,12 +1705,12 @@ namespace BravoTo.WebHost.Controllers
                 // logged as "Rejected Call" rather than "Missed Call".
                 if (!_callStartTimes.ContainsKey(callId)) _rejectedCallIds[callId] = true;
                 await SendCallAction(callId, "terminate", null, apiKey);
-                // Handlers are detached only on agent hang-up or a failed start; a call ended by
-                // the customer leaves them subscribed, though each one ignores every other call
-                // id.
+                // Handlers are detached on agent hang-up, a failed start, or the terminate
+                // webhook of a call ended by the customer.
                 Cleanup();
             };
             whatsApp.CallTerminatedByAgent += onCallTerminatedByAgent;
+            _callCleanups[callId] = Cleanup;
 
             // On failure the call is rejected at WhatsApp and the claim in _handledCallIds is
             // released so a redelivered connect can retry; on success the claim stays until
