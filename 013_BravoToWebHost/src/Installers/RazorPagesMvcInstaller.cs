@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
@@ -20,7 +21,7 @@ namespace BravoTo.WebHost.Installers
                     policy => policy
                         .AllowAnyHeader()
                         .AllowAnyMethod()
-                        .SetIsOriginAllowed(host => true)
+                        .WithOrigins(configuration.GetSection("Cors:AllowedOrigins").GetChildren().Select(c => c.Value).ToArray())
                         .AllowCredentials());
             });
             services.AddFeatureManagement();
