@@ -55,8 +55,14 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridDevices
             // An invalid update returns Page without reloading Devices, so the list is shown empty
             // next to the errors.
             if (!ModelState.IsValid) return Page();
-            // Unlike adding a device, updating does not check that the new name is unused, so an
-            // edit can give two devices the same name.
+            // Like adding a device, updating checks that the new name is not used by another device.
+            var existingDevices = await _collaborationServerConfig.GetHybridDeviceSettings();
+            if (existingDevices.Any(d => d.Id != Input.Id && string.Equals(d.DeviceName, Input.DeviceName, StringComparison.OrdinalIgnoreCase)))
+            {
+                ModelState.AddModelError("Input.DeviceName", $"A device named {Input.DeviceName} already exists.");
+                Devices = existingDevices.OrderBy(d => d.DeviceName);
+                return Page();
+            }
             var deviceSettings = new HybridDeviceSettingsModel() { Id = Input.Id, DeviceName = Input.DeviceName, DeviceType = Input.DeviceType };
             await _collaborationServerConfig.SetHybridDeviceSettings(deviceSettings);
             StatusMessage = $"Device {Input.DeviceName} successfully updated.";
