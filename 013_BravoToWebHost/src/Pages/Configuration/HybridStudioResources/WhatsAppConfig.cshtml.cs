@@ -176,6 +176,15 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
             StatusMessage = active
                 ? "WhatsApp activated. Incoming messages and calls for this number now come to this studio on this server."
                 : "WhatsApp deactivated for this studio. Its saved settings are unchanged.";
+            if (active)
+            {
+                await PushApiKeyToRunningToolAsync(deviceId, studio, settings.ApiKey);
+                var (callingSaved, callingError) = await PushCallingSettingsToDialogAsync(settings, deviceId, studio);
+                if (!callingSaved)
+                {
+                    StatusMessage += $"\nThe calling update was rejected by WhatsApp: {callingError}";
+                }
+            }
 
             return RedirectToPage(new { deviceId, studio });
         }
