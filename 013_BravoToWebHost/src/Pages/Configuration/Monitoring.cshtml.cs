@@ -103,8 +103,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                     ModelState.AddModelError("Input.SmtpServerPort",
                         "The \"SMTP Server Port\" field must be between 0 and 65535.");
 
-                // A password is required only when none is stored yet. Note that Input.Password is
-                // written into the saved settings as submitted, so an empty field replaces the
+                // A password is required only when none is stored yet. An empty field keeps the
                 // stored value.
                 if (string.IsNullOrEmpty(latestConfiguration?.EmailSender?.EmailPassword) && string.IsNullOrEmpty(Input.Password))
                     ModelState.AddModelError("Input.Password", "Password is required for new configuration.");
@@ -136,7 +135,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                     EmailDisplayName = Input.DisplayName,
                     EmailAddress = Input.EmailAddress,
                     SendMethod = Input.SendMethod,
-                    EmailPassword = Input.Password,
+                    EmailPassword = string.IsNullOrEmpty(Input.Password) ? latestConfiguration?.EmailSender?.EmailPassword : Input.Password,
                     SmtpServerAddress = Input.SmtpServerAddress,
                     SmtpServerPort = Input.SmtpServerPort,
                     UseSslTlsEncryption = Input.UseSslTlsEncryption,
@@ -144,7 +143,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                     CheckCertificateRevocation = Input.CheckCertificateRevocation,
                     GraphApiClientId = Input.GraphApiAppId,
                     GraphApiTenantId = Input.GraphApiTenantId,
-                    GraphApiAppSecret = Input.GraphApiAppSecret,
+                    GraphApiAppSecret = string.IsNullOrEmpty(Input.GraphApiAppSecret) ? latestConfiguration?.EmailSender?.GraphApiAppSecret : Input.GraphApiAppSecret,
                     ExpirationDate = Input.ExpirationDate,
                 },
             };
