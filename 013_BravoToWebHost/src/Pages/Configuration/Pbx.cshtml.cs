@@ -63,10 +63,12 @@ namespace BravoTo.WebHost.Pages.Configuration
 
         public async Task<IActionResult> OnPostAsync()
         {
-            // When validation fails, AvailableIps is not reloaded, so the returned page shows it
-            // empty.
+            // When validation fails, AvailableIps is reloaded so the returned page lists it again.
             if (!ModelState.IsValid)
+            {
+                AvailableIps = _collaborationServerConfig.GetPbxSettings().AvailableIps;
                 return Page();
+            }
 
             var settings = new PbxSettingsModel()
             {
