@@ -61,8 +61,8 @@ namespace BravoTo.WebHost.Pages.Home
                 var teamsConnectionSettings = _collaborationServerConfiguration.GetTeamsConnectionSettings();
 
                 // A missing settings object or certificate value is passed on as an empty string.
-                // The lines after it still read teamsConnectionSettings without a null check, so
-                // the ServerUrl line fails when no settings exist.
+                // The lines after it read teamsConnectionSettings null-safely, so missing settings
+                // leave ServerUrl, MediaFqdn and Certificate null.
                 var certificate = _msTeamsCertificateValidator.GetCertificate(teamsConnectionSettings?.Certificate ?? "");
 
                 var certificateExpiryInfo = _msTeamsCertificateValidator.GetExpiryDate(certificate);
@@ -70,9 +70,9 @@ namespace BravoTo.WebHost.Pages.Home
 
                 MsTeamsInfo = new MsTeamsMonitorInfo
                 {
-                    ServerUrl = teamsConnectionSettings.ServerUrl,
-                    MediaFqdn = teamsConnectionSettings.MediaFqdn,
-                    Certificate = teamsConnectionSettings.Certificate,
+                    ServerUrl = teamsConnectionSettings?.ServerUrl,
+                    MediaFqdn = teamsConnectionSettings?.MediaFqdn,
+                    Certificate = teamsConnectionSettings?.Certificate,
                     Errors = teamsMonitor.ConnectionInfo.ConfigErrors,
                     CertificateExpiryDate = certificateExpiryInfo.ExpiryDate,
                     CertificateLastingTime = certificateExpiryInfo.DaysLeft,
