@@ -75,7 +75,8 @@ public class MsTeamsCertificateValidator : IDisposable
                     }
                     else
                     {
-                        _logger.Information("No thumbprint for MS-Teams certificate was found");
+                        GetExpiryDate(cert);
+                        _logger.Information("No MS-Teams certificate was found for the configured thumbprint");
                     }
 
                         break;
