@@ -137,31 +137,31 @@ namespace BravoTo.WebHost.Services.VideoStreaming
 		}
 
 		/// <summary>
-		/// Only the first entry found for the connection is freed. If the connection holds several
-		/// accounts, the rest stay reserved.
+		/// Every entry held by the connection is freed.
 		/// </summary>
 		public void FreeLine(string connectionId)
 		{
 			var dName = "";
 			var aIndex = 0;
+			StreamingConnection[] held;
 
 			lock (_restrictedConnectionsLock)
 			{
-				var temp = _restrictedConnections
+				held = _restrictedConnections
 					.Where(c => (c.Value.ConnectionId == connectionId))
 					.Select(c => (c.Value))
-					.FirstOrDefault();
-
-				if (temp != null)
-				{
-					dName = temp.DeviceName;
-					aIndex = temp.AccountIndex;
-				}
+					.ToArray();
 			}
 
-			if (!string.IsNullOrEmpty(dName) && aIndex > 0)
+			foreach (var temp in held)
 			{
-				TryFreeLine(connectionId, dName, aIndex);
+				dName = temp.DeviceName;
+				aIndex = temp.AccountIndex;
+
+				if (!string.IsNullOrEmpty(dName) && aIndex > 0)
+				{
+					TryFreeLine(connectionId, dName, aIndex);
+				}
 			}
 		}
 
