@@ -125,6 +125,7 @@ namespace BravoTo.WebHost
                     // This quick hack is required to redirect to index instead of /Account/SignedOut pages
                     // which don't exist in this case.
                     context.HttpContext.Response.Redirect("/");
+                    context.Result = RuleResult.EndResponse;
                 }
             }));
 
