@@ -73,7 +73,9 @@ namespace WebRtcInvitationModule.Services.Email
         email.Body = builder.ToMessageBody();
 
         // --- Send Email ---
-        var sslTls = _config.UseSslTlsEncryption ? SecureSocketOptions.Auto : SecureSocketOptions.None;
+        var sslTls = _config.UseSslTlsEncryption
+          ? (_config.SmtpServerPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls)
+          : SecureSocketOptions.None;
         using var smtp = new SmtpClient();
 
         // Socket and timeout failures are rethrown with a user-facing message; the outer catch
