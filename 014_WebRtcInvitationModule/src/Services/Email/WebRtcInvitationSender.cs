@@ -24,10 +24,9 @@ namespace WebRtcInvitationModule.Services.Email
     // --- Helper methods for template processing ---
     private static string EncodeSubjectTemplate(string template, WebRtcInvitationInfo invitationInfo)
     {
-      // The template is HTML-encoded first and placeholders replaced afterwards; subject values
-      // are inserted unencoded and line breaks dropped so the subject stays one line.
-      return WebUtility
-          .HtmlEncode(template)
+      // The subject is plain text, so neither the template nor the subject values are encoded;
+      // line breaks are dropped so the subject stays one line.
+      return template
           .Replace("\n", "")
           .Replace("\r", "")
           .Replace("{FNA}", invitationInfo.FirstName)
