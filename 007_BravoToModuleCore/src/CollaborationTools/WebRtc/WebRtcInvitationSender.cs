@@ -26,9 +26,9 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc
         /// </summary>
         private string EncodeSubjectTemplate(string template, WebRtcInvitationInfo invitationInfo)
         {
-            // The template is HTML-encoded before placeholders are replaced, so the inserted names
-            // and label go in as given, without encoding.
-            return WebUtility.HtmlEncode(template)
+            // The subject is plain text, so neither the template nor the inserted names and label
+            // are encoded.
+            return template
                 .Replace("\n", "")
                 .Replace("\r", "")
                 .Replace(WebRtcInvitationTemplate.FirstNameReplaceString, invitationInfo.FirstName)
