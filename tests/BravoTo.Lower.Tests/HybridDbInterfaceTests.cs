@@ -48,6 +48,8 @@ namespace BravoTo.Lower.Tests
             await _db.SaveWhatsAppReplyAsync("m3", "Thanks Ben", "Anna", "491705555", Business);
 
             Assert.Equal(3, await _db.CountWhatsAppMessagesAsync("dev-1", 1, Business));
+            // The staff's reply row does not lend its sender's name to the client.
+            Assert.Equal("Ben", await _db.GetLatestClientNameAsync("491705555", Business));
 
             // Without a filter only the last seven days are listed, oldest first.
             var (recent, recentTotal) = await _db.GetWhatsAppMessagesAsync("dev-1", 1, Business);

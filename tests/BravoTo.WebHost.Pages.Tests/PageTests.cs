@@ -86,17 +86,22 @@ namespace BravoTo.WebHost.Tests
 
                 await Post(run.Client, "/Configuration/Pbx", null, new() { ["Input.Ip"] = "127.0.0.1", ["Input.Port"] = HostRun.FreeUdpPort().ToString() });
                 await Post(run.Client, "/Configuration/Security", null, new() { ["Input.BlockApiAccessFromPublicUrl"] = "true" });
-                await Post(run.Client, "/Configuration/Monitoring", "Save", new()
+                // A second save with the password field left blank keeps the stored password.
+                foreach (var password in new[] { "Smtp-Secret1", "" })
                 {
-                    ["Input.Enabled"] = "true",
-                    ["Input.AdministratorEmails"] = "ops@studio.test",
-                    ["Input.SendMethod"] = "1",
-                    ["Input.DisplayName"] = "Monitor",
-                    ["Input.EmailAddress"] = "monitor@studio.test",
-                    ["Input.SmtpServerAddress"] = "smtp.studio.test",
-                    ["Input.SmtpServerPort"] = "2525",
-                    ["Input.Password"] = "Smtp-Secret1"
-                });
+                    await Post(run.Client, "/Configuration/Monitoring", "Save", new()
+                    {
+                        ["Input.Enabled"] = "true",
+                        ["Input.AdministratorEmails"] = "ops@studio.test",
+                        ["Input.SendMethod"] = "1",
+                        ["Input.DisplayName"] = "Monitor",
+                        ["Input.EmailAddress"] = "monitor@studio.test",
+                        ["Input.SmtpServerAddress"] = "smtp.studio.test",
+                        ["Input.SmtpServerPort"] = "2525",
+                        ["Input.Password"] = password
+                    });
+                }
+                Assert.Equal("Smtp-Secret1", (await run.Configuration.GetMonitoringSettings()).EmailSender.EmailPassword);
                 await Post(run.Client, "/Configuration/ConnectionQuality", "Save", new()
                 {
                     ["Input.Enabled"] = "true",
@@ -250,6 +255,13 @@ namespace BravoTo.WebHost.Tests
                 new() { ["Input.DeviceName"] = "", ["Input.DeviceType"] = nameof(HybridDeviceType.MAGIC_TH6) }, HttpStatusCode.OK);
             Assert.Contains("The &quot;Device Name&quot; field is requiered", await emptyName.Content.ReadAsStringAsync());
             Assert.Empty(await run.Configuration.GetHybridDeviceSettings());
+
+            await AddDevice(run, "Desk1");
+            string desk2 = await AddDevice(run, "Desk2");
+            var takenName = await Post(run.Client, "/Configuration/Devices?deviceId=" + desk2, "Update",
+                new() { ["Input.Id"] = desk2, ["Input.DeviceName"] = "DESK1", ["Input.DeviceType"] = nameof(HybridDeviceType.MAGIC_TH6) }, HttpStatusCode.OK);
+            Assert.Contains("A device named DESK1 already exists.", await takenName.Content.ReadAsStringAsync());
+            Assert.Equal("Desk2", (await run.Configuration.GetHybridDeviceSettings(desk2)).DeviceName);
 
             var badIp = await Post(run.Client, "/Configuration/Pbx", null, new() { ["Input.Ip"] = "300.1.2", ["Input.Port"] = "5064" }, HttpStatusCode.OK);
             Assert.Contains("must be a valid IP address", await badIp.Content.ReadAsStringAsync());

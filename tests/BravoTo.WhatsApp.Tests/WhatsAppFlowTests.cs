@@ -144,6 +144,10 @@ namespace BravoTo.WhatsApp.Tests
             Assert.Equal("wacid.in-1", (string)answer["call_id"]);
             Assert.Equal("answer", (string)answer["session"]["sdp_type"]);
             Assert.StartsWith("v=0", (string)answer["session"]["sdp"]);
+
+            // The studio hangs up through the call action endpoint.
+            var hangUp = await _client.PostAsJsonAsync($"/whatsapp/calling/action?deviceId={Device}&studio=1", new { CallId = "wacid.in-1", Action = "terminate" });
+            Assert.True((bool)(await hangUp.Content.ReadFromJsonAsync<JsonObject>())["success"]);
         }
 
         [Fact]

@@ -83,11 +83,13 @@ public sealed class EmailTests : IDisposable
         var sender = new WebRtcInvitationSender(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
         var info = new WebRtcInvitationInfo { TargetMail = "bob@example.test", FirstName = "Bob", LastName = "Guest", Label = "Late show", Link = "https://guests.example.test/webrtc?id=abc" };
 
-        var result = await sender.SendInvitation(Sender(_smtp.Configuration.Port), WebRtcInvitationTemplate.DefaultTemplate, info);
+        var template = new WebRtcInvitationTemplate { SubjectTemplate = "Q&A: " + WebRtcInvitationTemplate.DefaultTemplate.SubjectTemplate, BodyTemplate = WebRtcInvitationTemplate.DefaultTemplate.BodyTemplate };
+
+        var result = await sender.SendInvitation(Sender(_smtp.Configuration.Port), template, info);
 
         Assert.True(result.Success, result.ErrorMessage);
         var mail = await _received.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        Assert.Equal("WebRTC Email Invitation - Late show", mail.Subject);
+        Assert.Equal("Q&A: WebRTC Email Invitation - Late show", mail.Subject);
         Assert.Contains("Dear Bob Guest", mail.HtmlBody);
         Assert.Contains("<a href=\"https://guests.example.test/webrtc?id=abc\">Open Link</a>", mail.HtmlBody);
         var qr = Assert.Single(mail.BodyParts.OfType<MimePart>(), p => p.ContentType.MimeType == "image/bmp");
