@@ -3,8 +3,8 @@ using BravoTo.WebHost.Models.ApiModels;
 using BravoTo.WebHost.Services.Configuator;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
 using BravoTo.Module.Core.Models;
+using Microsoft.AspNetCore.Mvc.RazorPages;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
@@ -13,17 +13,9 @@ using System.Threading.Tasks;
 namespace BravoTo.WebHost.Pages.Configuration.HybridDevices
 {
     [Authorize]
-    public class AddHybridDeviceModel : PageModel
+    public class HybridDevicesListModel : PageModel
     {
         private readonly ICollaborationServerConfiguration _collaborationServerConfig;
-
-        public BreadCrumbInfo[] BreadCrumbInfos = { new BreadCrumbInfo { DisplayName = "Configuration", Path = "/Configuration" }, new BreadCrumbInfo { DisplayName = "Devices", Path = "/Configuration/Devices" }, new BreadCrumbInfo { DisplayName = "Add Device" } };
-        public IEnumerable<HybridDeviceSettingsModel> Devices { get; private set; } = Enumerable.Empty<HybridDeviceSettingsModel>();
-
-        public AddHybridDeviceModel(ICollaborationServerConfiguration collaborationServerConfig)
-        {
-            _collaborationServerConfig = collaborationServerConfig;
-        }
 
         [TempData]
         public string StatusMessage { get; set; }
@@ -31,43 +23,85 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridDevices
         [BindProperty]
         public InputModel Input { get; set; }
 
-        public void OnGet()
+        public BreadCrumbInfo[] BreadCrumbInfos = { new BreadCrumbInfo { DisplayName = "Configuration", Path = "/Configuration" }, new BreadCrumbInfo { DisplayName = "Devices" } };
+        public IEnumerable<HybridDeviceSettingsModel> Devices { get; private set; } = Enumerable.Empty<HybridDeviceSettingsModel>();
+
+        public HybridDevicesListModel(ICollaborationServerConfiguration collaborationServerConfig)
         {
+            _collaborationServerConfig = collaborationServerConfig;
         }
 
-        public async Task<IActionResult> OnPostAsync()
+        public async Task<IActionResult> OnGetAsync(string deviceId)
         {
-            if (!ModelState.IsValid) return Page();
-
-            // The existing devices are loaded only once the input is valid, so an invalid form is
-            // shown again without them.
-            Devices = await _collaborationServerConfig.GetHybridDeviceSettings();
-            foreach (var device in Devices)
+            var devices = await _collaborationServerConfig.GetHybridDeviceSettings();
+            // The list is sorted by name on every load, so the order does not depend on how the
+            // devices are stored.
+            Devices = devices.OrderBy(d => d.DeviceName);
+            if (!string.IsNullOrEmpty(deviceId))
             {
-                // Names are compared without regard to case, so "Studio-A" and "studio-a" count as
-                // the same name.
-                if (Input.DeviceName.ToLower() == device.DeviceName.ToLower())
+                // An unknown or missing deviceId leaves Input null, so the page shows the plain
+                // list without an edit form.
+                var device = Devices.FirstOrDefault(d => d.Id == deviceId);
+                if (device != null)
                 {
-                    StatusMessage = $"Error: Device Name already in use.";
-                    return Page();
+                    Input = new InputModel { Id = device.Id, DeviceName = device.DeviceName, DeviceType = device.DeviceType };
                 }
             }
-            var newDevice = new HybridDeviceSettingsModel { DeviceName = Input.DeviceName, DeviceType = Input.DeviceType };
-            await _collaborationServerConfig.SetHybridDeviceSettings(newDevice);
+            return Page();
+        }
 
-            StatusMessage = $"Device {Input.DeviceName} successfully created.";
+        public async Task<IActionResult> OnPostUpdateAsync()
+        {
+            // An invalid update returns Page without reloading Devices, so the list is shown empty
+            // next to the errors.
+            if (!ModelState.IsValid) return Page();
+            // Like adding a device, updating checks that the new name is not used by another device.
+            var existingDevices = await _collaborationServerConfig.GetHybridDeviceSettings();
+            if (existingDevices.Any(d => d.Id != Input.Id && string.Equals(d.DeviceName, Input.DeviceName, StringComparison.OrdinalIgnoreCase)))
+            {
+                ModelState.AddModelError("Input.DeviceName", $"A device named {Input.DeviceName} already exists.");
+                Devices = existingDevices.OrderBy(d => d.DeviceName);
+                return Page();
+            }
+            var deviceSettings = new HybridDeviceSettingsModel() { Id = Input.Id, DeviceName = Input.DeviceName, DeviceType = Input.DeviceType };
+            await _collaborationServerConfig.SetHybridDeviceSettings(deviceSettings);
+            StatusMessage = $"Device {Input.DeviceName} successfully updated.";
+            // Clearing Input is only for the current request; the redirect that follows starts a
+            // new request, which binds afresh.
+            Input = null;
+            return LocalRedirect("/Configuration/Devices");
+        }
 
-            // StatusMessage is TempData, so it survives this redirect and is shown on the device
-            // list.
-            return RedirectToPage("/Configuration/HybridDevices/ConfiguredDevices");
+        public IActionResult OnPostCancelEditing()
+        {
+            Input = null;
+            return LocalRedirect("/Configuration/Devices");
+        }
+
+        public async Task<IActionResult> OnPostDeleteAsync(string deviceId)
+        {
+            // Removing a device does not remove that device's studio WhatsApp settings.
+            var device = await _collaborationServerConfig.GetHybridDeviceSettings(deviceId);
+            if (device != null)
+            {
+                var deviceName = device.DeviceName;
+                await _collaborationServerConfig.RemoveHybridDeviceSettings(deviceId);
+                StatusMessage = $"Device {deviceName} successfully removed.";
+            }
+            else
+            {
+                StatusMessage = "Error: Device not found.";
+            }
+            // An unknown id only sets an error message; the list is shown again either way.
+            return RedirectToPage();
         }
 
         public class InputModel
         {
             public string Id { get; set; }
-            [Required(ErrorMessage = "The \"Device Name\" field is requiered")]
+            [Required(ErrorMessage = "The \"Device\" field is requiered")]
             [StringLength(20, ErrorMessage = "The field requires a minimum of 3 characters and a maximum of 20.", MinimumLength = 3)]
-            [RegularExpression(@"^[a-zA-Z0-9-.\\/]+$", ErrorMessage = @"The following characters may be entered in the ""Device Name"" field: a-z A-Z 0-9 . \ / -")]
+            [RegularExpression(@"^[a-zA-Z0-9-.\\/]+$", ErrorMessage = @"The following characters may be entered in the ""Device"" field: a-z A-Z 0-9 . \ / -")]
             public string DeviceName { get; set; }
 
             [Required]
