@@ -198,9 +198,9 @@ namespace BravoTo.WebHost.Logging
                     {
                         LogEventReader reader = new LogEventReader(sr);
 
-                        while (reader.TryRead(out LogEvent lgevnt))
+                        while (reader.TryRead(out LogEvent logEvent))
                         {
-                            logEvents.Add(lgevnt);
+                            logEvents.Add(logEvent);
                         }
 
                         return logEvents;

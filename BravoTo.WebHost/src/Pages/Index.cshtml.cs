@@ -136,16 +136,16 @@ namespace BravoTo.WebHost.Pages
                 AccountIndex = accountIndex
             };
 
-            var collaborationDeviceInfo = _collaborationServer.CollaborationTools.GetCalls(deviceName).FirstOrDefault(c => c.AccountIndex == accountIndex);
+            var callInfo = _collaborationServer.CollaborationTools.GetCalls(deviceName).FirstOrDefault(c => c.AccountIndex == accountIndex);
             // With no matching call the dialog still renders, carrying only the device name and
             // account index.
-            if (collaborationDeviceInfo != null)
+            if (callInfo != null)
             {
-                viewModel.Studio = collaborationDeviceInfo.Studio;
-                viewModel.Tool = collaborationDeviceInfo.Tool;
-                viewModel.TargetName = collaborationDeviceInfo.DisplayName;
-                viewModel.AudioCodec = collaborationDeviceInfo.AudioCodec;
-                viewModel.VideoCodec = collaborationDeviceInfo.VideoCodec;
+                viewModel.Studio = callInfo.Studio;
+                viewModel.Tool = callInfo.Tool;
+                viewModel.TargetName = callInfo.DisplayName;
+                viewModel.AudioCodec = callInfo.AudioCodec;
+                viewModel.VideoCodec = callInfo.VideoCodec;
             }
             
             return new PartialViewResult
@@ -186,7 +186,7 @@ namespace BravoTo.WebHost.Pages
                 var teamsMonitor = await _collaborationServerConfig.GetTeamsMonitor();
                 // Deferred query over the bot registrations; it is re-evaluated for each studio
                 // inside the loop below.
-                var securityStatusInfos = teamsMonitor.BotRegistrations.Where(b => b.DeviceName == device.DeviceName);
+                var botRegistrations = teamsMonitor.BotRegistrations.Where(b => b.DeviceName == device.DeviceName);
 
                 // Get config for all studios
                 for (var studio = 1; studio <= device.DeviceInfos.StudioCount; studio++)
@@ -194,16 +194,16 @@ namespace BravoTo.WebHost.Pages
                     var studioConfig = new HybridStudioCollaborationToolsInfo();
 
                     // Filter by studio
-                    var securityStatusInfo = securityStatusInfos.FirstOrDefault(s => s.Studio == studio);
+                    var botRegistration = botRegistrations.FirstOrDefault(s => s.Studio == studio);
                     // Each tool section (Teams, WebRTC, NDI) is left null on the studio entry when
                     // its config is absent, so the view must handle missing sections.
-                    if (securityStatusInfo != null)
+                    if (botRegistration != null)
                     {
                         studioConfig.MsTeams = new HybridStudioCollaborationToolMsTeamsInfo
                         {
-                            BotName = securityStatusInfo.Name,
-                            IsValid = securityStatusInfo.IsValid,
-                            ErrorMessage = securityStatusInfo.ErrorMessage
+                            BotName = botRegistration.Name,
+                            IsValid = botRegistration.IsValid,
+                            ErrorMessage = botRegistration.ErrorMessage
                         };
                     }
 

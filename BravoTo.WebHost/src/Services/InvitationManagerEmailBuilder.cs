@@ -153,7 +153,7 @@ namespace BravoTo.WebHost.Services
         private static JObject ResolveDefaultTemplate(JArray templates, JArray signatures, string hybridDeviceId, int studio)
         {
             // "{device id}_st{studio}", the consumer studio key
-            string studiosKey = hybridDeviceId + "_st" + studio;
+            string studioKey = hybridDeviceId + "_st" + studio;
             // First pass: a non-hidden default template wins only if its saved signature belongs
             // to this device and to the "{device}_st{studio}" key, e.g. device "hd1" with studio 2
             // needs studioId "hd1_st2".
@@ -165,7 +165,7 @@ namespace BravoTo.WebHost.Services
                 {
                     var sigId = Str(t, "signatureId");
                     var sig = sigId == null ? null : signatures.OfType<JObject>().FirstOrDefault(s => Str(s, "id") == sigId);
-                    if (sig != null && Str(sig, "deviceId") == hybridDeviceId && Str(sig, "studioId") == studiosKey)
+                    if (sig != null && Str(sig, "deviceId") == hybridDeviceId && Str(sig, "studioId") == studioKey)
                     {
                         return t;
                     }

@@ -119,7 +119,7 @@ namespace WebRtcInvitationModule.Models
     /// Keyed by DeviceType; names repeat across keys, so a type is identified only by its number,
     /// not by its name.
     /// </summary>
-    public static readonly Dictionary<int, (string Name, int LineCount, int ChannelCount)> ByType = new()
+    public static readonly Dictionary<int, (string Name, int StudioCount, int LineCount)> ByType = new()
     {
       { 0, ("MAGIC TH1 Go", 1, 1) },
       { 1, ("MAGIC TH2 Plus", 1, 2) },

@@ -150,7 +150,7 @@ public class InvitationsService
         foreach (var device in config.HybridDevices)
         {
             var studioCount = HybridDeviceTypes.ByType.TryGetValue(device.DeviceType, out var record)
-                ? record.Item2
+                ? record.StudioCount
                 : 0;
 
             for (int studio = 1; studio <= studioCount; studio++)
@@ -909,9 +909,9 @@ public class InvitationsService
         try
         {
             var info = TimeZoneInfo.FindSystemTimeZoneById(tz);
-            var now  = info.GetUtcOffset(DateTime.UtcNow);
-            var sign = now >= TimeSpan.Zero ? "+" : "-";
-            var abs  = now.Duration();
+            var offset = info.GetUtcOffset(DateTime.UtcNow);
+            var sign = offset >= TimeSpan.Zero ? "+" : "-";
+            var abs  = offset.Duration();
             gmtOffset = "GMT" + sign + abs.Hours + (abs.Minutes > 0 ? ":" + abs.Minutes.ToString("00") : "");
         }
         catch (TimeZoneNotFoundException)

@@ -268,10 +268,10 @@
   }
 
   function fillLines(f, checked) {
-    var lower = checked.map(function (c) { return String(c).toUpperCase(); });
+    var upper = checked.map(function (c) { return String(c).toUpperCase(); });
     var lines = state.lookups.callInLines.filter(function (l) { return l.studioId === f.studioId.value; });
     $('lineChecks').innerHTML = lines.length ? lines.map(function (l) {
-      return '<label class="check"><input type="checkbox" name="line" value="' + esc(l.id) + '"' + (lower.indexOf(l.id.toUpperCase()) >= 0 ? ' checked' : '') + '> ' + esc(l.id + ' ' + l.label) + '</label>';
+      return '<label class="check"><input type="checkbox" name="line" value="' + esc(l.id) + '"' + (upper.indexOf(l.id.toUpperCase()) >= 0 ? ' checked' : '') + '> ' + esc(l.id + ' ' + l.label) + '</label>';
     }).join('') : '<span class="muted">no WebRTC call-in lines in this studio</span>';
   }
 

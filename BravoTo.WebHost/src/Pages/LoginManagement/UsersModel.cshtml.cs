@@ -71,8 +71,8 @@ namespace BravoTo.WebHost.Pages.LoginManagement
             }
             Users = userDatas;
 
-            var user1 = await _userManager.GetUserAsync(User);
-            UserId = user1 is null ? null : user1.Id;
+            var currentUser = await _userManager.GetUserAsync(User);
+            UserId = currentUser is null ? null : currentUser.Id;
 
             return Page();
         }

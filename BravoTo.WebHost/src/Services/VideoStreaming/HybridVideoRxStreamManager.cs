@@ -51,9 +51,9 @@ namespace BravoTo.WebHost.Services.VideoStreaming
 			// account cannot both pass the null check.
 			lock (_restrictedConnectionsLock)
 			{
-				var test = GetConnection(deviceName, accountIndex);
+				var existing = GetConnection(deviceName, accountIndex);
 
-				if (test == null)
+				if (existing == null)
 				{
 					var callIdentifier = GetCallIdentifier(deviceName, accountIndex);
 					var c = new StreamingConnection(connectionId, deviceName, accountIndex);
@@ -153,10 +153,10 @@ namespace BravoTo.WebHost.Services.VideoStreaming
 					.ToArray();
 			}
 
-			foreach (var temp in held)
+			foreach (var connection in held)
 			{
-				dName = temp.DeviceName;
-				aIndex = temp.AccountIndex;
+				dName = connection.DeviceName;
+				aIndex = connection.AccountIndex;
 
 				if (!string.IsNullOrEmpty(dName) && aIndex > 0)
 				{
@@ -174,14 +174,14 @@ namespace BravoTo.WebHost.Services.VideoStreaming
 
 			lock (_restrictedConnectionsLock)
 			{
-				var temp = _restrictedConnections
+				var connection = _restrictedConnections
 					.Where(c => (c.Value.ConnectionId == connectionId))
 					.Select(c => (c.Value))
 					.FirstOrDefault();
 				
-				if (temp != null)
+				if (connection != null)
 				{
-					aIndex = temp.AccountIndex;
+					aIndex = connection.AccountIndex;
 				}
 			}
 

@@ -132,8 +132,8 @@ namespace WebRtcInvitationModule.Services.Email
         // enable authentication.
         try
         {
-          var debug = await smtp.SendAsync(email);
-          _logger.LogDebug("Email to {Target} sent. Response: {Response}", options.TargetMail, debug);
+          var response = await smtp.SendAsync(email);
+          _logger.LogDebug("Email to {Target} sent. Response: {Response}", options.TargetMail, response);
         }
         catch (MailKit.Net.Smtp.SmtpProtocolException ex)
         {

@@ -27,7 +27,7 @@ namespace BravoTo.WebHost.Areas.Identity.Data
     }
   }
 
-  public class ProductsDbContextFactory : IDesignTimeDbContextFactory<ApplicationDbContext>
+  public class ApplicationDbContextFactory : IDesignTimeDbContextFactory<ApplicationDbContext>
   {
     /// <summary>
     /// The EF Core tools call this at design time to build the context outside the running host.

@@ -420,9 +420,9 @@ namespace BravoTo.WebHost.Pages.Configuration.HybridStudioResources
 
             // The device type is used as a key into HybridDevices, so a type missing from that
             // table throws here and is not turned into a NotFound.
-            var studios = HybridConstants.HybridDevices[deviceSettings.DeviceType].StudioCount;
+            var studioCount = HybridConstants.HybridDevices[deviceSettings.DeviceType].StudioCount;
 
-            if (studio > studios) return false;
+            if (studio > studioCount) return false;
 
             return true;
         }
