@@ -97,7 +97,7 @@ namespace BravoTo.WebHost
                 .Enrich.WithMachineName()
                 .WriteTo.File(
                     new CompactJsonFormatter(),
-                    path: $"{LoggingConstants.LOG_FILE_PATH}.{"clef"}",
+                    path: $"{LoggingConstants.LOG_FILE_PATH}.clef",
                     restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
                     fileSizeLimitBytes: 1024 * 1024 * 1024,
                     shared: true,

@@ -185,7 +185,7 @@ namespace BravoTo.WebHost
             whatsAppTool.SetApiKeyResolver(async (deviceName, studio) =>
             {
                 var deviceId = await collaborationServerConfig.GetHybridDeviceIdFromDeviceName(deviceName);
-                var configSettings = await collaborationServerConfig.GetWhatsAppSettings(deviceId, (int)studio, false);
+                var configSettings = await collaborationServerConfig.GetWhatsAppSettings(deviceId, studio, false);
 
                 return configSettings?.ApiKey ?? "";
             });

@@ -1324,7 +1324,7 @@ namespace BravoTo.WebHost.Controllers
                     : new CallPermissionInfo { status = "no_permission" };
 
                 // once the callback window is open, keep the grant visible too
-                if (permission.status == "temporary" && permission.expiration_time is > 0 and > 0)
+                if (permission.status == "temporary" && permission.expiration_time is > 0)
                 {
                     lastGrantedUntil = $"{DateTimeOffset.FromUnixTimeSeconds((long)permission.expiration_time).ToLocalTime():dd.MM.yy HH:mm}";
                 }

@@ -171,7 +171,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
             if (_collaborationServerConfig.IsBlockApiCall(Request))
             {
                 log.Warning("Web API {Route} access from public URL", WebApiUrlRoutes.webrtc_createlink);
-                return (ActionResult<string>)Unauthorized();
+                return Unauthorized();
             }
 
             log.Verbose("Web API {Route}: Id={WebRtcLinkId}.", WebApiUrlRoutes.webrtc_createlink, id);
@@ -182,7 +182,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
                 !Enum.IsDefined(typeof(WebApiEncryptionVersion), encVersion))
             {
                 log.Warning("Web API {Route}: Invalid input parameters.", WebApiUrlRoutes.webrtc_createlink);
-                return (ActionResult<string>)BadRequest();
+                return BadRequest();
             }
 
             if (!_collaborationServer.CollaborationTools.IsCollaborationToolAvailable(CollaborationToolType.WebRtc))
@@ -200,7 +200,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
             {
                 link = _collaborationServerConfig.BuildWebRtcSessionLink(webRtcSettings.BaseUrl, id, hybridDeviceId, studio);
             }
-            return (ActionResult<string>)WebApiResponseHelper.CreateResponse(link, (WebApiEncryptionVersion)encVersion);
+            return WebApiResponseHelper.CreateResponse(link, (WebApiEncryptionVersion)encVersion);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
             if (_collaborationServerConfig.IsBlockApiCall(Request))
             {
                 log.Warning("Web API {Route} access from public URL", WebApiUrlRoutes.webrtc_sendinvitation);
-                return (ActionResult<string>)Unauthorized();
+                return Unauthorized();
             }
 
             log.Verbose("Web API {Route}: Id={WebRtcLinkId}.", WebApiUrlRoutes.webrtc_sendinvitation, id);
@@ -223,7 +223,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
                 !Enum.IsDefined(typeof(WebApiEncryptionVersion), encVersion))
             {
                 log.Warning("Web API {Route}: Invalid input parameters.", WebApiUrlRoutes.webrtc_sendinvitation);
-                return (ActionResult<string>)BadRequest();
+                return BadRequest();
             }
 
             if (!_collaborationServer.CollaborationTools.TryGetWebRtc(out var webRtc))
@@ -247,7 +247,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
                 // through.
                 return SendInvitationErrorResult(sendResult.ErrorMessage, encVersion);
             }
-            return (ActionResult<string>)WebApiResponseHelper.CreateResponse("", (WebApiEncryptionVersion)encVersion);
+            return WebApiResponseHelper.CreateResponse("", (WebApiEncryptionVersion)encVersion);
         }
 
         /// <summary>
@@ -256,19 +256,19 @@ namespace BravoTo.WebHost.Controllers.WebApi
         private ActionResult<string> WebRtcNotConfiguredResult(int encVersion)
         {
             var msg = WebApiResponseHelper.CreateErrorResponse(WebApiReturnCode.COLLABORATION_TOOL_NOT_AVAILABLE, "", (WebApiEncryptionVersion)encVersion);
-            return (ActionResult<string>)BadRequest(msg);
+            return BadRequest(msg);
         }
 
         private ActionResult<string> HybridDeviceNotRegisteredResult(int encVersion)
         {
             var msg = WebApiResponseHelper.CreateErrorResponse(WebApiReturnCode.HYBRID_DEVICE_NOT_REGISTERED, "", (WebApiEncryptionVersion)encVersion);
-            return (ActionResult<string>)BadRequest(msg);
+            return BadRequest(msg);
         }
 
         private ActionResult<string> SendInvitationErrorResult(string errorMesssage, int encVersion)
         {
             var msg = WebApiResponseHelper.CreateErrorResponse(WebApiReturnCode.EMAIL_SEND_ERROR, errorMesssage, (WebApiEncryptionVersion)encVersion);
-            return (ActionResult<string>)BadRequest(msg);
+            return BadRequest(msg);
         }
     }
 }

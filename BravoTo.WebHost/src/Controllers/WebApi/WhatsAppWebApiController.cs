@@ -32,7 +32,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
             if (_collaborationServerConfig.IsBlockApiCall(Request))
             {
                 log.Warning("Blocked request to {Route} from the public URL (API access from public URL is disabled).", WebApiUrlRoutes.whatsapp_usersearch);
-                return (ActionResult<string>)Unauthorized();
+                return Unauthorized();
             }
 
             log.Verbose("Web API {Route}: PhoneNumber={PhoneNumber}", WebApiUrlRoutes.whatsapp_usersearch, phoneNumber);
@@ -41,7 +41,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
             if (string.IsNullOrEmpty(deviceName) || studio < 0 || !Enum.IsDefined(typeof(WebApiEncryptionVersion), encVersion) || string.IsNullOrWhiteSpace(phoneNumber))
             {
                 log.Warning("Web API {Route}: Invalid input parameters.", WebApiUrlRoutes.whatsapp_usersearch);
-                return (ActionResult<string>)BadRequest();
+                return BadRequest();
             }
 
             // Normalized before the cache lookup, so "+12 345-678" and "12345678" share one cache
@@ -68,7 +68,7 @@ namespace BravoTo.WebHost.Controllers.WebApi
                 Name = found ? name : "",
                 Found = found
             };
-            return (ActionResult<string>)WebApiResponseHelper.CreateResponse(dto, (WebApiEncryptionVersion)encVersion);
+            return WebApiResponseHelper.CreateResponse(dto, (WebApiEncryptionVersion)encVersion);
         }
 
         /// <summary>

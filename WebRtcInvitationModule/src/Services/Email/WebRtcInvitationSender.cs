@@ -93,9 +93,7 @@ namespace WebRtcInvitationModule.Services.Email
         CreateQr = hasQrTemplate
       };
 
-      var result = await CreateSender(emailSenderConfig).Send(options);
-
-      return result;
+      return await CreateSender(emailSenderConfig).Send(options);
     }
 
     /// <summary>
