@@ -16,9 +16,9 @@ namespace BravoTo.WebHost.Identity
             password = password ?? string.Empty;
             var problems = new List<string>();
 
-            if (password.Length < 10)
+            if (password.Length < PasswordRules.RequiredLength)
             {
-                problems.Add($"be at least {10} characters long");
+                problems.Add($"be at least {PasswordRules.RequiredLength} characters long");
             }
             if (!password.Any(c => char.IsDigit(c)))
             {
@@ -36,9 +36,9 @@ namespace BravoTo.WebHost.Identity
             {
                 problems.Add("contain a special character");
             }
-            if (password.Distinct().Count() < 4)
+            if (password.Distinct().Count() < PasswordRules.RequiredUniqueChars)
             {
-                problems.Add($"contain at least {4} different characters");
+                problems.Add($"contain at least {PasswordRules.RequiredUniqueChars} different characters");
             }
 
             return problems;

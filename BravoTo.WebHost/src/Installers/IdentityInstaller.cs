@@ -1,4 +1,5 @@
 using BravoTo.WebHost.Areas.Identity.Data;
+using BravoTo.WebHost.Identity;
 using BravoTo.WebHost.Services;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -33,8 +34,8 @@ namespace BravoTo.WebHost.Installers
                 options.Password.RequireLowercase = true;
                 options.Password.RequireNonAlphanumeric = true;
                 options.Password.RequireUppercase = true;
-                options.Password.RequiredLength = 10;
-                options.Password.RequiredUniqueChars = 4;
+                options.Password.RequiredLength = PasswordRules.RequiredLength;
+                options.Password.RequiredUniqueChars = PasswordRules.RequiredUniqueChars;
                 /// The list of allowed characters in the userName property. In addition to the characters specified in this property
                 /// the upper and lower case latin letters are also considered valid.
                 options.User.AllowedUserNameCharacters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789-._@+/ ";

@@ -55,7 +55,7 @@ namespace BravoTo.WebHost.Pages.Configuration
 
                 DisplayName = monitoringSettings.EmailSender?.EmailDisplayName,
                 EmailAddress = monitoringSettings.EmailSender?.EmailAddress,
-                SendMethod = monitoringSettings.EmailSender?.SendMethod ?? 1,
+                SendMethod = monitoringSettings.EmailSender?.SendMethod ?? EmailSendMethod.Smtp,
                 Password = monitoringSettings.EmailSender?.EmailPassword,
                 SmtpServerAddress = monitoringSettings.EmailSender?.SmtpServerAddress,
                 SmtpServerPort = monitoringSettings.EmailSender?.SmtpServerPort ?? 0,
@@ -93,7 +93,7 @@ namespace BravoTo.WebHost.Pages.Configuration
 
             // SendMethod 1 means SMTP and 0 means the Graph API sender, matching the option values
             // below. Any other value skips both checks.
-            if (Input.SendMethod == 1)
+            if (Input.SendMethod == EmailSendMethod.Smtp)
             {
                 if (string.IsNullOrEmpty(Input.SmtpServerAddress) || Input.SmtpServerAddress.Length < 3)
                     ModelState.AddModelError("Input.SmtpServerAddress",
@@ -108,7 +108,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                 if (string.IsNullOrEmpty(latestConfiguration?.EmailSender?.EmailPassword) && string.IsNullOrEmpty(Input.Password))
                     ModelState.AddModelError("Input.Password", "Password is required for new configuration.");
             }
-            else if (Input.SendMethod == 0)
+            else if (Input.SendMethod == EmailSendMethod.GraphApi)
             {
                 if (string.IsNullOrEmpty(Input.GraphApiAppId))
                     ModelState.AddModelError("Input.GraphApiAppId", "The \"App ID\" field is required.");
@@ -189,7 +189,7 @@ namespace BravoTo.WebHost.Pages.Configuration
                 // SMTP sender.
                 IEmailSender emailSender = emailConfig.SendMethod switch
                 {
-                    0 => new GraphApiEmailSender(emailConfig, _logger),
+                    EmailSendMethod.GraphApi => new GraphApiEmailSender(emailConfig, _logger),
                     _ => new EmailSender(emailConfig, _logger),
                 };
 
