@@ -9,7 +9,6 @@ namespace BravoTo.Module.PelvoNia.Models {
 		WebRtcDualChannel,
 		WhatsApp,
 		// Names used by the callers in Core for the same modes.
-		Juvenator = Teams,
 		StudioEngineer = WebRtcDualChannel,
 		WebRtcClientMode = WhatsApp
 	}

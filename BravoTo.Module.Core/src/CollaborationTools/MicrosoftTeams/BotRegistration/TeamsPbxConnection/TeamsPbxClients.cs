@@ -113,7 +113,7 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration.
             {
                 // The connection mode is set before every place or answer attempt. It stays set
                 // even when the call attempt then throws.
-                client.SetConnectionMode(PbxConnectionMode.Juvenator);
+                client.SetConnectionMode(PbxConnectionMode.Teams);
                 try
                 {
                     await client.CreateCall(name, number, _studio, GetPbxAudioFormats());
@@ -131,7 +131,7 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration.
         {
             if (TryGetClient(pbxClientId, out var client))
             {
-                client.SetConnectionMode(PbxConnectionMode.Juvenator);
+                client.SetConnectionMode(PbxConnectionMode.Teams);
                 try
                 {
                     await client.AnswerCall(GetPbxAudioFormats());
