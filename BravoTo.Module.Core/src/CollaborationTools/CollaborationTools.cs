@@ -396,8 +396,7 @@ namespace BravoTo.Module.Core.CollaborationTools
 			// A new finder is created on every call, so each result reflects a fresh search for
 			// sources.
 			var ndiFinder = new NDI.NDIFinder(true);
-			var sources = ndiFinder.FindSources();
-			return sources;
+			return ndiFinder.FindSources();
 		}
 
 		public IEnumerable<(NdiReceiverInfo ReceiverInfo, NdiVideoReceiverMetrics Metrics)> GetNdiVideoReceiverMetrics()
@@ -635,8 +634,7 @@ namespace BravoTo.Module.Core.CollaborationTools
 			// A new database interface is created for each check, using the given connection
 			// string.
 			var dbService = new HybridDbInterface(connectionString);
-			var connection = await dbService.CheckConnection();
-			return connection;
+			return await dbService.CheckConnection();
 		}
 
 		//------------------------------------------------------------

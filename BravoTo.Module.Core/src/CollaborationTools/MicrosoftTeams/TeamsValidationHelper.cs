@@ -150,9 +150,7 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams
 
             // A device with the same name is allowed only when the studios differ and neither is
             // 0; e.g. studios 1 and 2 pass, while 1 and 1, or 0 and anything, are rejected.
-            var result = collidingDevices.All(d => d.Studio != newDevice.Studio && d.Studio != 0 && newDevice.Studio != 0);
-
-            return result;
+            return collidingDevices.All(d => d.Studio != newDevice.Studio && d.Studio != 0 && newDevice.Studio != 0);
         }
 
         public static bool IsPortAvailable(int port)

@@ -192,7 +192,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
 
             try
             {
-                ((IDisposable)_webRtcClient).Dispose();
+                _webRtcClient.Dispose();
             }
             catch (Exception e)
             {

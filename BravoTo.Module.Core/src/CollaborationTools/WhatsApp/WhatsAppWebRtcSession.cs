@@ -141,7 +141,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             _webRtcClient.AudioReceived -= OnWebRtcAudioReceived;
             UnsubscribePbx();
 
-            try { ((IDisposable)_webRtcClient).Dispose(); }
+            try { _webRtcClient.Dispose(); }
             catch (Exception ex) { _logger.Warning(ex, "Failed to dispose WebRTC client of WhatsApp session {CallId}.", WhatsAppCallId); }
 
             _logger.Debug("WhatsApp session disposed: {CallId}", WhatsAppCallId);

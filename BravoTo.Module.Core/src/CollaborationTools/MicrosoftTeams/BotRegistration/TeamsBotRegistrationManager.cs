@@ -563,8 +563,6 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration
         /// </summary>
         private void OnClientVideo(ClientVideoEventArgs e)
         {
-            // Not used below; the format check reads e.Video.Format directly.
-            var clientFormat = e.Video.Format;
             if (TeamsVideoFormatHelper.TryGetSupportedFormat(e.Video.Width, e.Video.Height, e.Video.Format, e.Video.Fps,
                     out var teamsFormat) &&
                 _registrationHandler.TryGetRegistrationId(e.DeviceName, e.Studio, out var registrationId) &&

@@ -198,8 +198,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WebRtc.DataAccess
             if (string.IsNullOrEmpty(additionalParameters)) return null;
             try
             {
-                var parameters = JsonConvert.DeserializeObject<WebRtcAdditionalParameters>(additionalParameters);
-                return parameters;
+                return JsonConvert.DeserializeObject<WebRtcAdditionalParameters>(additionalParameters);
             }
             catch (Exception ex)
             {

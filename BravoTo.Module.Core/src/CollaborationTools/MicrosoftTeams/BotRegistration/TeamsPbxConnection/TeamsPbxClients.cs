@@ -156,15 +156,14 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration.
             if (TryGetClient(pbxClientId, out var client))
             {
                 var audioFormat = client.GetUsedAudioFormat().ToAudioFormat();
-                var teamsPcm16k = pcm16k;
                 // The outgoing 16 kHz frame is packed into one reused packet payload, so
                 // concurrent calls for different clients would overwrite each other's audio.
                 // Samples beyond 320 would not fit the 640-byte payload.
-                ShortToByteLittleEndian(teamsPcm16k, _teamsAudioReceivePacket.Payload);
+                ShortToByteLittleEndian(pcm16k, _teamsAudioReceivePacket.Payload);
 
                 if (audioFormat.FormatID == PelvoNiaConstants.Pcm16kHzFormat.FormatID)
                 {
-                    client.SendAudio(_teamsAudioReceivePacket, (uint)teamsPcm16k.Length, (int)audioFormat.FormatID);
+                    client.SendAudio(_teamsAudioReceivePacket, (uint)pcm16k.Length, audioFormat.FormatID);
                 }
                 else
                 {
