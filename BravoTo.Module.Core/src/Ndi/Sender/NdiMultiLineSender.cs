@@ -29,7 +29,7 @@ namespace BravoTo.Module.Core.Ndi.Sender
         /// Key is the account and value is the output index. Several accounts on one output are
         /// cleared by SetOutputChannel.
         /// </summary>
-        private readonly ConcurrentDictionary<int, int> _channelAssignment;  // key is the ssioAccountId, value is the NDI sender index
+        private readonly ConcurrentDictionary<int, int> _channelAssignment;  // key is the account index, value is the NDI sender index
 
         protected readonly int _maxNdiSender = 8;
 

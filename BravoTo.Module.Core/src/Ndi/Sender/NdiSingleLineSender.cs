@@ -115,14 +115,14 @@ namespace BravoTo.Module.Core.Ndi.Sender
                 // before the caller details are written.
                 RecreateNdiInterface();
 
-                var oldState = _accountIndex;
+                var previousAccountIndex = _accountIndex;
                 // The previous line is announced off air and moved to channel 0 before the new
                 // line is announced on channel 1.
-                if (oldState != accountIndex)
+                if (previousAccountIndex != accountIndex)
                 {
                     _accountIndex = 0;
-                    OutputChannelSelectionChanged?.Invoke(oldState, 0);
-                    OutputStateChanged?.Invoke(oldState, false);
+                    OutputChannelSelectionChanged?.Invoke(previousAccountIndex, 0);
+                    OutputStateChanged?.Invoke(previousAccountIndex, false);
                 }
 
                 _accountIndex = accountIndex;

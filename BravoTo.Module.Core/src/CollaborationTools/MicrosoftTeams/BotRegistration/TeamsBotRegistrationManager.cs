@@ -224,11 +224,11 @@ namespace BravoTo.Module.Core.CollaborationTools.MicrosoftTeams.BotRegistration
         {
             // Only ids are collected here, and each is then looked up again; a registration
             // removed in between produces a null entry in the returned list.
-            var registrations = _registrationHandler.GetRegistrations().Select(r => r.GetSettings().RegistrationId);
+            var registrationIds = _registrationHandler.GetRegistrations().Select(r => r.GetSettings().RegistrationId);
             var settings = new List<TeamsBotRegistrationSettings>();
-            foreach (var registration in registrations)
+            foreach (var registrationId in registrationIds)
             {
-                settings.Add(GetRegistrationSettings(registration));
+                settings.Add(GetRegistrationSettings(registrationId));
             }
 
             return settings;
