@@ -62,7 +62,7 @@ namespace BravoTo.Module.HybridClientsCommunication.WebRtc
             _client.Disconnected -= OnDisconnected;
             _client.Connected -= OnConnected;
             _client.Close();
-            ((IDisposable)_client).Dispose();
+            _client.Dispose();
         }
 
         /// <summary>

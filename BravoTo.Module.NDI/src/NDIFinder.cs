@@ -61,8 +61,7 @@ namespace BravoTo.Module.NDI
 
             // Takes the first source whose name or url matches, so either one alone is enough;
             // gives null when nothing matches.
-            var source = sources.FirstOrDefault(s => s.Name == name || s.Url == url);
-            return source;
+            return sources.FirstOrDefault(s => s.Name == name || s.Url == url);
         }
 
 
@@ -124,25 +123,23 @@ namespace BravoTo.Module.NDI
         {
             var name = UTF8Converter.Convert(source.p_ndi_name);
             var url = UTF8Converter.Convert(source.p_url_address);
-            var source1 = new NdiSourceInfo
+            return new NdiSourceInfo
             {
                 Name = name,
                 Url = url,
             };
-            return source1;
         }
 
         private NdiSource ParseSource(NDIlib.source_t source)
         {
             var name = UTF8Converter.Convert(source.p_ndi_name);
             var url = UTF8Converter.Convert(source.p_url_address);
-            var source1 = new NdiSource
+            return new NdiSource
             {
                 Name = name,
                 Url = url,
                 Source = source,
             };
-            return source1;
         }
     }
 }

@@ -76,9 +76,7 @@ namespace BravoTo.Module.Ndi
         private NdiSource GetSource(string name, string url, bool showLocalSources = false)
         {
             var finder = new NDIFinder(showLocalSources);
-            var source = finder.FindSource(name, url);
-
-            return source;
+            return finder.FindSource(name, url);
         }
 
         private IntPtr CreateReceiveInstancePtr(string receiverName, NDIlib.source_t source)
@@ -93,8 +91,7 @@ namespace BravoTo.Module.Ndi
                 source_to_connect_to = source
             };
 
-            var ptr = NDIlib.recv_create_v3(ref createSettings);
-            return ptr;
+            return NDIlib.recv_create_v3(ref createSettings);
         }
 
 
