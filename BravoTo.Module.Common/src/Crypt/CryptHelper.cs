@@ -124,7 +124,7 @@ namespace BravoTo.Module.Common.Crypt
 					c = ba[i];
 					if (c == '\n' || c == '\r')
 					{
-						outchar[i] = (char)c;
+						outchar[i] = c;
 					}
 					else
 					{

@@ -9,9 +9,8 @@ namespace BravoTo.Module.Common.Helpers
 		{
 			Uri uri1 = new Uri(url1);
 			Uri uri2 = new Uri(url2);
-			bool result = (String.Compare(uri1.Host, uri2.Host, true) == 0) 
+			return (String.Compare(uri1.Host, uri2.Host, true) == 0) 
 				&& (uri1.Port == uri2.Port);
-			return result;
 		}
 
 

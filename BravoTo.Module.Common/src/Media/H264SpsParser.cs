@@ -104,10 +104,10 @@ namespace BravoTo.Module.Common.Media
             // }
 
 
-            foreach (var col in GetNalUnits(videoFrame))
+            foreach (var unitRange in GetNalUnits(videoFrame))
             {
                 // Units start after the start code, so byte 0 is the NAL header.
-                var nalUnit = videoFrame.Slice(col.Start, col.Length);
+                var nalUnit = videoFrame.Slice(unitRange.Start, unitRange.Length);
 
                 if (IsSPS(nalUnit))
                 {

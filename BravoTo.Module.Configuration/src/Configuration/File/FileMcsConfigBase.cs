@@ -29,9 +29,7 @@ namespace BravoTo.Module.Configuration.Configuration.File
         /// <inheritdoc />
         public Task<CS_GeneralSettings> GetGeneralSettings()
         {
-            var result = GetConfig()?.General;
-            result ??= null;
-            return Task.FromResult(result);
+            return Task.FromResult(GetConfig()?.General);
         }
 
         /// <inheritdoc />
@@ -57,9 +55,7 @@ namespace BravoTo.Module.Configuration.Configuration.File
         /// <inheritdoc />
         public Task<CS_Pbx> GetPbxSettings()
         {
-            var result = GetConfig()?.Pbx;
-            result ??= null;
-            return Task.FromResult(result);
+            return Task.FromResult(GetConfig()?.Pbx);
         }
 
         /// <inheritdoc />
@@ -773,10 +769,10 @@ namespace BravoTo.Module.Configuration.Configuration.File
         {
             var config = GetConfig();
 
-            var connections = config?.HybridZoneConfigurations ?? Array.Empty<CS_HybridZoneConfiguration>();
+            var zoneConfigurations = config?.HybridZoneConfigurations ?? Array.Empty<CS_HybridZoneConfiguration>();
 
 
-            return Task.FromResult<IEnumerable<CS_HybridZoneConfiguration>>(connections.AsEnumerable());
+            return Task.FromResult<IEnumerable<CS_HybridZoneConfiguration>>(zoneConfigurations.AsEnumerable());
         }
 
         /// <inheritdoc />
@@ -871,8 +867,8 @@ namespace BravoTo.Module.Configuration.Configuration.File
         public Task<IEnumerable<CS_NdiSettings>> GetNdiSettings()
         {
             var config = GetConfig();
-            var connections = config?.NdiSettings ?? Array.Empty<CS_NdiSettings>();
-            return Task.FromResult<IEnumerable<CS_NdiSettings>>(connections.AsEnumerable());
+            var ndiSettings = config?.NdiSettings ?? Array.Empty<CS_NdiSettings>();
+            return Task.FromResult<IEnumerable<CS_NdiSettings>>(ndiSettings.AsEnumerable());
         }
 
         /// <inheritdoc />
@@ -1013,9 +1009,9 @@ namespace BravoTo.Module.Configuration.Configuration.File
         public Task<IEnumerable<CS_EmailSenderConfig>> GetEmailSenderConfig()
         {
             var config = GetConfig();
-            var connections = config?.EmailSenderConfigs ?? Array.Empty<CS_EmailSenderConfig>();
+            var emailSenderConfigs = config?.EmailSenderConfigs ?? Array.Empty<CS_EmailSenderConfig>();
 
-            return Task.FromResult<IEnumerable<CS_EmailSenderConfig>>(connections.AsEnumerable());
+            return Task.FromResult<IEnumerable<CS_EmailSenderConfig>>(emailSenderConfigs.AsEnumerable());
         }
 
         /// <inheritdoc />
@@ -1059,11 +1055,11 @@ namespace BravoTo.Module.Configuration.Configuration.File
             var configs = config.EmailSenderConfigs.ToList();
 
             // Only the first entry for the pair is removed. There is no write when none exists.
-            var emailSenderConfigs = configs.FirstOrDefault(c => c.HybridDeviceId.Equals(hybridDeviceId) && c.Studio == studio);
+            var emailSenderConfig = configs.FirstOrDefault(c => c.HybridDeviceId.Equals(hybridDeviceId) && c.Studio == studio);
 
-            if (emailSenderConfigs != null)
+            if (emailSenderConfig != null)
             {
-                configs.Remove(emailSenderConfigs);
+                configs.Remove(emailSenderConfig);
 
                 try
                 {
@@ -1298,9 +1294,7 @@ namespace BravoTo.Module.Configuration.Configuration.File
         /// <inheritdoc />
         public Task<CS_Security> GetSecuritySettings()
         {
-            var result = GetConfig()?.Security;
-            result ??= null;
-            return Task.FromResult(result);
+            return Task.FromResult(GetConfig()?.Security);
         }
 
         /// <inheritdoc />
@@ -1325,9 +1319,7 @@ namespace BravoTo.Module.Configuration.Configuration.File
         /// <inheritdoc />
         public Task<CS_MonitoringSettings> GetMonitoringSettings()
         {
-            var result = GetConfig()?.Monitoring;
-            result ??= null;
-            return Task.FromResult(result);
+            return Task.FromResult(GetConfig()?.Monitoring);
         }
 
         /// <inheritdoc />
