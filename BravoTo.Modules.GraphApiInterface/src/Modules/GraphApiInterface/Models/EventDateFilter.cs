@@ -1,7 +1,7 @@
 namespace BravoTo.Modules.GraphApiInterface.Models
 {
     /// <summary>
-    /// ALL uses a wide range without occurrences; the others start today.
+    /// ALL uses a wide range, with recurring meetings as their occurrences; the others start today.
     /// </summary>
     public enum EventDateFilter
     {

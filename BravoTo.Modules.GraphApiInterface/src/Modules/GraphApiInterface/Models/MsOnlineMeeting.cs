@@ -12,7 +12,7 @@ namespace BravoTo.Modules.GraphApiInterface.Models
         /// </summary>
         public string JoinUrl { get; set; }
         /// <summary>
-        /// Derived from event times parsed as local DateTime values.
+        /// Derived from event times parsed as UTC.
         /// </summary>
         public DateTimeOffset StartDateTime { get; set; } 
         public DateTimeOffset EndDateTime { get; set; }
