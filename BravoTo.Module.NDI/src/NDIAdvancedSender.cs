@@ -196,7 +196,7 @@ namespace BravoTo.Module.NDI
         {
             for (int i = 0; i + 3 < frame.Length; i++)
             {
-                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
+                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == (int)H264NALUType.VLC_CODE_SLICE_OF_IDR_PICTURE)
                 {
                     return true;
                 }

@@ -87,16 +87,16 @@ namespace BravoTo.Module.NDI
 
         private IEnumerable<NDIlib.source_t> GetSourcePtrs()
         {
-            List<NDIlib.source_t> NDILibs = new List<NDIlib.source_t>();
+            List<NDIlib.source_t> sources = new List<NDIlib.source_t>();
             var structSize = Marshal.SizeOf(typeof(NDIlib.source_t));
 
             // Each wait lasts up to 5 s and the loop stops at the first wait that returns false,
             // so one lookup can block for up to 50 × 5 s = 250 s.
             for (int i = 0; i < 50; i++)
             {
-                var noSourcesInList = NDIlib.find_wait_for_sources(_findInstancePtr, 5000);
+                var sourcesChanged = NDIlib.find_wait_for_sources(_findInstancePtr, 5000);
 
-                if (noSourcesInList == false)
+                if (sourcesChanged == false)
                 {
                     break;
                 }
@@ -113,10 +113,10 @@ namespace BravoTo.Module.NDI
                 var ptr = IntPtr.Add(sourcesArrayPtr, offsetByteSizeOf);
 
                 var source = (NDIlib.source_t)Marshal.PtrToStructure(ptr, typeof(NDIlib.source_t));
-                NDILibs.Add(source);
+                sources.Add(source);
             }
 
-            return NDILibs;
+            return sources;
         }
 
         private NdiSourceInfo ParseSourceInfo(NDIlib.source_t source)

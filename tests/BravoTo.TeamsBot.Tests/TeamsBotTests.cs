@@ -79,21 +79,21 @@ namespace BravoTo.TeamsBot.Tests
             using var collector = new MetricsCollector(audio, video);
 
             // 007 reads NetworkMetrics and the media metrics without null checks.
-            Assert.Equal(0u, collector.AudioQuE.NetworkMetrics.TotalInboundPackets);
-            Assert.Equal(0u, collector.VideoQuE.VideoMetrics.AverageInboundBitRatePerSecond);
+            Assert.Equal(0u, collector.AudioQoE.NetworkMetrics.TotalInboundPackets);
+            Assert.Equal(0u, collector.VideoQoE.VideoMetrics.AverageInboundBitRatePerSecond);
 
             Tick(collector);
-            Assert.Equal(120u, collector.AudioQuE.NetworkMetrics.TotalInboundPackets);
-            Assert.Equal(80u, collector.AudioQuE.NetworkMetrics.TotalOutboundPackets);
-            Assert.Equal(TimeSpan.FromMilliseconds(12), collector.AudioQuE.AudioMetrics.AverageInboundNetworkJitter);
-            Assert.Equal(700u, collector.VideoQuE.NetworkMetrics.TotalOutboundPackets);
-            Assert.Equal(1500000u, collector.VideoQuE.VideoMetrics.AverageInboundBitRatePerSecond);
-            Assert.Equal(25, collector.VideoQuE.VideoMetrics.AverageOutboundFrameRatePerSecond);
+            Assert.Equal(120u, collector.AudioQoE.NetworkMetrics.TotalInboundPackets);
+            Assert.Equal(80u, collector.AudioQoE.NetworkMetrics.TotalOutboundPackets);
+            Assert.Equal(TimeSpan.FromMilliseconds(12), collector.AudioQoE.AudioMetrics.AverageInboundNetworkJitter);
+            Assert.Equal(700u, collector.VideoQoE.NetworkMetrics.TotalOutboundPackets);
+            Assert.Equal(1500000u, collector.VideoQoE.VideoMetrics.AverageInboundBitRatePerSecond);
+            Assert.Equal(25, collector.VideoQoE.VideoMetrics.AverageOutboundFrameRatePerSecond);
 
             audioFake.Answer = (name, args) => null;
             Tick(new MetricsCollector(null, video));
             Tick(collector);
-            Assert.Equal(0u, collector.AudioQuE.NetworkMetrics.TotalInboundPackets);
+            Assert.Equal(0u, collector.AudioQoE.NetworkMetrics.TotalInboundPackets);
         }
 
         [Fact]

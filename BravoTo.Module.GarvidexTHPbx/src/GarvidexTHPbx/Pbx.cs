@@ -204,8 +204,8 @@ namespace BravoTo.Module.GarvidexTHPbx
                 }
                 else
                 {
-                    SIPResponse okResponse = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.InternalServerError, reason);
-                    tmpNoInviteTransaction.SendResponse(okResponse);
+                    SIPResponse errorResponse = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.InternalServerError, reason);
+                    tmpNoInviteTransaction.SendResponse(errorResponse);
                 }
 
                 _registrarTransactions.Remove(tmpNoInviteTransaction);

@@ -16,8 +16,8 @@ namespace BravoTo.Module.MicrosoftTeamsBot.Bot
         /// <summary>
         /// Each read returns the last snapshot taken, or default-filled data before the first tick.
         /// </summary>
-        public AudioQualityOfExperienceData AudioQuE => this._audioQoE;
-        public VideoQualityOfExperienceData VideoQuE => this._videoQoE;
+        public AudioQualityOfExperienceData AudioQoE => this._audioQoE;
+        public VideoQualityOfExperienceData VideoQoE => this._videoQoE;
 
         public MetricsCollector(IAudioSocket audioSocket, IVideoSocket videoSocket)
         {

@@ -183,12 +183,12 @@ namespace BravoTo.Module.MicrosoftTeamsBot.Bot
 
         public AudioQualityOfExperienceData GetAudioStats()
         {
-            return _botMedia?.GetAudioStats() ?? null;
+            return _botMedia?.GetAudioStats();
         }
 
         public VideoQualityOfExperienceData GetVideoStats()
         {
-            return _botMedia?.GetVideoStats() ?? null;
+            return _botMedia?.GetVideoStats();
         }
 
         /// <summary>

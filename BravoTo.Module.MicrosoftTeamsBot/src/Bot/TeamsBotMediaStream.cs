@@ -119,12 +119,12 @@ namespace BravoTo.Module.MicrosoftTeamsBot.Bot
 
         public AudioQualityOfExperienceData GetAudioStats()
         {
-            return _metricsCollector.AudioQuE;
+            return _metricsCollector.AudioQoE;
         }
 
         public VideoQualityOfExperienceData GetVideoStats()
         {
-            return _metricsCollector.VideoQuE;
+            return _metricsCollector.VideoQoE;
         }
 
         /// <summary>

@@ -147,13 +147,13 @@ namespace BravoTo.Module.NDI.CompressedSender
             dataList.Add((videoDataPtr, dataSize));
 
             // if we have extra data also copy it 
-            IntPtr exportDataPtr = IntPtr.Add(dataPtr, packetSize + dataSize);
+            IntPtr extraDataPtr = IntPtr.Add(dataPtr, packetSize + dataSize);
             // With no extra data the list has three entries and the terminator sits directly after
             // the video data.
             if (extraDataSize > 0)
             {
-                Marshal.Copy(extraData, 0, exportDataPtr, extraData.Length);
-                dataList.Add((exportDataPtr, extraDataSize));
+                Marshal.Copy(extraData, 0, extraDataPtr, extraData.Length);
+                dataList.Add((extraDataPtr, extraDataSize));
             }
 
             // the last item is empty

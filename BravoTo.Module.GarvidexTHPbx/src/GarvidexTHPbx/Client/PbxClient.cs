@@ -577,7 +577,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Client
                     _logger.Warning(e, "Error on answering call.");
                 }
             }
-            else if (sipResponse.StatusCode == 486)
+            else if (sipResponse.StatusCode == (int)SIPResponseStatusCodesEnum.BusyHere)
             {
                 CallTargetBusy?.Invoke(Id);
             }
