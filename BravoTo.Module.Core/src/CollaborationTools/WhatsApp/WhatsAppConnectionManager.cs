@@ -549,6 +549,17 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
             // Done asynchronously because audio setup may take up to 10 s.
             Task.Run(async () =>
             {
+                // A failed setup drops the line's call and removes the session, unless a newer
+                // call to the same number has replaced the session meanwhile.
+                void DropCallIfCurrent()
+                {
+                    if (IsCurrentOutboundSession(number, session))
+                    {
+                        _pbxClients.DropCall(pbxClientId);
+                        CleanupOutboundSession(number);
+                    }
+                }
+
                 try
                 {
                     // RunContinuationsAsynchronously keeps the code after the await off the thread
@@ -565,11 +576,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                     if (await Task.WhenAny(offerTcs.Task, Task.Delay(10000)) != offerTcs.Task)
                     {
                         _logger.Warning("Unable to start outgoing WhatsApp call to {Number}. WebRTC audio setup timed out (10 s).", number);
-                        if (IsCurrentOutboundSession(number, session))
-                        {
-                            _pbxClients.DropCall(pbxClientId);
-                            CleanupOutboundSession(number);
-                        }
+                        DropCallIfCurrent();
                         return;
                     }
 
@@ -587,11 +594,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                     // finds no "wacid" ID, so nothing is terminated remotely.
                     if (result.Success == false)
                     {
-                        if (IsCurrentOutboundSession(number, session))
-                        {
-                            _pbxClients.DropCall(pbxClientId);
-                            CleanupOutboundSession(number);
-                        }
+                        DropCallIfCurrent();
                         return;
                     }
 
@@ -619,11 +622,7 @@ namespace BravoTo.Module.Core.CollaborationTools.WhatsApp
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Failed to start outgoing WhatsApp call to {Number}.", number);
-                    if (IsCurrentOutboundSession(number, session))
-                    {
-                        _pbxClients.DropCall(pbxClientId);
-                        CleanupOutboundSession(number);
-                    }
+                    DropCallIfCurrent();
                 }
             });
         }
