@@ -122,7 +122,7 @@ namespace BravoTo.Module.NDI
         public void SendH264Frame(byte[] frame, int width, int height, long timeStamp)
         {
             // The key-frame flag is set only when the frame holds an IDR slice NAL unit.
-            var isIFrame = ContainsIdrNalUnit(frame);
+            var isIFrame = H264CodecHelper.ContainsIdrNalUnit(frame);
             var videoData = new H264VideoData
             {
                 Data = frame,
@@ -190,19 +190,6 @@ namespace BravoTo.Module.NDI
         public int GetConnectionsCount()
         {
             return NDIlib.send_get_no_connections(SendInstancePtr, 400);
-        }
-
-        private static bool ContainsIdrNalUnit(byte[] frame)
-        {
-            for (int i = 0; i + 3 < frame.Length; i++)
-            {
-                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == (int)H264NALUType.VLC_CODE_SLICE_OF_IDR_PICTURE)
-                {
-                    return true;
-                }
-            }
-
-            return false;
         }
 
         private string CreateSourceName(string name)

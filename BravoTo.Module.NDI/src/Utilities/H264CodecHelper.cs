@@ -59,6 +59,22 @@ namespace BravoTo.Module.NDI.Utilities
             return IsNALUnitVLCType(GetNALUnitType(frame.AsSpan(offset)));
         }
 
+        /// <summary>
+        /// Returns true at the first IDR slice unit found in the frame.
+        /// </summary>
+        public static bool ContainsIdrNalUnit(byte[] frame)
+        {
+            for (int i = 0; i < frame.Length; ++i)
+            {
+                if (HasNALUnitStartCode(frame, i) && GetNALUnitType(frame.AsSpan(i)) == H264NALUType.VLC_CODE_SLICE_OF_IDR_PICTURE)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         public static IEnumerable<byte[]> GetNALUnitsFromFrame(byte[] h264Frame)
         {
             var result = new List<byte[]>();
