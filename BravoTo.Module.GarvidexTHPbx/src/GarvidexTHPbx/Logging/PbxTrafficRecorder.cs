@@ -109,6 +109,14 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
         }
 
         /// <summary>
+        /// Trace events arrive on transport threads, so adding is locked against Clear or ToList.
+        /// </summary>
+        private void Record(string msg)
+        {
+            lock (_recordedMessages) _recordedMessages.Add(msg);
+        }
+
+        /// <summary>
         /// Runs on a thread-pool thread when the maximum duration is reached.
         /// </summary>
         private void OnRecordingTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -119,15 +127,13 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
         private void OnRequestInTraceEvent(SIPEndPoint localSIPEndPoint,
             SIPEndPoint remoteEndPoint, SIPRequest sipRequest)
         {
-            // Trace events arrive on transport threads, so adding to the list is locked against
-            // Clear or ToList on other threads.
             if (IsRecording())
             {
                 string msg =
                     $"Rx <-<-<-<- {DateTime.Now}\n" +
                     $"{sipRequest}";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -140,7 +146,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Tx ->->->-> {DateTime.Now}\n" +
                     $"{sipRequest}";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -153,7 +159,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Rx <-<-<-<- {DateTime.Now}\n" +
                     $"{sipResponse}";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -166,7 +172,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Tx ->->->-> {DateTime.Now}\n" +
                     $"{sipResponse}";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -185,7 +191,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Message: {message}\n" +
                     $"Raw Message: {rawMessage}\n";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -202,7 +208,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"Message: {message}\n" +
                     $"Raw Message: {rawMessage}\n";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -217,7 +223,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"{DateTime.Now} Request retransmit {retransmitNumber} for request {sipRequest.StatusLine}, " +
                     $"initial transmit {DateTime.Now.Subtract(sipTransaction.InitialTransmit).TotalSeconds.ToString("0.###")}s ago.\n";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -230,7 +236,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"{DateTime.Now} Response retransmit {retransmitNumber} for response {sipResponse.ShortDescription}, " +
                     $"initial transmit {DateTime.Now.Subtract(sipTransaction.InitialTransmit).TotalSeconds.ToString("0.###")}s ago.\n";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
 
@@ -244,7 +250,7 @@ namespace BravoTo.Module.GarvidexTHPbx.Logging
                     $"STUN request received.\n" +
                     $"Local endpoint: {localEndPoint}, Remote endpoint: {remoteEndPoint}\n";
 
-                lock (_recordedMessages) _recordedMessages.Add(msg);
+                Record(msg);
             }
         }
     }
