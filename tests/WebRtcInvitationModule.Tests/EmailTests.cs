@@ -39,6 +39,8 @@ public sealed class EmailTests : IDisposable
           "icsEnabled":true,"icsButtonLabel":"Save the date","signatureId":"sig1"}],
          "Signatures":[{"id":"sig1","name":"Studio Team","contact":"+49 30 000","logoUrl":"data:image/png;base64,iVBORw0KGgo="}]}
         """);
+        Directory.CreateDirectory(Path.Combine(host.Dir, "wwwroot", "media"));
+        File.WriteAllBytes(Path.Combine(host.Dir, "wwwroot", "media", "logo.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
         var service = host.Services.GetRequiredService<InvitationsService>();
         var config = host.Services.GetRequiredService<McsConfigReader>().Read();
         var id = Guid.NewGuid().ToString();
@@ -75,6 +77,11 @@ public sealed class EmailTests : IDisposable
         // 10:00 in Berlin in January is 09:00 UTC.
         Assert.Contains("DTSTART:20300110T090000Z", calendar);
         Assert.Contains("DTEND:20300110T103000Z", calendar);
+
+        // A logo given as a site-relative path is read from the web root.
+        var logo = ((byte[]? Data, string ContentType))typeof(InvitationsService).GetMethod("GetLogoBytes", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(service, new object[] { "/media/logo.png" })!;
+        Assert.Equal((4, "image/png"), (logo.Data?.Length, logo.ContentType));
     }
 
     [Fact]

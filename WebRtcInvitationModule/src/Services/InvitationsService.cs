@@ -1031,7 +1031,7 @@ public class InvitationsService
                 return (imageBytes, string.IsNullOrEmpty(mimeType) ? "image/png" : mimeType);
             }
 
-            var filePath = Path.Combine(_env.WebRootPath, logoUrl.Replace('/', Path.DirectorySeparatorChar));
+            var filePath = Path.Combine(_env.WebRootPath, logoUrl.TrimStart('/').Replace('/', Path.DirectorySeparatorChar));
 
             if (!System.IO.File.Exists(filePath))
                 return (null, "image/png");
