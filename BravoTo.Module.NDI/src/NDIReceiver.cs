@@ -24,6 +24,8 @@ namespace BravoTo.Module.Ndi
 
         private readonly Task _receiveTask;
 
+        private NDIFinder _finder;
+
         private bool _running;
 
         public event EventHandler<NdiVideoBuffer> VideoReceivedFromNdiReceiver;
@@ -39,6 +41,7 @@ namespace BravoTo.Module.Ndi
             // exists.
             if (_source == null)
             {
+                _finder.Dispose();
                 throw new InvalidOperationException($"Source with name {sourceName} and url {sourceUrl} not found.");
             }
 
@@ -48,6 +51,8 @@ namespace BravoTo.Module.Ndi
 
             var source = _source.Source;
             _recvInstancePtr = CreateReceiveInstancePtr(receiverName, source);
+            // The source's strings belong to the finder, so it is destroyed only once the receiver exists.
+            _finder.Dispose();
 
             _running = true;
 
@@ -75,8 +80,8 @@ namespace BravoTo.Module.Ndi
 
         private NdiSource GetSource(string name, string url, bool showLocalSources = false)
         {
-            var finder = new NDIFinder(showLocalSources);
-            return finder.FindSource(name, url);
+            _finder = new NDIFinder(showLocalSources);
+            return _finder.FindSource(name, url);
         }
 
         private IntPtr CreateReceiveInstancePtr(string receiverName, NDIlib.source_t source)

@@ -395,7 +395,7 @@ namespace BravoTo.Module.Core.CollaborationTools
 		{
 			// A new finder is created on every call, so each result reflects a fresh search for
 			// sources.
-			var ndiFinder = new NDI.NDIFinder(true);
+			using var ndiFinder = new NDI.NDIFinder(true);
 			return ndiFinder.FindSources();
 		}
 
