@@ -208,7 +208,7 @@ namespace BravoTo.Module.NDI
         }
 
         /// <summary>
-        /// Declares a fixed 30000/1000 = 30 fps and passes stride 0; exceptions from the native
+        /// Declares a fixed 30000/1000 = 30 fps and passes the frame's stride; exceptions from the native
         /// call are swallowed so one failed frame does not reach the caller.
         /// </summary>
         private void SendVideo(NdiRawVideoBuffer video, NDIlib.FourCC_type_e type)
@@ -224,7 +224,7 @@ namespace BravoTo.Module.NDI
                 frame_format_type = NDIlib.frame_format_type_e.frame_format_type_progressive,
                 timecode = NDIlib.send_timecode_synthesize,
                 p_data = video.Data,
-                line_stride_or_data_size_in_bytes = 0,
+                line_stride_or_data_size_in_bytes = video.Stride,
                 p_metadata = IntPtr.Zero
             };
 

@@ -56,7 +56,7 @@ namespace BravoTo.Media.Tests
         public async Task ReceiverGetsI420AndNv12FramesSentBetweenAudio()
         {
             using var sender = new NDIAdvancedSender("Receiver Test", Logger);
-            var (receiver, frames) = Receive("Receiver Test", 2);
+            var (receiver, frames) = Receive("Receiver Test", 3);
             var pixels = Marshal.AllocHGlobal(12);
             try
             {
@@ -68,12 +68,15 @@ namespace BravoTo.Media.Tests
                 sender.SendI420Frame(video);
                 sender.SendAudio16BitPCM(1, 48000, new short[480], 0);
                 sender.SendNV12Frame(video);
+                // Rows padded to the stride: Y 1,2 | 5,6, then U 9 and V 11.
+                sender.SendI420Frame(new NdiRawVideoBuffer { Width = 2, Height = 2, Stride = 4, Data = pixels });
 
                 var received = await frames.WaitAsync(Timeout);
-                // The receiver asks for the fastest colour format, so both arrive as UYVY (U Y0 V Y1).
-                Assert.All(received, f => Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_UYVY, 4, 2, 8), (f.Format, f.Width, f.Height, f.Stride)));
+                // The receiver asks for the fastest colour format, so all arrive as UYVY (U Y0 V Y1).
+                Assert.All(received.Take(2), f => Assert.Equal((NDIlib.FourCC_type_e.FourCC_type_UYVY, 4, 2, 8), (f.Format, f.Width, f.Height, f.Stride)));
                 Assert.Equal("9,1,11,2,10,3,12,4,9,5,11,6,10,7,12,8", string.Join(",", received[0].Data));
                 Assert.Equal("9,1,10,2,11,3,12,4,9,5,10,6,11,7,12,8", string.Join(",", received[1].Data));
+                Assert.Equal("9,1,11,2,9,5,11,6", string.Join(",", received[2].Data));
             }
             finally
             {
